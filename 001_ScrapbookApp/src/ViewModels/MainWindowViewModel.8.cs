@@ -1,0 +1,5 @@
+namespace Scrapbook.App.ViewModels;
+
+public partial class MainWindowViewModel : ViewModelBase
+{
+}

@@ -1,0 +1,97 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Input;
+using Avalonia.Platform.Storage;
+using Scrapbook.App.Clipboard;
+using Avalonia.Controls.Primitives;
+using Avalonia.Threading;
+using Scrapbook.App.Behaviors;
+using Scrapbook.App.Dialogs;
+using Scrapbook.App.ViewModels;
+using Avalonia.Input.Platform;
+using Avalonia.Data;
+using Scrapbook.App.Startup;
+using Avalonia.Layout;
+using Scrapbook.App.Export;
+
+namespace Scrapbook.App.Views;
+
+public partial class MainWindow : Window
+{
+    private partial class XamlClosure_5
+    {
+        public static object Build_6(System.IServiceProvider serviceProvider)
+        {
+            var border = new Border();
+            border.Bind(Border.BackgroundProperty, new Binding("ColourBrush"));
+            border.CornerRadius = new CornerRadius(3.0, 3.0, 3.0, 3.0);
+            border.Padding = new Thickness(2.0, 1.0, 2.0, 1.0);
+            // The negative margin cancels the 2-pixel side padding, so the chip takes the same
+            // width in layout as its bare name would.
+            border.Margin = new Thickness(-2.0, 0.0, -2.0, 0.0);
+
+            MenuItem CreateCommandItem(string header, string commandPath)
+            {
+                var menuItem = new MenuItem { Header = header };
+                menuItem.Bind(MenuItem.CommandProperty, new Binding(commandPath));
+                // An empty binding passes the section itself, so the owner's command knows which
+                // section to act on.
+                menuItem.Bind(MenuItem.CommandParameterProperty, new Binding());
+                return menuItem;
+            }
+
+            var contextMenu = new ContextMenu();
+            border.ContextMenu = contextMenu;
+            contextMenu.Items.Add(CreateCommandItem("Add section", "Owner.AddSectionCommand"));
+            contextMenu.Items.Add(CreateCommandItem("Rename", "Owner.RenameSectionCommand"));
+
+            var colourItem = new MenuItem { Header = "Colour" };
+            colourItem.Bind(ItemsControl.ItemsSourceProperty, new Binding("ColourChoices"));
+            // Each colour choice gets its own entry built by Build_7.
+            colourItem.ItemTemplate = new FuncDataTemplate<ColourChoiceViewModel>((_, _) => (Control)Build_7(serviceProvider));
+            contextMenu.Items.Add(colourItem);
+
+            contextMenu.Items.Add(new Separator());
+            contextMenu.Items.Add(CreateCommandItem("Move up", "Owner.MoveSectionUpCommand"));
+            contextMenu.Items.Add(CreateCommandItem("Move down", "Owner.MoveSectionDownCommand"));
+            contextMenu.Items.Add(new Separator());
+            contextMenu.Items.Add(CreateCommandItem("Delete", "Owner.DeleteSectionCommand"));
+
+            // The name and the text box overlap in one cell. IsRenaming shows exactly one of them
+            // at a time.
+            var panel = new Panel();
+            border.Child = panel;
+
+            var nameText = new TextBlock();
+            nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
+            nameText.Bind(Visual.IsVisibleProperty, new Binding("!IsRenaming"));
+            panel.Children.Add(nameText);
+
+            var nameBox = new TextBox();
+            nameBox.Bind(TextBox.TextProperty, new Binding("EditName") { Mode = BindingMode.TwoWay });
+            nameBox.Bind(Visual.IsVisibleProperty, new Binding("IsRenaming"));
+            nameBox.Bind(FocusOnEdit.FocusedProperty, new Binding("IsRenaming"));
+            // Zero padding and margin keep the text box close to the name's size, so the chip
+            // changes size little when renaming starts.
+            nameBox.Padding = new Thickness(0.0, 0.0, 0.0, 0.0);
+            nameBox.Margin = new Thickness(0.0, 0.0, 0.0, 0.0);
+
+            KeyBinding CreateKeyBinding(string gesture, string commandPath)
+            {
+                var keyBinding = new KeyBinding { Gesture = KeyGesture.Parse(gesture) };
+                // KeyBinding has no DataContext of its own, so both the command and its parameter
+                // are read through the text box's DataContext, which is the section.
+                keyBinding.Bind(KeyBinding.CommandProperty, new Binding("DataContext." + commandPath) { Source = nameBox });
+                keyBinding.Bind(KeyBinding.CommandParameterProperty, new Binding("DataContext") { Source = nameBox });
+                return keyBinding;
+            }
+
+            nameBox.KeyBindings.Add(CreateKeyBinding("Enter", "Owner.CommitRenameCommand"));
+            nameBox.KeyBindings.Add(CreateKeyBinding("Escape", "Owner.CancelRenameCommand"));
+            panel.Children.Add(nameBox);
+
+            return border;
+        }
+    }
+}
