@@ -69,7 +69,7 @@ public static class SampleData
         {
             SectionId = inbox,
             Type = ItemType.Note,
-            Status = ItemStatus.Draft,
+            Status = ItemStatus.Unread,
             Title = "Commonplace search syntax",
             Notes = "Support tag:, site: and after: filters like the brief suggests."
         }, "ideas", "search");
@@ -78,7 +78,7 @@ public static class SampleData
         {
             SectionId = inbox,
             Type = ItemType.Note,
-            Status = ItemStatus.Draft,
+            Status = ItemStatus.Unread,
             Title = "Browser clipper later",
             Notes = "Send URL, title, selected text and a screenshot into the inbox section."
         }, "ideas", "clipper");
@@ -90,7 +90,7 @@ public static class SampleData
         {
             SectionId = library2,
             Type = ItemType.Pdf,
-            Status = ItemStatus.Saved,
+            Status = ItemStatus.Useful,
             Title = "SQLite FTS5 reference (saved)",
             FilePath = "files/pdf/fts5.pdf"
         }, "sqlite", "reference");
