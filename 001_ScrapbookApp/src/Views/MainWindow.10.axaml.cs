@@ -6,7 +6,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using Scrapbook.App.Controls;
 
 namespace Scrapbook.App.Views;
 
@@ -46,8 +45,8 @@ public partial class MainWindow : Window
         // stack takes the remaining width.
         root.Children.Add(removeButton);
         DockPanel.SetDock(removeButton, Dock.Right);
-        removeButton.Bind(Visual.IsVisibleProperty, ListBoxContextBinding("SelectedResult"));
-        removeButton.Bind(Button.CommandProperty, ListBoxContextBinding("DeleteForCommand"));
+        removeButton.Bind(Visual.IsVisibleProperty, ListBoxContextBinding("IsViewingSet"));
+        removeButton.Bind(Button.CommandProperty, ListBoxContextBinding("RemoveFromOpenSetCommand"));
         // An empty binding passes the item itself, so the command knows which result to remove.
         removeButton.Bind(Button.CommandParameterProperty, new Binding());
         ToolTip.SetTip(removeButton, "Remove from these saved results");
@@ -73,13 +72,13 @@ public partial class MainWindow : Window
 
         var resultMeta = new TextBlock();
         lensRow.Children.Add(resultMeta);
-        resultMeta.Bind(TextBlock.TextProperty, new Binding("MetaText"));
+        resultMeta.Bind(TextBlock.TextProperty, new Binding("Type"));
 
         lensRow.Children.Add(new TextBlock { Text = "•" });
 
         var lensInfo = new TextBlock();
         lensRow.Children.Add(lensInfo);
-        lensInfo.Bind(TextBlock.TextProperty, new Binding("Lens"));
+        lensInfo.Bind(TextBlock.TextProperty, new Binding("Site"));
 
         return root;
     }

@@ -10,40 +10,12 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.VisualTree;
-using Scrapbook.App.Models;
 using Scrapbook.App.ViewModels;
 
 namespace Scrapbook.App.Views;
 
-/// <summary>
-/// Main window. Dispatches pointer events to the canvas ViewModel for
-/// marquee/pan/card drag, and routes paste and key presses.
-/// </summary>
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-        PointerMoved += OnPointerMoved;
-        PointerReleased += OnPointerReleased;
-    }
-
-    protected override void OnOpened(EventArgs e)
-    {
-        base.OnOpened(e);
-        // Give the canvas a pixel size + origin so relative-coordinate origins compute.
-        Canvas.SizeChanged += (_, _) =>
-        {
-            // Size and origin are pushed on every canvas size change. Positions passed to the
-            // canvas ViewModel are relative to Canvas, so it needs the current bounds.
-            if (DataContext is ViewModels.MainWindowViewModel { Canvas: { } vm })
-                vm.SetCanvasSize(Canvas.Bounds.Width, Canvas.Bounds.Height,
-                    new Avalonia.Point(Canvas.Bounds.X, Canvas.Bounds.Y));
-        };
-        // Global paste handling.
-        AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
-    }
-
     /// <summary>
     /// Builds the view for one card on the board: a header with the title, colour
     /// picker, edit toggle and delete button; a body showing text, image or link;
@@ -101,12 +73,12 @@ public partial class MainWindow : Window
         ToolTip.SetTip(title, "Card title — click to rename");
         header.Children.Add(title);
 
-        // The flyout lists the card's ColourOptions, each drawn by BuildColourOptionView.
+        // The flyout lists the card's ColourOptions, each drawn by BuildColorSwatchButton.
         var colourOptions = new ItemsControl
         {
             Width = 150,
-            ItemsPanel = new FuncTemplate<Panel?>(BuildColourOptionsPanel),
-            ItemTemplate = new FuncDataTemplate<ColourChoiceViewModel>((_, _) => BuildColourOptionView()),
+            ItemsPanel = new FuncTemplate<Panel?>(BuildColorSwatchPanel),
+            ItemTemplate = new FuncDataTemplate<ColourChoiceViewModel>((_, _) => BuildColorSwatchButton()),
         };
         colourOptions.Bind(ItemsControl.ItemsSourceProperty, new Binding("ColourOptions"));
 
@@ -269,146 +241,5 @@ public partial class MainWindow : Window
         layout.Children.Add(grip);
 
         return card;
-    }
-
-    private void OnCardPointerPressed(object? sender, PointerPressedEventArgs e)
-    {
-        if (sender is not Border b || b.DataContext is not ScrapbookCardViewModel card) return;
-        if (DataContext is not MainWindowViewModel vm || vm.Canvas is not { } cvm) return;
-        // The resize grip gets its own handler; ignore clicks there.
-        if (e.Source is Border bd && bd.Background is ISolidColorBrush { Color: var c } &&
-            c == Avalonia.Media.Color.FromArgb(0x33, 0, 0, 0)) return;
-        // Card drag positions are taken relative to Canvas, while the window-level handlers below
-        // use window coordinates.
-        cvm.BeginCardDrag(card, e.GetPosition(Canvas));
-    }
-
-    private void OnCardPointerMoved(object? sender, PointerEventArgs e)
-    {
-        if (DataContext is not MainWindowViewModel vm || vm.Canvas is not { } cvm) return;
-        cvm.UpdateCardDrag(e.GetPosition(Canvas));
-    }
-
-    private void OnCardPointerReleased(object? sender, PointerReleasedEventArgs e)
-    {
-        if (DataContext is not MainWindowViewModel vm || vm.Canvas is not { } cvm) return;
-        cvm.EndCardDrag();
-    }
-
-    private void OnCardResizePressed(object? sender, PointerPressedEventArgs e)
-    {
-        if (sender is not Border b || b.DataContext is not ScrapbookCardViewModel card) return;
-        if (DataContext is not MainWindowViewModel vm || vm.Canvas is not { } cvm) return;
-        cvm.BeginResize(card, e.GetPosition(Canvas));
-        // Marking the event handled keeps the window-level PointerMoved and PointerReleased
-        // handlers from acting on the same gesture. Those handlers would otherwise call ResizeMove
-        // or ResizeEnd a second time, using window coordinates instead of canvas ones.
-        e.Handled = true;
-    }
-
-    private void OnCardResizeMoved(object? sender, PointerEventArgs e)
-    {
-        if (DataContext is not MainWindowViewModel vm || vm.Canvas is not { } cvm) return;
-        cvm.ResizeMove(e.GetPosition(Canvas));
-        // Handled here so the window's OnPointerMoved doesn't repeat the move, because it also
-        // routes to ResizeMove while IsResizing is true.
-        e.Handled = true;
-    }
-
-    private void OnCardResizeReleased(object? sender, PointerReleasedEventArgs e)
-    {
-        if (DataContext is not MainWindowViewModel vm || vm.Canvas is not { } cvm) return;
-        cvm.ResizeEnd();
-        e.Handled = true;
-    }
-
-    private async void OnKeyDown(object? sender, KeyEventArgs e)
-    {
-        if (DataContext is not MainWindowViewModel vm) return;
-
-        // If the focus-root is inside a text control (editing card text, naming a
-        // board), let that control keep the keypress — don't treat it as global
-        // canvas navigation.
-        if (TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement() is Control fc &&
-            fc.FindAncestorOfType<TextBox>() != null)
-            return;
-
-        if (e.KeyModifiers.HasFlag(KeyModifiers.Control) && e.Key == Key.V)
-        {
-            var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
-            // An image on the clipboard wins over text. Once an image is found, text is not tried,
-            // even if its bytes come back null.
-            if (clipboard?.TryGetImageAsync is { } getter)
-            {
-                var img = await getter();
-                if (img != null)
-                {
-                    var bytes = await img.LoadImageBytesAsync();
-                    if (bytes != null) await vm.PasteImageAsync(bytes);
-                    return;
-                }
-            }
-            // When no image is present, text is pasted. Empty text is ignored, but the handler
-            // still returns.
-            if (clipboard != null)
-            {
-                var text = await clipboard.GetTextAsync();
-                if (!string.IsNullOrEmpty(text)) await vm.PasteTextAsync(text);
-                return;
-            }
-        }
-
-        if (e.Key == Key.Delete && vm.Canvas != null)
-        {
-            // The selection is copied to a list because DeleteCardAsync changes Cards while the
-            // loop below runs.
-            var selected = vm.Canvas.Cards.Where(c => c.IsSelected).ToList();
-            int? nextIdx = null;
-            if (selected.Count > 0)
-            {
-                // The index to select afterwards is computed before deleting, as if the selection
-                // were one contiguous run starting at its first card. With 5 cards and cards 1–2
-                // selected, after = 3 < 5, so nextIdx = 1: the card that slides into the first
-                // deleted slot. With cards 3–4 selected, after = 5, so nextIdx = 2, the card just
-                // before. Deleting from index 0 to the end leaves nextIdx null.
-                int first = vm.Canvas.Cards.IndexOf(selected[0]);
-                int after = first + selected.Count;
-                if (after < vm.Canvas.Cards.Count) nextIdx = after - selected.Count;
-                else if (first > 0) nextIdx = first - 1;
-            }
-            foreach (var c in selected)
-                await vm.Canvas.DeleteCardAsync(c);
-            var remaining = vm.Canvas.Cards;
-            if (remaining.Count > 0 && nextIdx.HasValue)
-            {
-                // The clamp keeps the index inside the list, whatever count remains after the
-                // deletions.
-                int clamped = Math.Clamp(nextIdx.Value, 0, remaining.Count - 1);
-                remaining[clamped].IsSelected = true;
-            }
-        }
-    }
-
-    private void OnPointerMoved(object? sender, PointerEventArgs e)
-    {
-        if (DataContext is not MainWindowViewModel vm || vm.Canvas is not { } cvm) return;
-        var p = e.GetPosition(this);
-        // Panning reuses UpdateMarquee, so a pan and a box-selection are both advanced by the same
-        // call. Resize takes priority over a plain drag.
-        if (cvm.IsMarqueeDragging || cvm.IsPanning)
-            cvm.UpdateMarquee(p.X, p.Y);
-        else if (cvm.IsResizing)
-            cvm.ResizeMove(p);
-        else cvm.UpdateDrag(p);
-    }
-
-    private void OnPointerReleased(object? sender, PointerReleasedEventArgs e)
-    {
-        if (DataContext is not MainWindowViewModel vm || vm.Canvas is not { } cvm) return;
-        // The marquee is ended on every release, whether or not one was active. Either resize or
-        // drag is finished afterwards, never both.
-        cvm.EndMarquee(false);
-        if (cvm.IsResizing) cvm.ResizeEnd();
-        else cvm.EndDrag();
     }
 }

@@ -166,7 +166,7 @@ public partial class MainWindow : Window
         repeatableField.Children.Add(CreateFieldLabel());
         var rows = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildRowTemplate())
+            ItemTemplate = CreateFieldRowTemplate()
         };
         rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
         repeatableField.Children.Add(rows);

@@ -9,27 +9,14 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Scrapbook.App.Abstractions;
 using Scrapbook.App.Behaviors;
 using Scrapbook.App.Services;
 using Scrapbook.App.ViewModels;
-using Scrapbook.App.Views.Dialogs;
-using Scrapbook.Domain.Definitions;
-using Scrapbook.Domain.Models;
-using Scrapbook.Imports.Fanfic;
 
 namespace Scrapbook.App.Views
 {
     public partial class MainWindow : Window
     {
-        // Private per-page button instances, created in CreatePageInstances.
-        private readonly List<PluginButton> _allBooksPluginButtons = [];
-        private readonly List<PluginButton> _archivalInboxPluginButtons = [];
-        private readonly List<PluginButton> _archivedPluginButtons = [];
-        private readonly List<PluginButton> _toBeDeletedPluginButtons = [];
-        private readonly List<PluginButton> _offShelfPluginButtons = [];
-        private readonly List<PluginButton> _fanficPluginButtons = [];
-
         // Places the window at fractional offset (0->1) horizontally/vertically within the
         // primary screen's work area, once, after the window appears.
         private void CenterOnPrimaryScreen(double horizontalFraction, double verticalFraction)
@@ -67,24 +54,24 @@ namespace Scrapbook.App.Views
             var addBookItem = new MenuItem { Header = "Add book" };
             // Books can only be added to the active collection.
             addBookItem.Bind(InputElement.IsEnabledProperty, new Binding("IsActive"));
-            addBookItem.Bind(MenuItem.CommandProperty, new Binding("Owner.AddBookCommand"));
+            addBookItem.Bind(MenuItem.CommandProperty, new Binding("Owner.AddNotebookCommand"));
             // A binding with no path passes the whole entry item, so the owner's command knows
             // which collection to act on.
             addBookItem.Bind(MenuItem.CommandParameterProperty, new Binding());
             menu.Items.Add(addBookItem);
 
             var renameItem = new MenuItem { Header = "Rename" };
-            renameItem.Bind(MenuItem.CommandProperty, new Binding("Owner.BeginRenameCommand"));
+            renameItem.Bind(MenuItem.CommandProperty, new Binding("Owner.BeginRenameCollectionCommand"));
             renameItem.Bind(MenuItem.CommandParameterProperty, new Binding());
             menu.Items.Add(renameItem);
 
             var colourItem = new MenuItem { Header = "Colour" };
-            colourItem.Bind(ItemsControl.ItemsSourceProperty, new Binding("ColourChoices"));
-            colourItem.ItemTemplate = new FuncDataTemplate<ColourChoiceViewModel>((_, _) => BuildColourChoiceItem());
+            colourItem.Bind(ItemsControl.ItemsSourceProperty, new Binding("ColourOptions"));
+            colourItem.ItemTemplate = ItemButtonTemplate;
             menu.Items.Add(colourItem);
 
             var defaultTypeItem = new MenuItem { Header = "Default item type" };
-            defaultTypeItem.Bind(ItemsControl.ItemsSourceProperty, new Binding("DefaultTypeChoices"));
+            defaultTypeItem.Bind(ItemsControl.ItemsSourceProperty, new Binding("DefaultTypeOptions"));
             defaultTypeItem.ItemTemplate = new FuncDataTemplate<DefaultTypeChoiceViewModel>((_, _) => BuildDefaultTypeChoiceItem());
             menu.Items.Add(defaultTypeItem);
 
@@ -139,19 +126,46 @@ namespace Scrapbook.App.Views
             // KeyBinding is not part of the visual tree and has no DataContext of its own, so both
             // bindings read the editor's DataContext. Enter passes the entry's item to its owner's
             // commit command.
-            commitRename.Bind(KeyBinding.CommandProperty, new Binding("DataContext.Owner.CommitRenameCommand") { Source = editor });
+            commitRename.Bind(KeyBinding.CommandProperty, new Binding("DataContext.Owner.CommitRenameCollectionCommand") { Source = editor });
             commitRename.Bind(KeyBinding.CommandParameterProperty, new Binding("DataContext") { Source = editor });
             editor.KeyBindings.Add(commitRename);
 
             var cancelRename = new KeyBinding { Gesture = KeyGesture.Parse("Escape") };
             // Escape mirrors Enter: the same source and parameter, routed to the cancel command.
-            cancelRename.Bind(KeyBinding.CommandProperty, new Binding("DataContext.Owner.CancelRenameCommand") { Source = editor });
+            cancelRename.Bind(KeyBinding.CommandProperty, new Binding("DataContext.Owner.CancelRenameCollectionCommand") { Source = editor });
             cancelRename.Bind(KeyBinding.CommandParameterProperty, new Binding("DataContext") { Source = editor });
             editor.KeyBindings.Add(cancelRename);
 
             content.Children.Add(editor);
 
             return entry;
+        }
+
+        // One entry of the default item type list: a tick beside the chosen type, then its name.
+        private static Control BuildDefaultTypeChoiceItem()
+        {
+            var button = new Button
+            {
+                Background = Brushes.Transparent,
+                BorderThickness = new Thickness(0),
+                Padding = new Thickness(2),
+                HorizontalAlignment = HorizontalAlignment.Stretch,
+                HorizontalContentAlignment = HorizontalAlignment.Left,
+            };
+            button.Bind(Button.CommandProperty, new Binding("ApplyCommand"));
+
+            var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+            button.Content = row;
+
+            var tick = new TextBlock { Width = 14 };
+            tick.Bind(TextBlock.TextProperty, new Binding("Tick"));
+            row.Children.Add(tick);
+
+            var name = new TextBlock();
+            name.Bind(TextBlock.TextProperty, new Binding("Name"));
+            row.Children.Add(name);
+
+            return button;
         }
     }
 }

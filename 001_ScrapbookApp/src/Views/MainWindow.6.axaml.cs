@@ -3,17 +3,13 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Platform.Storage;
-using Scrapbook.App.Clipboard;
 using Avalonia.Controls.Primitives;
 using Avalonia.Threading;
 using Scrapbook.App.Behaviors;
-using Scrapbook.App.Dialogs;
 using Scrapbook.App.ViewModels;
 using Avalonia.Input.Platform;
 using Avalonia.Data;
-using Scrapbook.App.Startup;
 using Avalonia.Layout;
-using Scrapbook.App.Export;
 
 namespace Scrapbook.App.Views;
 
@@ -24,7 +20,7 @@ public partial class MainWindow : Window
         public static object Build_6(System.IServiceProvider serviceProvider)
         {
             var border = new Border();
-            border.Bind(Border.BackgroundProperty, new Binding("ColourBrush"));
+            border.Bind(Border.BackgroundProperty, new Binding("Background"));
             border.CornerRadius = new CornerRadius(3.0, 3.0, 3.0, 3.0);
             border.Padding = new Thickness(2.0, 1.0, 2.0, 1.0);
             // The negative margin cancels the 2-pixel side padding, so the chip takes the same
@@ -44,34 +40,34 @@ public partial class MainWindow : Window
             var contextMenu = new ContextMenu();
             border.ContextMenu = contextMenu;
             contextMenu.Items.Add(CreateCommandItem("Add section", "Owner.AddSectionCommand"));
-            contextMenu.Items.Add(CreateCommandItem("Rename", "Owner.RenameSectionCommand"));
+            contextMenu.Items.Add(CreateCommandItem("Rename", "Owner.BeginRenameCommand"));
 
             var colourItem = new MenuItem { Header = "Colour" };
-            colourItem.Bind(ItemsControl.ItemsSourceProperty, new Binding("ColourChoices"));
-            // Each colour choice gets its own entry built by Build_7.
-            colourItem.ItemTemplate = new FuncDataTemplate<ColourChoiceViewModel>((_, _) => (Control)Build_7(serviceProvider));
+            colourItem.Bind(ItemsControl.ItemsSourceProperty, new Binding("ColourOptions"));
+            // Each colour choice gets its own entry built by Build_9.
+            colourItem.ItemTemplate = new FuncDataTemplate<ColourChoiceViewModel>((_, _) => (Control)Build_9(serviceProvider));
             contextMenu.Items.Add(colourItem);
 
             contextMenu.Items.Add(new Separator());
-            contextMenu.Items.Add(CreateCommandItem("Move up", "Owner.MoveSectionUpCommand"));
-            contextMenu.Items.Add(CreateCommandItem("Move down", "Owner.MoveSectionDownCommand"));
+            contextMenu.Items.Add(CreateCommandItem("Move up", "Owner.MoveUpCommand"));
+            contextMenu.Items.Add(CreateCommandItem("Move down", "Owner.MoveDownCommand"));
             contextMenu.Items.Add(new Separator());
-            contextMenu.Items.Add(CreateCommandItem("Delete", "Owner.DeleteSectionCommand"));
+            contextMenu.Items.Add(CreateCommandItem("Delete", "Owner.DeleteNodeCommand"));
 
-            // The name and the text box overlap in one cell. IsRenaming shows exactly one of them
+            // The name and the text box overlap in one cell. IsEditing shows exactly one of them
             // at a time.
             var panel = new Panel();
             border.Child = panel;
 
             var nameText = new TextBlock();
             nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
-            nameText.Bind(Visual.IsVisibleProperty, new Binding("!IsRenaming"));
+            nameText.Bind(Visual.IsVisibleProperty, new Binding("!IsEditing"));
             panel.Children.Add(nameText);
 
             var nameBox = new TextBox();
             nameBox.Bind(TextBox.TextProperty, new Binding("EditName") { Mode = BindingMode.TwoWay });
-            nameBox.Bind(Visual.IsVisibleProperty, new Binding("IsRenaming"));
-            nameBox.Bind(FocusOnEdit.FocusedProperty, new Binding("IsRenaming"));
+            nameBox.Bind(Visual.IsVisibleProperty, new Binding("IsEditing"));
+            nameBox.Bind(FocusOnEdit.FocusedProperty, new Binding("IsEditing"));
             // Zero padding and margin keep the text box close to the name's size, so the chip
             // changes size little when renaming starts.
             nameBox.Padding = new Thickness(0.0, 0.0, 0.0, 0.0);

@@ -26,7 +26,7 @@ public partial class MainWindow : Window
             HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Left,
         };
-        button.Bind(Button.CommandProperty, new Binding("SelectCommand"));
+        button.Bind(Button.CommandProperty, new Binding("ApplyCommand"));
 
         var panel = new StackPanel
         {
@@ -52,14 +52,14 @@ public partial class MainWindow : Window
         {
             Text = "None",
         };
-        noneText.Bind(Visual.IsVisibleProperty, new Binding("IsEmpty"));
+        noneText.Bind(Visual.IsVisibleProperty, new Binding("IsClear"));
         noneText.VerticalAlignment = VerticalAlignment.Center;
         panel.Children.Add(noneText);
 
         var titleText = new TextBlock();
-        titleText.Bind(TextBlock.TextProperty, new Binding("Title"));
-        // The "!" negates IsEmpty, so exactly one of "None" and the title shows.
-        titleText.Bind(Visual.IsVisibleProperty, new Binding("!IsEmpty"));
+        titleText.Bind(TextBlock.TextProperty, new Binding("Color"));
+        // The "!" negates IsClear, so exactly one of "None" and the colour shows.
+        titleText.Bind(Visual.IsVisibleProperty, new Binding("!IsClear"));
         titleText.VerticalAlignment = VerticalAlignment.Center;
         panel.Children.Add(titleText);
 

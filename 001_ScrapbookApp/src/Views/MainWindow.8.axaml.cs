@@ -24,23 +24,23 @@ public partial class MainWindow : Window
             Padding = new Thickness(2, 1, 2, 1),
             Margin = new Thickness(-2, 0, -2, 0),
         };
-        // HighlightBrush comes from the section, so highlighted and plain headers share one
+        // Background comes from the section, so highlighted and plain headers share one
         // template.
-        border.Bind(Border.BackgroundProperty, new Binding("HighlightBrush"));
+        border.Bind(Border.BackgroundProperty, new Binding("Background"));
 
         var menu = new ContextMenu();
-        AddSectionCommand(menu, "Add item", "Owner.AddItemCommand");
+        AddSectionCommand(menu, "Add item", "Owner.AddItemToSectionCommand");
 
         var addSubSection = AddSectionCommand(menu, "Add sub-section", "Owner.AddSubSectionCommand");
-        addSubSection.Bind(InputElement.IsEnabledProperty, new Binding("CanAddSubSection"));
+        addSubSection.Bind(InputElement.IsEnabledProperty, new Binding("CanHaveSubSection"));
 
         AddSectionCommand(menu, "Rename", "Owner.BeginRenameCommand");
 
         var colour = new MenuItem { Header = "Colour" };
-        colour.Bind(ItemsControl.ItemsSourceProperty, new Binding("ColourChoices"));
+        colour.Bind(ItemsControl.ItemsSourceProperty, new Binding("ColourOptions"));
         // The choice argument goes unused because the built control takes the
         // ColourChoiceViewModel as its data context.
-        colour.ItemTemplate = new FuncDataTemplate<ColourChoiceViewModel>((choice, _) => BuildColourChoice());
+        colour.ItemTemplate = new FuncDataTemplate<ColourChoiceViewModel>((choice, _) => BuildItemButton());
         menu.Items.Add(colour);
 
         menu.Items.Add(new Separator());
@@ -48,17 +48,17 @@ public partial class MainWindow : Window
         AddSectionCommand(menu, "Move up", "Owner.MoveUpCommand");
         AddSectionCommand(menu, "Move down", "Owner.MoveDownCommand");
 
-        var promote = AddSectionCommand(menu, "Promote (out a level)", "Owner.PromoteCommand");
+        var promote = AddSectionCommand(menu, "Promote (out a level)", "Owner.PromoteSectionCommand");
         promote.Bind(InputElement.IsEnabledProperty, new Binding("CanPromote"));
         ToolTip.SetTip(promote, "Make this sub-section a top-level section");
 
-        var demote = AddSectionCommand(menu, "Demote (under section above)", "Owner.DemoteCommand");
+        var demote = AddSectionCommand(menu, "Demote (under section above)", "Owner.DemoteSectionCommand");
         demote.Bind(InputElement.IsEnabledProperty, new Binding("CanDemote"));
         ToolTip.SetTip(demote, "Nest this section under the one directly above it");
 
         menu.Items.Add(new Separator());
 
-        AddSectionCommand(menu, "Delete", "Owner.DeleteCommand");
+        AddSectionCommand(menu, "Delete", "Owner.DeleteNodeCommand");
 
         border.ContextMenu = menu;
 

@@ -8,7 +8,7 @@ namespace Scrapbook.App.Views;
 
 public partial class MainWindow : Window
 {
-    private class XamlClosure_5 {
+    private partial class XamlClosure_5 {
         /// <summary>
         /// Each call builds a fresh control tree, so every item gets its own controls.
         /// </summary>
@@ -21,7 +21,7 @@ public partial class MainWindow : Window
             // the whole row is clickable.
             button.HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Stretch;
             button.HorizontalContentAlignment = global::Avalonia.Layout.HorizontalAlignment.Left;
-            button.Bind(global::Avalonia.Controls.Button.CommandProperty, new Binding("SelectCommand"));
+            button.Bind(global::Avalonia.Controls.Button.CommandProperty, new Binding("ApplyCommand"));
             StackPanel stackPanel = new StackPanel();
             stackPanel.Orientation = global::Avalonia.Layout.Orientation.Horizontal;
             stackPanel.Spacing = 6;
@@ -38,13 +38,13 @@ public partial class MainWindow : Window
             stackPanel.Children.Add((global::Avalonia.Controls.Control)new TextBlock()
             {
                 Text = "None",
-                [!global::Avalonia.Visual.IsVisibleProperty] = new Binding("IsNone"),
+                [!global::Avalonia.Visual.IsVisibleProperty] = new Binding("IsClear"),
                 VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center
             });
             stackPanel.Children.Add((global::Avalonia.Controls.Control)new TextBlock()
             {
-                [!TextBlock.TextProperty] = new Binding("Name"),
-                [!global::Avalonia.Visual.IsVisibleProperty] = new Binding("!IsNone"),
+                [!TextBlock.TextProperty] = new Binding("Color"),
+                [!global::Avalonia.Visual.IsVisibleProperty] = new Binding("!IsClear"),
                 VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center
             });
             return (object)button;
@@ -62,13 +62,13 @@ public partial class MainWindow : Window
             contextMenu.Items.Add((object)new MenuItem()
             {
                 Header = (object)"Delete",
-                [!MenuItem.CommandProperty] = new Binding("Owner.DeleteCommand"),
+                [!MenuItem.CommandProperty] = new Binding("Owner.DeleteItemNodeCommand"),
                 [!MenuItem.CommandParameterProperty] = new Binding()
             });
             ((global::Avalonia.Controls.Control)grid).ContextMenu = contextMenu;
             TextBlock iconText = new TextBlock()
             {
-                [!TextBlock.TextProperty] = new Binding("Icon"),
+                [!TextBlock.TextProperty] = new Binding("Glyph"),
                 FontSize = 13.0,
                 VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Top,
                 Margin = new global::Avalonia.Thickness(0.0, 0.0, 5.0, 0.0),
@@ -78,7 +78,7 @@ public partial class MainWindow : Window
             grid.Children.Add((global::Avalonia.Controls.Control)iconText);
             TextBlock bodyText = new TextBlock()
             {
-                [!TextBlock.TextProperty] = new Binding("Text"),
+                [!TextBlock.TextProperty] = new Binding("Name"),
                 TextWrapping = global::Avalonia.Media.TextWrapping.Wrap
             };
             Grid.SetColumn(bodyText, 1);

@@ -44,6 +44,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        AttachTemplates();
 
         // Restore remembered window size/state.
         var ui = UiSettingsService.Load();
@@ -71,14 +72,7 @@ public partial class MainWindow : Window
         };
         // The tick stops itself so the preview renders once per pause in typing. It renders only
         // while the preview tab (index 1) is shown.
-        _notesPreviewTimer.Tick += (_, _) =>
-        {
-            _notesPreviewTimer.Stop();
-            if (NotesTabs?.SelectedIndex == 1)
-            {
-                RenderNotesPreview();
-            }
-        };
+        _notesPreviewTimer.Tick += OnNotesPreviewTimerTick;
     }
 
     private void OnDataContextChanged(object? sender, EventArgs e)
@@ -114,13 +108,13 @@ public partial class MainWindow : Window
                 continue;
             }
 
-            // Tag holds the block's offset within the whole page text, so only blocks that carry
-            // it can be highlighted. The first block with a selection wins.
-            if (tb.Tag is int globalOffset)
+            // Tag holds the block's index within the page, so only blocks that carry it can be
+            // highlighted. The first block with a selection wins.
+            if (tb.Tag is int block)
             {
                 // The selection may run backwards, so the smaller end is the local start.
                 var local = Math.Min(tb.SelectionStart, tb.SelectionEnd);
-                vm.ToggleLinkHighlight(globalOffset, local, selected);
+                vm.ToggleLinkHighlight(block, local, selected);
                 return;
             }
         }

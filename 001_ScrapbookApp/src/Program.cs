@@ -1,0 +1,19 @@
+using System;
+using Avalonia;
+
+namespace Scrapbook.App;
+
+internal static class Program
+{
+    /// <summary>
+    /// Nothing may touch Avalonia before AppMain runs: the platform is not set up until then.
+    /// </summary>
+    [STAThread]
+    public static void Main(string[] args) => BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+
+    /// <summary>Also used by the visual designer.</summary>
+    public static AppBuilder BuildAvaloniaApp()
+        => AppBuilder.Configure<App>()
+            .UsePlatformDetect()
+            .LogToTrace();
+}
