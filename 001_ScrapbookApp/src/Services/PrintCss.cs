@@ -15,7 +15,7 @@ namespace Scrapbook.App.Services
         {
             ItemType.Note,
             ItemType.Article,
-            ItemType.WebPage,
+            ItemType.Link,
             ItemType.Images,
             ItemType.Attachments,
             ItemType.ScrapbookPage,
@@ -30,7 +30,7 @@ namespace Scrapbook.App.Services
         public static string Label(ItemType type) => type switch
         {
             ItemType.Note => "Note",
-            ItemType.WebPage => "Web Page (Link)",
+            ItemType.Link => "Web Page (Link)",
             ItemType.Article => "Article",
             ItemType.Images => "Images",
             ItemType.Attachments => "Attachments",

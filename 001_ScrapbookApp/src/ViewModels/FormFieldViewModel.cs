@@ -34,11 +34,11 @@ public partial class FormFieldViewModel : ObservableObject
     public bool IsCheckbox => Kind == FieldKind.Checkbox;
     public bool IsFileUpload => Kind == FieldKind.FileUpload;
     public bool IsImageUpload => Kind == FieldKind.ImageUpload;
-    public bool IsRepeatable => Kind == FieldKind.Repeatable;
+    public bool IsRepeatable => Kind == FieldKind.RepeatableList;
     public bool IsUpload => Kind == FieldKind.FileUpload || Kind == FieldKind.ImageUpload;
     public bool ShowLabel =>
         (Kind == FieldKind.TextField || Kind == FieldKind.FileUpload || Kind == FieldKind.ImageUpload ||
-         Kind == FieldKind.Repeatable) && !string.IsNullOrWhiteSpace(Label);
+         Kind == FieldKind.RepeatableList) && !string.IsNullOrWhiteSpace(Label);
 
     public double X { get; }
     public double Y { get; }

@@ -198,7 +198,7 @@ public partial class FormTemplateEditorViewModel : ObservableObject
     [RelayCommand]
     private void AddLabel()
     {
-        var vm = AddElement(FieldKind.StaticLabel, "Label", "New label", null, null);
+        var vm = AddElement(FieldKind.StaticText, "Label", "New label", null, null);
         vm.IsEditing = true; // open the Markdown editor straight away
         Status = "Label added — type Markdown, then click ✓.";
     }

@@ -36,8 +36,8 @@ public partial class FormTemplateElementViewModel : ObservableObject
     public bool IsCheckbox => Kind == FieldKind.Checkbox;
     public bool IsFileUpload => Kind == FieldKind.FileUpload;
     public bool IsImageUpload => Kind == FieldKind.ImageUpload;
-    public bool IsRepeatable => Kind == FieldKind.Repeatable;
-    public bool IsDataField => Kind is FieldKind.TextField or FieldKind.Checkbox or FieldKind.FileUpload or FieldKind.ImageUpload or FieldKind.Repeatable;
+    public bool IsRepeatable => Kind == FieldKind.RepeatableList;
+    public bool IsDataField => Kind is FieldKind.TextField or FieldKind.Checkbox or FieldKind.FileUpload or FieldKind.ImageUpload or FieldKind.RepeatableList;
 
     /// <summary>Human-readable label of this element's field kind, for the type badge overlay.</summary>
     public string KindLabel => Kind switch
@@ -49,7 +49,7 @@ public partial class FormTemplateElementViewModel : ObservableObject
         FieldKind.Checkbox => "Checkbox",
         FieldKind.FileUpload => "File upload",
         FieldKind.ImageUpload => "Image upload",
-        FieldKind.Repeatable => "Repeatable list",
+        FieldKind.RepeatableList => "Repeatable list",
         _ => Kind.ToString()
     };
 

@@ -46,7 +46,7 @@ public partial class ItemEditorViewModel : ObservableObject
     [ObservableProperty] private Control? _linkView;
     public bool HasLinkView => LinkView != null;
     public bool ShowLinkHint => IsLink && LinkView == null;
-    public bool IsMarkdown => Type == ItemType.Markdown;
+    public bool IsMarkdown => Type == ItemType.Note;
     public bool IsImages => Type == ItemType.Images;
     public bool IsAttachments => Type == ItemType.Attachments;
     public bool IsScrapbookPage => Type == ItemType.ScrapbookPage;

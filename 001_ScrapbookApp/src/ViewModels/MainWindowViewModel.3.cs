@@ -83,7 +83,6 @@ public partial class MainWindowViewModel
     /// <see cref="LinkCapture"/>. Doesn't save the editor, so the result can be
     /// reviewed or undone before committing.
     /// </summary>
-    [RelayCommand(CanExecute = nameof(CanCaptureLink))]
     private async Task CaptureLink()
     {
         if (_repo == null || _libraryRoot == null || Editor == null) return;
@@ -166,7 +165,6 @@ public partial class MainWindowViewModel
     /// in place. Unlike <see cref="CaptureLink"/>, this only works on an existing
     /// item and persists immediately rather than waiting for a Save.
     /// </summary>
-    [RelayCommand(CanExecute = nameof(CanRefreshLink))]
     private async Task RefreshLink()
     {
         if (_repo == null || _libraryRoot == null || Editor == null) return;
@@ -222,7 +220,6 @@ public partial class MainWindowViewModel
     /// Opens this link's remote URL in the system default browser, via
     /// <see cref="IFileDialogService.OpenUrlExternally"/>.
     /// </summary>
-    [RelayCommand]
     private void OpenLinkExternally()
     {
         if (_fileDialog == null || Editor == null || string.IsNullOrWhiteSpace(Editor.SourceUrl)) return;
@@ -350,7 +347,6 @@ public partial class MainWindowViewModel
     /// it looks in the app. The copy is rebuilt from the stored content and written to a temp
     /// file, so no location or filename is ever asked for.
     /// </summary>
-    [RelayCommand]
     private async Task Print()
     {
         if (Editor == null) return;
@@ -405,7 +401,6 @@ public partial class MainWindowViewModel
     /// using the same body builder as print (<see cref="BuildItemBodyAsync"/>). The save
     /// dialog suggests a name built from the item title.
     /// </summary>
-    [RelayCommand]
     private async Task ExportItem()
     {
         if (Editor == null || _fileDialog == null) return;
@@ -546,12 +541,12 @@ public partial class MainWindowViewModel
     /// <summary>Builds the inner HTML for an item live from its editor content, rendering each type as content rather than a list of attached files.</summary>
     private async Task<string> BuildItemBodyAsync(ItemEditorViewModel editor) => editor.Type switch
     {
-        ItemType.Markdown => $"<div class=\"doc\">{PrintHtml.Markdown(editor.ContentText)}</div>",
-        ItemType.Text => $"<div class=\"doc\">{await BuildArticleHtmlAsync(editor)}</div>",
+        ItemType.Note => $"<div class=\"doc\">{PrintHtml.Markdown(editor.ContentText)}</div>",
+        ItemType.Article => $"<div class=\"doc\">{await BuildArticleHtmlAsync(editor)}</div>",
         ItemType.Link => $"<div class=\"doc\">{await BuildLinkHtmlAsync(editor)}</div>",
         ItemType.Images => BuildImagesHtml(editor),
-        ItemType.Attachment => BuildAttachmentsHtml(editor),
-        ItemType.Page => BuildPageHtml(editor),
+        ItemType.Attachments => BuildAttachmentsHtml(editor),
+        ItemType.ScrapbookPage => BuildPageHtml(editor),
         ItemType.Form => BuildFormHtml(editor),
         ItemType.Clipping => $"<div class=\"doc\">{await BuildClippingHtmlAsync(editor)}</div>",
         ItemType.Pdf => $"<div class=\"doc\">{BuildPdfTextHtml(editor)}</div>",

@@ -49,10 +49,10 @@ public partial class MainWindowViewModel : ViewModelBase
             .ToDictionary(g => g.Key, g => (IReadOnlyList<FormTemplateElement>)g.ToList());
 
         // Only top-level elements are placed directly; children are reached through their
-        // repeatable parent. ThenBy(Id) gives a fixed order when two elements share a Position.
-        foreach (var element in elements.Where(e => e.ParentElementId is null).OrderBy(e => e.Position).ThenBy(e => e.Id))
+        // repeatable parent. ThenBy(Id) gives a fixed order when two elements share a ZOrder.
+        foreach (var element in elements.Where(e => e.ParentElementId is null).OrderBy(e => e.ZOrder).ThenBy(e => e.Id))
         {
-            if (element.Kind == FieldKind.Repeatable)
+            if (element.Kind == FieldKind.RepeatableList)
             {
                 var children = childrenByParent.TryGetValue(element.Id, out var c) ? c : Array.Empty<FormTemplateElement>();
                 var repeatable = BuildFormField(element, 0, null, children);
@@ -271,12 +271,12 @@ public partial class MainWindowViewModel : ViewModelBase
         if (!string.IsNullOrWhiteSpace(f.Label)) parts.Add(f.Label);
         switch (f.Kind)
         {
-            // Text and StaticText both add StaticText here; a Text field's Value is not added.
-            case FieldKind.Text when !string.IsNullOrWhiteSpace(f.StaticText):
+            // A text field with template text adds that text; otherwise it adds its Value.
+            case FieldKind.TextField when !string.IsNullOrWhiteSpace(f.StaticText):
             case FieldKind.StaticText when !string.IsNullOrWhiteSpace(f.StaticText):
                 parts.Add(f.StaticText!);
                 break;
-            case FieldKind.Card when !string.IsNullOrWhiteSpace(f.Value):
+            case FieldKind.TextField when !string.IsNullOrWhiteSpace(f.Value):
                 parts.Add(f.Value!);
                 break;
             // A checked box with a label adds that label twice: once above as the field label, and
@@ -288,7 +288,7 @@ public partial class MainWindowViewModel : ViewModelBase
             case FieldKind.FileUpload when !string.IsNullOrWhiteSpace(f.UploadFileName):
                 parts.Add(f.UploadFileName!);
                 break;
-            case FieldKind.Repeatable:
+            case FieldKind.RepeatableList:
                 foreach (var row in f.Rows)
                     foreach (var child in row.Fields)
                         AppendFieldContent(parts, child);
@@ -336,7 +336,6 @@ public partial class MainWindowViewModel : ViewModelBase
         return i == 0 ? $"{bytes} bytes" : $"{size:0.#} {units[i]}";
     }
 
-    [RelayCommand(CanExecute = nameof(CanDelete))]
     private void DeleteItem()
     {
         if (_repo is null || Editor is null || Editor.IsNew) return;
@@ -365,7 +364,6 @@ public partial class MainWindowViewModel : ViewModelBase
     /// open editor's, asks first, and closes the editor/viewer only if it happens
     /// to be the item being shown.
     /// </summary>
-    [RelayCommand]
     private async Task DeleteItemNode(ItemNodeViewModel? node)
     {
         if (_repo is null || _fileDialog is null || node is null) return;
@@ -398,7 +396,6 @@ public partial class MainWindowViewModel : ViewModelBase
         Status = "Item deleted.";
     }
 
-    [RelayCommand]
     private void CancelEdit()
     {
         Editor = null;
@@ -518,7 +515,6 @@ public partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     public LibraryNodeViewModel? ActiveCollection => Libraries.FirstOrDefault(l => l.IsActive);
 
-    [RelayCommand]
     private void AddNotebook(LibraryNodeViewModel? library)
     {
         library ??= ActiveCollection;
@@ -535,7 +531,6 @@ public partial class MainWindowViewModel : ViewModelBase
         Status = "Book added — type a name and press Enter.";
     }
 
-    [RelayCommand]
     private void AddSection(NotebookNodeViewModel? notebook)
     {
         if (_repo is null || notebook is null) return;
@@ -550,7 +545,6 @@ public partial class MainWindowViewModel : ViewModelBase
         Status = "Section added — type a name and press Enter.";
     }
 
-    [RelayCommand]
     private void AddSubSection(SectionNodeViewModel? section)
     {
         // CanHaveSubSection decides how deep nesting may go; this command only follows it.
@@ -569,7 +563,6 @@ public partial class MainWindowViewModel : ViewModelBase
     /// Starts a brand-new item directly inside <paramref name="section"/> — opens a
     /// blank item editor pre-seeded with that section.
     /// </summary>
-    [RelayCommand]
     private void AddItemToSection(SectionNodeViewModel? section)
     {
         if (section is null) return;
@@ -582,14 +575,12 @@ public partial class MainWindowViewModel : ViewModelBase
         Status = "New item — fill in the details and Save.";
     }
 
-    [RelayCommand]
     private void BeginRename(TreeNodeViewModel? node)
     {
         if (node is null or LibraryNodeViewModel) return;   // the Libraries pseudo-node isn't renamable
         node.IsEditing = true;
     }
 
-    [RelayCommand]
     private void CommitRename(TreeNodeViewModel? node)
     {
         if (node is null || !node.IsEditing) return;
@@ -613,13 +604,11 @@ public partial class MainWindowViewModel : ViewModelBase
         Status = "Renamed.";
     }
 
-    [RelayCommand]
     private void CancelRename(TreeNodeViewModel? node)
     {
         if (node is not null) node.IsEditing = false;
     }
 
-    [RelayCommand]
     private async Task DeleteNode(TreeNodeViewModel? node)
     {
         if (node is null) return;
@@ -679,13 +668,10 @@ public partial class MainWindowViewModel : ViewModelBase
         Status = "Deleted.";
     }
 
-    [RelayCommand]
     private void MoveUp(TreeNodeViewModel? node) => MoveNode(node, -1);
 
-    [RelayCommand]
     private void MoveDown(TreeNodeViewModel? node) => MoveNode(node, +1);
 
-    [RelayCommand]
     private void PromoteSection(SectionNodeViewModel? section)
     {
         if (_repo is null || section is null || !section.CanPromote) return;
@@ -708,7 +694,6 @@ public partial class MainWindowViewModel : ViewModelBase
         Status = $"“{section.Name}” promoted to a section.";
     }
 
-    [RelayCommand]
     private void DemoteSection(SectionNodeViewModel? section)
     {
         if (_repo is null || section is null || !section.CanDemote) return;

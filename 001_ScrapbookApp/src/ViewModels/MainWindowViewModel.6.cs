@@ -256,7 +256,6 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    [RelayCommand]
     private async Task CreateCollection()
     {
         if (_fileDialog is null || _appSettings is null)
@@ -300,7 +299,6 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    [RelayCommand]
     private async Task AddExistingCollection()
     {
         if (_fileDialog is null || _appSettings is null)
@@ -370,14 +368,12 @@ public partial class MainWindowViewModel : ViewModelBase
         SwitchCollection(entry.Id);
     }
 
-    [RelayCommand]
     private void BeginRenameCollection(LibraryNodeViewModel node)
     {
         if (node is not null)
             node.IsEditing = true;
     }
 
-    [RelayCommand]
     private void CommitRenameCollection(LibraryNodeViewModel node)
     {
         // The IsEditing check makes a second commit, or one after a cancel, do nothing.
@@ -398,7 +394,6 @@ public partial class MainWindowViewModel : ViewModelBase
         Status = "Collection renamed.";
     }
 
-    [RelayCommand]
     private void CancelRenameCollection(LibraryNodeViewModel node)
     {
         if (node is not null)
@@ -418,7 +413,6 @@ public partial class MainWindowViewModel : ViewModelBase
         node.Color = color;
     }
 
-    [RelayCommand]
     private async Task RemoveCollection(LibraryNodeViewModel node)
     {
         if (_fileDialog is null || _appSettings is null || node is null)
@@ -459,15 +453,15 @@ public partial class MainWindowViewModel : ViewModelBase
 
     private ItemType ActiveCollectionDefaultType() =>
         _appSettings?.Collections.FirstOrDefault(c => c.Id == _appSettings.ActiveCollectionId)?.DefaultItemType
-        ?? ItemType.Text;
+        ?? ItemType.Article;
 
     private void PopulateCollectionDefaultTypeOptions(LibraryNodeViewModel node)
     {
         node.DefaultTypeOptions.Clear();
         var current = _appSettings?.Collections.FirstOrDefault(c => c.Id == node.CollectionId)?.DefaultItemType
-            ?? ItemType.Text;
-        // Library is never offered as a default item type.
-        foreach (var type in Enum.GetValues<ItemType>().Where(t => t != ItemType.Library))
+            ?? ItemType.Article;
+        // Form is never offered as a default item type.
+        foreach (var type in Enum.GetValues<ItemType>().Where(t => t != ItemType.Form))
             node.DefaultTypeOptions.Add(new DefaultTypeChoiceViewModel(
                 type, type == current,
                 () => SetCollectionDefaultType(node, type)));
@@ -647,7 +641,7 @@ public partial class MainWindowViewModel : ViewModelBase
         return AddImportedItem(new Item
         {
             SectionId = sectionId,
-            Type = ItemType.Article,
+            Type = ItemType.Pdf,
             Title = Path.GetFileNameWithoutExtension(source),
             FilePath = relPath.Replace('\\', '/'),
             OriginalPath = source,
@@ -655,4 +649,70 @@ public partial class MainWindowViewModel : ViewModelBase
         });
     }
 
+    private async Task<Item> ImportDocumentFileAsync(string source, int sectionId)
+    {
+        // Stored and converted as AttachDocument does, then saved at once like a dropped PDF.
+        var relDir = Path.Combine("files", "article", Guid.NewGuid().ToString("N"));
+        var relPath = Path.Combine(relDir, Path.GetFileName(source));
+        var absPath = Path.Combine(_libraryRoot!, relPath);
+        var html = await Task.Run(() =>
+        {
+            Directory.CreateDirectory(Path.Combine(_libraryRoot!, relDir));
+            File.Copy(source, absPath, overwrite: true);
+            return DocumentConverter.ToHtml(absPath);
+        });
+        return AddImportedItem(new Item
+        {
+            SectionId = sectionId,
+            Type = ItemType.Article,
+            Title = Path.GetFileNameWithoutExtension(source),
+            FilePath = relPath.Replace('\\', '/'),
+            OriginalPath = source,
+            ContentText = HtmlRenderer.ToPlainText(html)
+        });
+    }
+
+    /// <summary>Dropped images become one Images item, numbered in drop order as AddImages does.</summary>
+    private Task<Item> AddImageCopyAsync(IReadOnlyList<string> sources, int sectionId) =>
+        AddFileCopiesAsync(sources, sectionId, ImageStoreRoot, ItemType.Images);
+
+    /// <summary>
+    /// Dropped files become one Attachments item; with attachmentImageView they are shown as an
+    /// image gallery instead.
+    /// </summary>
+    private Task<Item> AddAttachmentCopyAsync(IReadOnlyList<string> sources, int sectionId, bool attachmentImageView) =>
+        attachmentImageView
+            ? AddImageCopyAsync(sources, sectionId)
+            : AddFileCopiesAsync(sources, sectionId, AttachmentStoreRoot, ItemType.Attachments);
+
+    private async Task<Item> AddFileCopiesAsync(IReadOnlyList<string> sources, int sectionId, string storeRoot, ItemType type)
+    {
+        string relDir = $"{storeRoot}/{Guid.NewGuid():N}";
+        string absDir = Path.Combine(_libraryRoot!, relDir.Replace('/', Path.DirectorySeparatorChar));
+        await Task.Run(() =>
+        {
+            Directory.CreateDirectory(absDir);
+            for (int i = 0; i < sources.Count; i++)
+                File.Copy(sources[i], Path.Combine(absDir, $"{i:D4}_{Path.GetFileName(sources[i])}"));
+        });
+        return AddImportedItem(new Item
+        {
+            SectionId = sectionId,
+            Type = type,
+            Title = Path.GetFileNameWithoutExtension(sources[0]),
+            FilePath = relDir
+        });
+    }
+
+    private int RepoItemCount(int sectionId) => _repo?.GetItems(sectionId).Count ?? 0;
+
+    /// <summary>Adds each section and all its sub-sections to <paramref name="into"/>.</summary>
+    private static void CollectSections(IEnumerable<SectionNodeViewModel> nodes, List<SectionNodeViewModel> into)
+    {
+        foreach (var node in nodes)
+        {
+            into.Add(node);
+            CollectSections(node.Children, into);
+        }
+    }
 }

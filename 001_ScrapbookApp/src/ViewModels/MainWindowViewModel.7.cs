@@ -12,7 +12,6 @@ using AngleSharp.Dom;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Scrapbook.App.Services;
-using Scrapbook.Core;
 using Scrapbook.Data;
 using Scrapbook.Domain;
 
@@ -20,6 +19,54 @@ namespace Scrapbook.App.ViewModels;
 
 public partial class MainWindowViewModel : ViewModelBase
 {
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand<global::Scrapbook.Domain.SavedSet?>? moveSavedSetUpCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand<global::Scrapbook.Domain.SavedSet?>? moveSavedSetDownCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand<global::Scrapbook.Domain.SavedSet?>? addItemToSetCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand<global::Scrapbook.Domain.Item?>? removeFromOpenSetCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand? newItemCommand;
+    private global::CommunityToolkit.Mvvm.Input.AsyncRelayCommand? openTemplateGalleryCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand? saveItemCommand;
+    private global::CommunityToolkit.Mvvm.Input.AsyncRelayCommand? attachPdfCommand;
+    private global::CommunityToolkit.Mvvm.Input.AsyncRelayCommand? refreshPdfCommand;
+    private global::CommunityToolkit.Mvvm.Input.AsyncRelayCommand? attachDocumentCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand? openArticleExternallyCommand;
+    private global::CommunityToolkit.Mvvm.Input.AsyncRelayCommand? pasteClippingCommand;
+    private global::CommunityToolkit.Mvvm.Input.AsyncRelayCommand? captureLinkCommand;
+    private global::CommunityToolkit.Mvvm.Input.AsyncRelayCommand? refreshLinkCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand? openLinkExternallyCommand;
+    private global::CommunityToolkit.Mvvm.Input.AsyncRelayCommand? printCommand;
+    private global::CommunityToolkit.Mvvm.Input.AsyncRelayCommand? exportItemCommand;
+    private global::CommunityToolkit.Mvvm.Input.AsyncRelayCommand? addImagesCommand;
+    private global::CommunityToolkit.Mvvm.Input.AsyncRelayCommand<string>? openImageCommand;
+    private global::CommunityToolkit.Mvvm.Input.AsyncRelayCommand? addAttachmentsCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand<string?>? openAttachmentCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand<global::Scrapbook.App.ViewModels.AttachmentFileViewModel?>? removeAttachmentCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand? addTextCardCommand;
+    private global::CommunityToolkit.Mvvm.Input.AsyncRelayCommand? addImageCardCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand? addLinkCardCommand;
+    private global::CommunityToolkit.Mvvm.Input.AsyncRelayCommand? newFormFromTemplateCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand? deleteItemCommand;
+    private global::CommunityToolkit.Mvvm.Input.AsyncRelayCommand<global::Scrapbook.App.ViewModels.ItemNodeViewModel>? deleteItemNodeCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand? cancelEditCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand<global::Scrapbook.App.ViewModels.LibraryNodeViewModel?>? addNotebookCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand<global::Scrapbook.App.ViewModels.NotebookNodeViewModel?>? addSectionCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand<global::Scrapbook.App.ViewModels.SectionNodeViewModel?>? addSubSectionCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand<global::Scrapbook.App.ViewModels.SectionNodeViewModel?>? addItemToSectionCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand<global::Scrapbook.App.ViewModels.TreeNodeViewModel?>? beginRenameCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand<global::Scrapbook.App.ViewModels.TreeNodeViewModel?>? commitRenameCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand<global::Scrapbook.App.ViewModels.TreeNodeViewModel?>? cancelRenameCommand;
+    private global::CommunityToolkit.Mvvm.Input.AsyncRelayCommand<global::Scrapbook.App.ViewModels.TreeNodeViewModel>? deleteNodeCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand<global::Scrapbook.App.ViewModels.TreeNodeViewModel?>? moveUpCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand<global::Scrapbook.App.ViewModels.TreeNodeViewModel?>? moveDownCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand<global::Scrapbook.App.ViewModels.SectionNodeViewModel?>? promoteSectionCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand<global::Scrapbook.App.ViewModels.SectionNodeViewModel?>? demoteSectionCommand;
+    private global::CommunityToolkit.Mvvm.Input.AsyncRelayCommand? createCollectionCommand;
+    private global::CommunityToolkit.Mvvm.Input.AsyncRelayCommand? addExistingCollectionCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand<global::Scrapbook.App.ViewModels.LibraryNodeViewModel?>? beginRenameCollectionCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand<global::Scrapbook.App.ViewModels.LibraryNodeViewModel?>? commitRenameCollectionCommand;
+    private global::CommunityToolkit.Mvvm.Input.RelayCommand<global::Scrapbook.App.ViewModels.LibraryNodeViewModel?>? cancelRenameCollectionCommand;
+    private global::CommunityToolkit.Mvvm.Input.AsyncRelayCommand<global::Scrapbook.App.ViewModels.LibraryNodeViewModel>? removeCollectionCommand;
+
     [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
     [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverageAttribute]
     public global::CommunityToolkit.Mvvm.Input.IRelayCommand<global::Scrapbook.Domain.SavedSet> MoveSavedSetUpCommand

@@ -156,7 +156,7 @@ public partial class MainWindowViewModel : ViewModelBase
             NotifyCentreState();
             NotifyLeftState();  // LoadLibraries fills Items after construction
         };
-        var design = new LibraryNodeViewModel("design", "My Collection", null, isDesign: true) { LibraryId = 1 };
+        var design = new LibraryNodeViewModel("design", "My Collection", null, isActive: true) { LibraryId = 1 };
         var notebook = new NotebookNodeViewModel(1, 1, "Theology", null);
         var section = new SectionNodeViewModel(1, 1, null, "Articles", null, 3)
         {

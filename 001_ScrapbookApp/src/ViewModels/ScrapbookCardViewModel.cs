@@ -47,7 +47,7 @@ public partial class ScrapbookCardViewModel : ObservableObject
 
     public bool IsText => Kind == CardKind.Text;
     public bool IsImage => Kind == CardKind.Image;
-    public bool IsLink => Kind == CardKind.Url;
+    public bool IsLink => Kind == CardKind.Link;
 
     /// <summary>
     /// A blank or missing colour falls back to a white background.

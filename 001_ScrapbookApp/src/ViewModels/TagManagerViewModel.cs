@@ -360,6 +360,9 @@ public sealed partial class TagNodeViewModel : ViewModelBase
         }
     }
 
+    /// <summary>A tag with a parent can move up a level.</summary>
+    public bool CanPromote => ParentTagId is not null;
+
     partial void OnColorChanged(string? value)
     {
         OnPropertyChanged(nameof(HasColor));

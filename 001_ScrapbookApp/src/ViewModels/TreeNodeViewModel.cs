@@ -212,13 +212,13 @@ public sealed class ItemNodeViewModel : TreeNodeViewModel
     public string Glyph => Item.Type switch
     {
         ItemType.Article => "📄",
-        ItemType.PdfDocument => "📰",
-        ItemType.StickyNote => "🗒️",
-        ItemType.Image => "🖼️",
+        ItemType.Pdf => "📰",
+        ItemType.Note => "🗒️",
+        ItemType.Images => "🖼️",
         ItemType.Link => "🔗",
-        ItemType.File => "📎",
-        ItemType.RecordDatabase => "🗂️",
-        ItemType.CustomMetadata => "📋",
+        ItemType.Attachments => "📎",
+        ItemType.ScrapbookPage => "🗂️",
+        ItemType.Form => "📋",
         ItemType.Clipping => "✂️",
         _ => "•"
     };
