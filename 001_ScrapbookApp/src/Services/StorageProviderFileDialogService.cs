@@ -648,7 +648,7 @@ public sealed class StorageProviderFileDialogService(TopLevel topLevel) : IFileD
     { ShowDialogDeferred(() => new SettingsWindow { DataContext = settingsViewModel }); return Task.CompletedTask; }
 
     /// <inheritdoc />
-    public async Task<CollectionDialogResult> CreateCollectionAsync()
+    public async Task<CollectionDialogResult?> CreateCollectionAsync()
     {
         // Let any in-flight menu/dispatch pointer event unwind first.
         await Task.Yield();
@@ -664,7 +664,7 @@ public sealed class StorageProviderFileDialogService(TopLevel topLevel) : IFileD
     }
 
     /// <inheritdoc />
-    public async Task<CollectionDialogResult> AddCollectionAsync(IReadOnlyList<AvailableCollection> available)
+    public async Task<CollectionDialogResult?> AddCollectionAsync(IReadOnlyList<AvailableCollection> available)
     {
         // Yielding lets the pointer event that triggered this unwind before a modal loop starts.
         await Task.Yield();

@@ -517,7 +517,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
     /// <summary>
     /// Imports dropped files into the selected section, or else the first section there is.
-    /// PDFs become article items with their text extracted; other documents are imported one by
+    /// PDFs become PDF items with their text extracted; other documents are imported one by
     /// one; images are imported together as one item, and anything else as one attachment item.
     /// Only paths that exist are imported.
     /// </summary>
