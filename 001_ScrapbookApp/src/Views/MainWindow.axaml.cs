@@ -114,13 +114,13 @@ public partial class MainWindow : Window
                 continue;
             }
 
-            // Tag holds the block's offset within the whole page text, so only blocks that carry
-            // it can be highlighted. The first block with a selection wins.
-            if (tb.Tag is int globalOffset)
+            // Tag holds the block's index on the page (HtmlRenderer.RenderSelectable), so only blocks
+            // that carry it can be highlighted. The first block with a selection wins.
+            if (tb.Tag is int block)
             {
                 // The selection may run backwards, so the smaller end is the local start.
                 var local = Math.Min(tb.SelectionStart, tb.SelectionEnd);
-                vm.ToggleLinkHighlight(globalOffset, local, selected);
+                vm.ToggleLinkHighlight(block, local, selected);
                 return;
             }
         }
