@@ -1,5 +1,73 @@
+using System.ComponentModel;
+using Scrapbook.Domain;
+
 namespace Scrapbook.App.ViewModels;
 
 public partial class MainWindowViewModel : ViewModelBase
 {
+    /// <summary>
+    /// A section picked in the tree becomes the target of + Item and of dropped files; an item row
+    /// opens its item.
+    /// </summary>
+    partial void OnSelectedNodeChanged(object value)
+    {
+        if (value is ItemNodeViewModel node)
+        {
+            SelectedItem = node.Item;
+            return;
+        }
+        IsSectionSelected = value is SectionNodeViewModel;
+        if (value is SectionNodeViewModel section)
+        {
+            SelectedSectionId = section.SectionId;
+            SelectedSectionName = section.Name;
+        }
+    }
+
+    /// <summary>A row picked in the results list opens its item, scrolled to the search hit.</summary>
+    partial void OnSelectedListItemChanged(Item value)
+    {
+        if (value is null) return;
+        _openFromResult = true;
+        SelectedItem = value;
+        _openFromResult = false;
+    }
+
+    /// <summary>
+    /// Opens the item in the editor with the view its type needs: the PDF viewer, the rendered
+    /// document, link or clipping, the page's cards or the form's fields.
+    /// </summary>
+    partial void OnSelectedItemChanged(Item value)
+    {
+        if (value is null || _repo is null) return;
+        PdfViewer = null;
+        var editor = BuildEditor(value);
+        Editor = editor;
+        LoadRelatedItems(value);
+        if (ResolveExistingPdf(value) is { } pdfPath)
+            OpenPdfViewer(value.Id, value.Title, pdfPath);
+        else if (editor.IsArticle)
+            _ = LoadArticleViewAsync(editor);
+        else if (editor.IsLink)
+        {
+            LoadLinkNotes(editor);
+            _ = LoadLinkViewAsync(editor);
+        }
+        else if (editor.IsClipping)
+            _ = LoadClippingViewAsync(editor);
+        else if (editor.IsScrapbookPage)
+            LoadScrapbookCards(editor);
+        else if (editor.IsForm)
+            LoadFormFields(editor);
+        TryDeepLinkSearchHit(editor);
+    }
+
+    partial void OnEditorChanged(ItemEditorViewModel? oldValue, ItemEditorViewModel newValue)
+    {
+        if (oldValue is not null) oldValue.PropertyChanged -= OnEditorPropertyChanged!;
+        if (newValue is not null) newValue.PropertyChanged += OnEditorPropertyChanged!;
+        NotifyCentreState();
+    }
+
+    partial void OnPdfViewerChanged(PdfViewerViewModel value) => NotifyCentreState();
 }
