@@ -963,10 +963,12 @@ CREATE INDEX IF NOT EXISTS ix_form_value_item      ON form_value(item_id);
         using var conn = Open();
         using var cmd = conn.CreateCommand();
         // The walk up from the new parent must not reach the tag itself, or the move would make a cycle.
-        cmd.CommandText = "UPDATE tag SET parent_tag_id = $p WHERE id = $id AND $id NOT IN (WITH RECURSIVE up(x) AS " +
-                          "(SELECT $p UNION SELECT parent_tag_id FROM tag JOIN up ON tag.id = up.x) SELECT x FROM up WHERE x IS NOT NULL);";
+        cmd.CommandText = "WITH RECURSIVE up(x) AS (SELECT $p UNION SELECT parent_tag_id FROM tag JOIN up ON tag.id = up.x) " +
+                          "SELECT COUNT(*) FROM up WHERE x = $id;";
         cmd.Parameters.AddWithValue("$p", parentTagId ?? (object)DBNull.Value);
         cmd.Parameters.AddWithValue("$id", tagId);
+        if (Convert.ToInt32(cmd.ExecuteScalar()) > 0) return;
+        cmd.CommandText = "UPDATE tag SET parent_tag_id = $p WHERE id = $id;";
         cmd.ExecuteNonQuery();
     }
 
