@@ -108,8 +108,8 @@ public partial class MainWindow : Window
                 continue;
             }
 
-            // Tag holds the block's index within the page, so only blocks that carry it can be
-            // highlighted. The first block with a selection wins.
+            // Tag holds the block's index on the page (HtmlRenderer.RenderSelectable), so only blocks
+            // that carry it can be highlighted. The first block with a selection wins.
             if (tb.Tag is int block)
             {
                 // The selection may run backwards, so the smaller end is the local start.
