@@ -11,13 +11,16 @@ public sealed class PdfTests : IDisposable
 {
     private readonly string _path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pdf");
 
-    public PdfTests()
+    public PdfTests() => WritePdf(_path, "hello world", pages: 2);
+
+    /// <summary>Writes a PDF whose first page holds <paramref name="text"/>.</summary>
+    internal static void WritePdf(string path, string text, int pages = 1)
     {
         var builder = new PdfDocumentBuilder();
         var page = builder.AddPage(PageSize.A4);
-        page.AddText("hello world", 12, new PdfPoint(50, 700), builder.AddStandard14Font(Standard14Font.Helvetica));
-        builder.AddPage(PageSize.A4);
-        File.WriteAllBytes(_path, builder.Build());
+        page.AddText(text, 12, new PdfPoint(50, 700), builder.AddStandard14Font(Standard14Font.Helvetica));
+        for (int i = 1; i < pages; i++) builder.AddPage(PageSize.A4);
+        File.WriteAllBytes(path, builder.Build());
     }
 
     public void Dispose() => File.Delete(_path);

@@ -1,0 +1,126 @@
+using Avalonia.Headless.XUnit;
+using Scrapbook.App.Services;
+using Scrapbook.App.ViewModels;
+using Scrapbook.Domain;
+using Xunit;
+
+namespace Scrapbook.Tests;
+
+public sealed class MainWindowViewModelTests : IDisposable
+{
+    private readonly TestCollection _c = new();
+    public void Dispose() => _c.Dispose();
+
+    private SectionNodeViewModel NewSection(MainWindowViewModel vm)
+    {
+        var library = vm.Libraries.Single(l => l.IsActive);
+        vm.AddNotebookCommand.Execute(library);
+        var notebook = library.Notebooks.Last();
+        vm.AddSectionCommand.Execute(notebook);
+        return notebook.Sections.Last();
+    }
+
+    [AvaloniaFact]
+    public async Task New_item_in_a_section_is_saved_found_and_kept_as_search_and_set()
+    {
+        var vm = _c.NewViewModel();
+        var section = NewSection(vm);
+        vm.SelectedNode = section;
+        Assert.True(vm.NewItemCommand.CanExecute(null));
+        vm.NewItemCommand.Execute(null);
+        vm.Editor.Title = "Mount Rainier";
+        vm.Editor.Notes = "glaciers";
+        vm.SaveItemCommand.Execute(null);
+        Assert.Contains(_c.Repo.GetItems(section.SectionId), i => i.Title == "Mount Rainier");
+
+        vm.SearchText = "rainier";
+        vm.SearchCommand.Execute(null);
+        var found = Assert.Single(vm.Items);
+
+        _c.Dialogs.Texts.Enqueue("Mountains");
+        await vm.SaveCurrentSearchCommand.ExecuteAsync(null);
+        _c.Dialogs.Texts.Enqueue("Climbs");
+        await vm.SaveResultsAsSetCommand.ExecuteAsync(null);
+        vm.ClearSearchCommand.Execute(null);
+
+        vm.RunSavedSearchCommand.Execute(vm.SavedSearches.Single(s => s.Name == "Mountains"));
+        Assert.Equal(found.Id, Assert.Single(vm.Items).Id);
+        var set = vm.SavedSets.Single(s => s.Name == "Climbs");
+        Assert.Equal(1, set.ItemCount);
+        vm.OpenSavedSetCommand.Execute(set);
+        vm.RemoveFromOpenSetCommand.Execute(vm.Items.Single());
+        Assert.Empty(_c.Repo.GetSetItems(set.Id));
+
+        // Opening the item from the tree loads it into the editor.
+        vm.SelectedItem = found;
+        Assert.Equal("glaciers", vm.Editor.Notes);
+    }
+
+    [AvaloniaFact]
+    public void Section_moves_and_nesting_are_stored()
+    {
+        var vm = _c.NewViewModel();
+        var first = NewSection(vm);
+        var notebook = vm.Libraries.Single(l => l.IsActive).Notebooks.Last();
+        vm.AddSectionCommand.Execute(notebook);
+        var second = notebook.Sections.Last();
+
+        vm.MoveUpCommand.Execute(second);
+        Assert.Equal(new[] { second.SectionId, first.SectionId },
+            _c.Repo.GetSections(notebook.Id).Select(s => s.Id));
+
+        vm.DemoteSectionCommand.Execute(first);
+        Assert.Equal(second.SectionId, _c.Repo.GetSections(notebook.Id).Single(s => s.Id == first.SectionId).ParentSectionId);
+        vm.PromoteSectionCommand.Execute(first);
+        Assert.Null(_c.Repo.GetSections(notebook.Id).Single(s => s.Id == first.SectionId).ParentSectionId);
+    }
+
+    [AvaloniaFact]
+    public async Task Dropped_files_become_items_of_their_types()
+    {
+        var vm = _c.NewViewModel();
+        var section = NewSection(vm);
+        vm.SelectedNode = section;
+        var drop = Path.Combine(_c.Folder, "drop");
+        Directory.CreateDirectory(drop);
+        var pdf = Path.Combine(drop, "paper.pdf");
+        PdfTests.WritePdf(pdf, "basalt columns");
+        var rtf = Path.Combine(drop, "letter.rtf");
+        File.WriteAllText(rtf, @"{\rtf1\ansi Dear reader}");
+        var png = Path.Combine(drop, "pic.png");
+        File.WriteAllBytes(png, Convert.FromBase64String(
+            "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg=="));
+        var txt = Path.Combine(drop, "list.txt");
+        File.WriteAllText(txt, "x");
+
+        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+        await vm.ImportDroppedFilesAsync([pdf, rtf, png, txt]);
+
+        var items = _c.Repo.GetItems(section.SectionId);
+        Assert.Equal("basalt columns", items.Single(i => i.Type == ItemType.Pdf).ContentText);
+        Assert.Contains("Dear reader", items.Single(i => i.Type == ItemType.Article).ContentText);
+        var images = items.Single(i => i.Type == ItemType.Images);
+        Assert.Single(Directory.GetFiles(Path.Combine(_c.Entry.StorageFolder, images.FilePath!)));
+        Assert.Equal("list", items.Single(i => i.Type == ItemType.Attachments).Title);
+    }
+
+    [AvaloniaFact]
+    public async Task Settings_back_up_a_collection_and_restore_it_as_a_new_one()
+    {
+        var vm = _c.NewViewModel();
+        var zip = Path.Combine(_c.Folder, "backup.zip");
+        _c.Dialogs.SavedZip = zip;
+        _c.Dialogs.PickedCollection = _c.Entry;
+        CollectionEntry? restored = null;
+        var settings = new SettingsViewModel(_c.Dialogs, new BackupService(_c.Repo), _c.Settings, () => { },
+            e => restored = e, _c.Repo, () => Task.CompletedTask);
+
+        await settings.BackUpCollectionCommand.ExecuteAsync(null);
+        Assert.True(BackupService.LooksLikeBackup(zip));
+        await settings.RestoreBackupCommand.ExecuteAsync(null);
+
+        Assert.NotNull(restored);
+        var copy = new Scrapbook.Data.SqliteScrapbookRepository(AppSettingsService.CollectionDbPath(restored!));
+        Assert.Equal(_c.Repo.GetAllItems().Count, copy.GetAllItems().Count);
+    }
+}
