@@ -1,19 +1,16 @@
 using Avalonia;
 using Avalonia.Headless;
-using Avalonia.Themes.Fluent;
 
 [assembly: AvaloniaTestApplication(typeof(Scrapbook.Tests.TestAppBuilder))]
 
 namespace Scrapbook.Tests;
 
-/// <summary>Headless Avalonia for tests that build controls (the app has no App class to borrow).</summary>
+/// <summary>
+/// Headless Avalonia on the program's own App (its Fluent theme); headless has no desktop
+/// lifetime, so App opens no collection and no window of its own.
+/// </summary>
 public class TestAppBuilder
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
-
-    private sealed class TestApp : Application
-    {
-        public override void Initialize() => Styles.Add(new FluentTheme());
-    }
+        AppBuilder.Configure<Scrapbook.App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }

@@ -16,12 +16,13 @@ public partial class MainWindowViewModel : ViewModelBase
             SelectedItem = node.Item;
             return;
         }
-        IsSectionSelected = value is SectionNodeViewModel;
         if (value is SectionNodeViewModel section)
         {
             SelectedSectionId = section.SectionId;
             SelectedSectionName = section.Name;
         }
+        // Set last: its change re-queries + Item and + Form, which also need the section id.
+        IsSectionSelected = value is SectionNodeViewModel;
     }
 
     /// <summary>A row picked in the results list opens its item, scrolled to the search hit.</summary>

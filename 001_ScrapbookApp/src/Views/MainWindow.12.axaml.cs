@@ -69,7 +69,7 @@ public partial class MainWindow : Window
             PlaceholderText = "Title",
         };
         Grid.SetColumn(title, 0);
-        title.Bind(TextBox.TextProperty, new Binding("Title", BindingMode.TwoWay));
+        title.Bind(TextBox.TextProperty, new Binding("Title") { Mode = BindingMode.TwoWay });
         ToolTip.SetTip(title, "Card title — click to rename");
         header.Children.Add(title);
 
@@ -147,7 +147,7 @@ public partial class MainWindow : Window
             FontSize = 12,
             FontFamily = new FontFamily("Cascadia Code, Consolas, monospace"),
         };
-        textEditor.Bind(TextBox.TextProperty, new Binding("Text", BindingMode.TwoWay));
+        textEditor.Bind(TextBox.TextProperty, new Binding("Text") { Mode = BindingMode.TwoWay });
         textEditor.Bind(TextBox.IsVisibleProperty, new Binding("IsEditing"));
         textPanel.Children.Add(textEditor);
         body.Children.Add(textScroller);
@@ -202,7 +202,7 @@ public partial class MainWindow : Window
             FontSize = 12,
         };
         // The link's display title edits the same Text property shown by linkText above.
-        linkTitle.Bind(TextBox.TextProperty, new Binding("Text", BindingMode.TwoWay));
+        linkTitle.Bind(TextBox.TextProperty, new Binding("Text") { Mode = BindingMode.TwoWay });
         linkEditor.Children.Add(linkTitle);
 
         var linkUrl = new TextBox
@@ -210,7 +210,7 @@ public partial class MainWindow : Window
             PlaceholderText = "https://…",
             FontSize = 12,
         };
-        linkUrl.Bind(TextBox.TextProperty, new Binding("Url", BindingMode.TwoWay));
+        linkUrl.Bind(TextBox.TextProperty, new Binding("Url") { Mode = BindingMode.TwoWay });
         linkEditor.Children.Add(linkUrl);
         linkPanel.Children.Add(linkEditor);
 

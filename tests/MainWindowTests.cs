@@ -1,0 +1,122 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Documents;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Scrapbook.App.Licensing;
+using Scrapbook.App.ViewModels;
+using Scrapbook.App.Views;
+using Scrapbook.Domain;
+using Xunit;
+
+namespace Scrapbook.Tests;
+
+public sealed class MainWindowTests : IDisposable
+{
+    private readonly TestCollection _c = new();
+    public void Dispose() => _c.Dispose();
+
+    private static void Click(Window w, Control c)
+    {
+        var p = c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), w)!.Value;
+        w.MouseDown(p, MouseButton.Left);
+        w.MouseUp(p, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static Button Button(Window w, string text) =>
+        w.GetVisualDescendants().OfType<Button>().First(b => b.IsEffectivelyVisible && b.Content as string == text);
+
+    private static IEnumerable<string> Texts(Visual v) => v.GetVisualDescendants().OfType<TextBlock>()
+        .Select(t => t.Text ?? string.Concat(t.Inlines?.OfType<Run>().Select(r => r.Text) ?? []));
+
+    /// <summary>The tree row of <paramref name="node"/>: runs the command of its menu entry.</summary>
+    private static void Menu(Window w, object node, string header)
+    {
+        var row = w.GetVisualDescendants().OfType<Control>().First(c => c.DataContext == node && c.ContextMenu is not null);
+        row.ContextMenu!.Open(row);
+        Dispatcher.UIThread.RunJobs();
+        var item = row.ContextMenu.Items.OfType<MenuItem>().First(m => m.Header as string == header);
+        item.Command!.Execute(item.CommandParameter);
+        row.ContextMenu.Close();
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Types a name into the row's inline box and presses Enter.</summary>
+    private static void Rename(Window w, TreeNodeViewModel node, string name)
+    {
+        w.GetVisualDescendants().OfType<TextBox>().First(t => t.DataContext == node && t.IsEffectivelyVisible).Text = name;
+        w.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public void Window_opens_behind_the_licence_gate_and_files_searches_and_saves_an_item()
+    {
+        LicenseDialog? gate = null;
+        using var watch = Window.WindowOpenedEvent.AddClassHandler<LicenseDialog>((d, _) => gate = d);
+        var window = new MainWindow();
+        var vm = _c.NewViewModel();
+        window.DataContext = vm;
+        LicenseGate.AttachStartupGate(window);
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        // The licence dialog comes first and wants a key.
+        Assert.NotNull(gate);
+        Click(gate, Button(gate, "Activate"));
+        Assert.Equal("Enter a key to continue.", gate.FindControl<TextBlock>("StatusText")!.Text);
+        Click(gate, Button(gate, "Cancel"));
+
+        // The tree shows the seeded collection; a book and a section are added from its rows' menus.
+        Assert.Contains(_c.Entry.Name, Texts(window));
+        Assert.Contains("Theology", Texts(window));
+        var library = vm.Libraries.Single(l => l.IsActive);
+        Menu(window, library, "Add book");
+        var book = library.Notebooks.Last();
+        Rename(window, book, "Mountains");
+        Menu(window, book, "Add section");
+        var section = book.Sections.Last();
+        Rename(window, section, "Cascades");
+        Assert.Equal("Cascades", _c.Repo.GetSections(book.Id).Single().Name);
+
+        // + Item in the picked section, as a note with markdown notes.
+        Click(window, window.GetVisualDescendants().OfType<Control>().First(c => c.DataContext == section && c.ContextMenu is not null));
+        Click(window, Button(window, "+ Item to Cascades"));
+        window.FindControl<TextBox>("TitleBox")!.Text = "Mount Rainier";
+        window.GetVisualDescendants().OfType<ComboBox>().First(c => c.ItemsSource == vm.Editor.Types).SelectedItem = ItemType.Note;
+        Dispatcher.UIThread.RunJobs();
+        var notes = window.FindControl<TextBox>("NotesSource")!;
+        notes.Text = "Glaciers of Rainier";
+        notes.SelectionStart = 0;
+        notes.SelectionEnd = 8;
+        Click(window, Button(window, "B"));
+        Assert.Equal("**Glaciers** of Rainier", vm.Editor.ContentText);
+        window.FindControl<TabControl>("NotesTabs")!.SelectedIndex = 1;
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains(Texts(window.FindControl<Panel>("NotesPreviewHost")!), t => t.Contains("Glaciers"));
+        Click(window, Button(window, "Save"));
+        Assert.Contains("Mount Rainier", Texts(window.FindControl<TreeView>("LibraryTree")!));
+
+        // Found by search; the search is saved and run again, the results kept as a set.
+        window.FindControl<TextBox>("SearchBox")!.Text = "rainier";
+        Click(window, Button(window, "Search"));
+        var results = window.FindControl<ListBox>("ResultsList")!;
+        Assert.Contains("Mount Rainier", Texts(results));
+        _c.Dialogs.Texts.Enqueue("Peaks");
+        Click(window, Button(window, "Save search"));
+        _c.Dialogs.Texts.Enqueue("Climbs");
+        Click(window, Button(window, "Save as set"));
+        Click(window, Button(window, "Clear"));
+        Assert.Empty(vm.Items);
+        var saved = window.FindControl<ItemsControl>("SavedSearchList")!;
+        Click(window, saved.GetVisualDescendants().OfType<Button>().Last(b => Texts(b).Contains("Peaks")));
+        Assert.Contains("Mount Rainier", Texts(results));
+        Assert.Contains("(1)", Texts(window.FindControl<ItemsControl>("SavedSetList")!));
+        var set = vm.SavedSets.Single(s => s.Name == "Climbs");
+        Assert.Equal("Mount Rainier", Assert.Single(_c.Repo.GetSetItems(set.Id)).Title);
+    }
+}
