@@ -137,10 +137,10 @@ public partial class FormTemplateEditorWindow : Window
             Vm?.AddChildField(el, kind, defaultLabel);
     }
 
-    private void OnAddChildText(object? sender, RoutedEventArgs e) => AddChild(sender, FieldKind.Text, "Text");
+    private void OnAddChildText(object? sender, RoutedEventArgs e) => AddChild(sender, FieldKind.TextField, "Text");
     private void OnAddChildCheckbox(object? sender, RoutedEventArgs e) => AddChild(sender, FieldKind.Checkbox, "Done");
-    private void OnAddChildFile(object? sender, RoutedEventArgs e) => AddChild(sender, FieldKind.File, "File");
-    private void OnAddChildImage(object? sender, RoutedEventArgs e) => AddChild(sender, FieldKind.Image, "Image");
+    private void OnAddChildFile(object? sender, RoutedEventArgs e) => AddChild(sender, FieldKind.FileUpload, "File");
+    private void OnAddChildImage(object? sender, RoutedEventArgs e) => AddChild(sender, FieldKind.ImageUpload, "Image");
 
     // "Done" saves the header, then closes the window.
     private void OnDone(object? sender, RoutedEventArgs e)
