@@ -9,13 +9,8 @@ namespace Scrapbook.Tests;
 public sealed class TestCollection : IDisposable
 {
     [ModuleInitializer]
-    internal static void KeepSettingsInTemp()
-    {
-        var config = Path.Combine(Path.GetTempPath(), "scrapbook-tests-config");
-        // The folder must exist: for a missing one the settings path would come out relative.
-        Directory.CreateDirectory(config);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
-    }
+    internal static void KeepSettingsInTemp() =>
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "scrapbook-tests-config"));
 
     public string Folder { get; } = Path.Combine(Path.GetTempPath(), "scrapbook-test-" + Guid.NewGuid().ToString("N"));
     public AppSettings Settings { get; }

@@ -58,7 +58,9 @@ public static class AppSettingsService
 {
     /// <summary>The per-user default data root, used for any pre-collections install that is being migrated forward.</summary>
     public static string DefaultDataFolder { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Scrapbook");
+        // Create: a missing per-user folder (a fresh home) would otherwise come back as "", and the
+        // settings would land in the working folder.
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Scrapbook");
 
     /// <summary>The parent folder new collections are created under when this installation has never set one.</summary>
     public static string DefaultCommonplaceFolder { get; } = Path.Combine(DefaultDataFolder, "Commonplace");

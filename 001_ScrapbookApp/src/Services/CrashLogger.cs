@@ -10,7 +10,7 @@ namespace Scrapbook.App.Services;
 public static class CrashLogger
 {
     private static readonly string FilePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
         "Scrapbook", "crash.log");
 
     // Background imports and the UI thread may log at the same moment; one writer at a time keeps

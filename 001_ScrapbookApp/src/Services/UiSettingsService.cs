@@ -17,7 +17,7 @@ public sealed class UiSettings
 public static class UiSettingsService
 {
     private static readonly string FilePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
         "Scrapbook", "ui-settings.json");
 
     public static UiSettings Load()
