@@ -20,6 +20,7 @@ public partial class FormTemplateGalleryViewModel : ObservableObject
     public bool PickMode { get; }
 
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(HasSelection))]
+    [NotifyCanExecuteChangedFor(nameof(DeleteTemplateCommand))]
     private FormTemplate? _selectedTemplate;
 
     [ObservableProperty] private string _status = string.Empty;
