@@ -7,10 +7,15 @@ public partial class MainWindowViewModel : ViewModelBase
 {
     /// <summary>
     /// A section picked in the tree becomes the target of + Item and of dropped files; an item row
-    /// opens its item.
+    /// opens its item, and another collection's row opens that collection.
     /// </summary>
     partial void OnSelectedNodeChanged(object value)
     {
+        if (value is LibraryNodeViewModel { IsActive: false } collection)
+        {
+            SwitchCollection(collection.CollectionId);
+            return;
+        }
         if (value is ItemNodeViewModel node)
         {
             SelectedItem = node.Item;
