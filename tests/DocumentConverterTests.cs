@@ -26,7 +26,7 @@ public class DocumentConverterTests
     [Fact]
     public void ToHtml_converts_rtf()
     {
-        // RtfPipe needs the Windows code pages registered (the program's start has to do the same).
+        // RtfPipe needs the Windows code pages registered (Program.Main does the same).
         System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
         string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".rtf");
         File.WriteAllText(path, @"{\rtf1\ansi Hello rtf}");
