@@ -11,6 +11,7 @@ using Scrapbook.App.ViewModels;
 using Scrapbook.App.Views;
 using Scrapbook.Domain;
 using Xunit;
+using static Scrapbook.Tests.UiKit;
 
 namespace Scrapbook.Tests;
 
@@ -18,40 +19,6 @@ public sealed class MainWindowTests : IDisposable
 {
     private readonly TestCollection _c = new();
     public void Dispose() => _c.Dispose();
-
-    private static void Click(Window w, Control c)
-    {
-        var p = c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), w)!.Value;
-        w.MouseDown(p, MouseButton.Left);
-        w.MouseUp(p, MouseButton.Left);
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    private static Button Button(Window w, string text) =>
-        w.GetVisualDescendants().OfType<Button>().First(b => b.IsEffectivelyVisible && b.Content as string == text);
-
-    private static IEnumerable<string> Texts(Visual v) => v.GetVisualDescendants().OfType<TextBlock>()
-        .Select(t => t.Text ?? string.Concat(t.Inlines?.OfType<Run>().Select(r => r.Text) ?? []));
-
-    /// <summary>The tree row of <paramref name="node"/>: runs the command of its menu entry.</summary>
-    private static void Menu(Window w, object node, string header)
-    {
-        var row = w.GetVisualDescendants().OfType<Control>().First(c => c.DataContext == node && c.ContextMenu is not null);
-        row.ContextMenu!.Open(row);
-        Dispatcher.UIThread.RunJobs();
-        var item = row.ContextMenu.Items.OfType<MenuItem>().First(m => m.Header as string == header);
-        item.Command!.Execute(item.CommandParameter);
-        row.ContextMenu.Close();
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    /// <summary>Types a name into the row's inline box and presses Enter.</summary>
-    private static void Rename(Window w, TreeNodeViewModel node, string name)
-    {
-        w.GetVisualDescendants().OfType<TextBox>().First(t => t.DataContext == node && t.IsEffectivelyVisible).Text = name;
-        w.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
-        Dispatcher.UIThread.RunJobs();
-    }
 
     [AvaloniaFact]
     public void Window_opens_behind_the_licence_gate_and_files_searches_and_saves_an_item()

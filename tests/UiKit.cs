@@ -1,0 +1,65 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Documents;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Scrapbook.App.ViewModels;
+using Scrapbook.App.Views;
+
+namespace Scrapbook.Tests;
+
+/// <summary>Driving the main window headless: clicks, menus, texts.</summary>
+internal static class UiKit
+{
+    /// <summary>The main window over the collection's view model, shown, as App builds it.</summary>
+    public static MainWindow ShowWindow(MainWindowViewModel vm)
+    {
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return window;
+    }
+
+    /// <summary>Runs the UI's jobs until <paramref name="done"/> holds (at most about two seconds).</summary>
+    public static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 100 && !done(); i++) { await Task.Delay(20); Dispatcher.UIThread.RunJobs(); }
+    }
+
+    public static void Click(Window w, Control c)
+    {
+        var p = c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), w)!.Value;
+        w.MouseDown(p, MouseButton.Left);
+        w.MouseUp(p, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    public static Button Button(Window w, string text) =>
+        w.GetVisualDescendants().OfType<Button>().First(b => b.IsEffectivelyVisible && b.Content as string == text);
+
+    public static IEnumerable<string> Texts(Visual v) => v.GetVisualDescendants().OfType<TextBlock>()
+        .Select(t => t.Text ?? string.Concat(t.Inlines?.OfType<Run>().Select(r => r.Text) ?? []));
+
+    /// <summary>The tree row of <paramref name="node"/>: runs the command of its menu entry.</summary>
+    public static void Menu(Window w, object node, string header)
+    {
+        var row = w.GetVisualDescendants().OfType<Control>().First(c => c.DataContext == node && c.ContextMenu is not null);
+        row.ContextMenu!.Open(row);
+        Dispatcher.UIThread.RunJobs();
+        var item = row.ContextMenu.Items.OfType<MenuItem>().First(m => m.Header as string == header);
+        item.Command!.Execute(item.CommandParameter);
+        row.ContextMenu.Close();
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Types a name into the row's inline box and presses Enter.</summary>
+    public static void Rename(Window w, TreeNodeViewModel node, string name)
+    {
+        w.GetVisualDescendants().OfType<TextBox>().First(t => t.DataContext == node && t.IsEffectivelyVisible).Text = name;
+        w.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+}
