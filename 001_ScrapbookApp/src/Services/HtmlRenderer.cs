@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -35,8 +34,6 @@ public static class HtmlRenderer
     private static readonly FontFamily Mono = new("Cascadia Code, Consolas, Courier New, monospace");
     private static readonly IBrush CodeBg = new SolidColorBrush(Color.Parse("#16000000"));
     private static readonly IBrush LinkBrush = new SolidColorBrush(Color.Parse("#2563EB"));
-
-    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
 
     private static readonly Regex Spaces = new(@"\s+", RegexOptions.Compiled);
 
@@ -206,21 +203,9 @@ public static class HtmlRenderer
         var text = Styled(new Run(segment.Text), segment);
         var block = new TextBlock { Cursor = new Cursor(StandardCursorType.Hand) };
         block.Inlines!.Add(text);
-        block.PointerPressed += (_, _) => OpenUrl(block, segment.Href);
+        block.PointerPressed += (_, _) => MarkdownRenderer.OpenUrl(block, segment.Href);
         ToolTip.SetTip(block, segment.Href);
         return block;
-    }
-
-    private static void OpenUrl(Control source, string? url)
-    {
-        // Only absolute web and mail URLs: a relative link in a document does not resolve anywhere,
-        // and other schemes hand the document's text to arbitrary local handlers.
-        if (string.IsNullOrWhiteSpace(url) || !Uri.TryCreate(url, UriKind.Absolute, out Uri? uri))
-            return;
-        if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeMailto)
-            return;
-
-        TopLevel.GetTopLevel(source)?.Launcher.LaunchUriAsync(uri);
     }
 
     private static Control BuildImage(string src, string? alt)
@@ -251,7 +236,7 @@ public static class HtmlRenderer
         // quieter than an error per broken link.
         if (Uri.TryCreate(src, UriKind.Absolute, out Uri? uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
         {
-            _ = LoadRemoteAsync(image, uri);
+            _ = MarkdownRenderer.LoadRemoteAsync(image, uri);
             return image;
         }
 
@@ -262,21 +247,6 @@ public static class HtmlRenderer
             Opacity = 0.7,
             FontStyle = FontStyle.Italic,
         };
-    }
-
-    private static async Task LoadRemoteAsync(Image target, Uri uri)
-    {
-        try
-        {
-            var bytes = await Http.GetByteArrayAsync(uri).ConfigureAwait(false);
-            using var stream = new MemoryStream(bytes);
-            var bitmap = new Bitmap(stream);
-            Dispatcher.UIThread.Post(() => target.Source = bitmap);
-        }
-        catch (Exception ex)
-        {
-            CrashLogger.Write($"Html image (remote {uri})", ex);
-        }
     }
 
     // ---- reading the HTML into blocks ----------------------------------------

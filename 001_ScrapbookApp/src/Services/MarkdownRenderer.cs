@@ -313,7 +313,7 @@ namespace Scrapbook.App.Services
             return text;
         }
 
-        private static void OpenUrl(Control source, string? url)
+        internal static void OpenUrl(Control source, string? url)
         {
             // Only absolute web and mail URLs: a relative link in a document does not resolve anywhere,
             // and other schemes hand the document's text to arbitrary local handlers.
@@ -375,7 +375,7 @@ namespace Scrapbook.App.Services
             };
         }
 
-        private static async Task LoadRemoteAsync(Image target, Uri uri)
+        internal static async Task LoadRemoteAsync(Image target, Uri uri)
         {
             try
             {
