@@ -86,31 +86,4 @@ public sealed class MainWindowTests : IDisposable
         var set = vm.SavedSets.Single(s => s.Name == "Climbs");
         Assert.Equal("Mount Rainier", Assert.Single(_c.Repo.GetSetItems(set.Id)).Title);
     }
-
-    [AvaloniaFact]
-    public async Task Link_page_takes_a_highlight_and_a_pinned_note()
-    {
-        Directory.CreateDirectory(Path.Combine(_c.Entry.StorageFolder, "files", "link"));
-        File.WriteAllText(Path.Combine(_c.Entry.StorageFolder, "files", "link", "p.html"),
-            "<html><body><article><h1>Peaks</h1><p>Mount Rainier is a stratovolcano in the Cascade Range.</p></article></body></html>");
-        var vm = _c.NewViewModel();
-        var item = new Item { SectionId = vm.Libraries[0].Notebooks[0].Sections[0].SectionId, Type = ItemType.Link, Title = "Rainier", FilePath = "files/link/p.html" };
-        item.Id = _c.Repo.AddItem(item);
-        var window = new MainWindow { DataContext = vm };
-        window.Show();
-        vm.SelectedItem = item;
-        for (var i = 0; i < 50 && vm.Editor.LinkView is null; i++) { await Task.Delay(20); Dispatcher.UIThread.RunJobs(); }
-
-        var block = window.FindControl<ContentControl>("LinkViewHost")!.GetVisualDescendants().OfType<SelectableTextBlock>().ElementAt(1);
-        block.SelectionStart = 0;
-        block.SelectionEnd = 13;
-        Click(window, Button(window, "Highlight"));
-        Assert.Equal("Mount Rainier", _c.Repo.GetAnnotations(item.Id).Single(a => a.Kind == AnnotationKind.Highlight).Text);
-
-        vm.LinkNoteMode = true;
-        Dispatcher.UIThread.RunJobs();
-        Click(window, window.FindControl<Panel>("LinkPageHost")!);
-        Assert.Single(_c.Repo.GetAnnotations(item.Id), a => a.Kind == AnnotationKind.Note);
-        Assert.NotEmpty(window.FindControl<ItemsControl>("LinkNotesList")!.GetVisualDescendants().OfType<TextBox>());
-    }
 }

@@ -45,6 +45,9 @@ public sealed class TestDialogs : IFileDialogService
     public string? PickedFile { get; set; }
     public string? SavedZip { get; set; }
     public CollectionEntry? PickedCollection { get; set; }
+    /// <summary>The files and URLs the program asked to open, in order.</summary>
+    public List<string> Opened { get; } = [];
+    public ClipboardContent? Clipboard { get; set; }
 
     public Task<string?> PickPdfAsync() => Task.FromResult(PickedFile);
     public Task<string?> PickDocumentAsync() => Task.FromResult(PickedFile);
@@ -52,11 +55,11 @@ public sealed class TestDialogs : IFileDialogService
     public Task<IReadOnlyList<string>> PickFilesAsync(string title) => Task.FromResult<IReadOnlyList<string>>(PickedFile is null ? [] : [PickedFile]);
     public Task<string?> PromptForTextAsync(string title, string prompt, string? initialValue = null) =>
         Task.FromResult(Texts.Count > 0 ? Texts.Dequeue() : initialValue);
-    public Task<ClipboardContent?> ReadClipboardAsync() => Task.FromResult<ClipboardContent?>(null);
-    public void OpenExternally(string absolutePath) { }
-    public void OpenUrlExternally(string url) { }
+    public Task<ClipboardContent?> ReadClipboardAsync() => Task.FromResult(Clipboard);
+    public void OpenExternally(string absolutePath) => Opened.Add(absolutePath);
+    public void OpenUrlExternally(string url) => Opened.Add(url);
     public Task<IReadOnlyList<string>> PickImagesAsync() => PickFilesAsync("");
-    public Task ShowImageAsync(string title, string absolutePath) => Task.CompletedTask;
+    public Task ShowImageAsync(string title, string absolutePath) { Opened.Add(absolutePath); return Task.CompletedTask; }
     public Task<bool> ConfirmAsync(string title, string message, string confirmText = "Continue") => Task.FromResult(true);
     public Task<string?> PickFolderAsync(string title) => Task.FromResult(PickedFile);
     public Task<string?> SaveZipAsync(string title, string suggestedFileName) => Task.FromResult(SavedZip);
