@@ -53,7 +53,8 @@ public sealed class TestDialogs : IFileDialogService
     public Task<string?> PromptForTextAsync(string title, string prompt, string? initialValue = null) =>
         Task.FromResult(Texts.Count > 0 ? Texts.Dequeue() : initialValue);
     public Task<ClipboardContent?> ReadClipboardAsync() => Task.FromResult<ClipboardContent?>(null);
-    public void OpenExternally(string absolutePath) { }
+    public string? Opened { get; private set; }
+    public void OpenExternally(string absolutePath) => Opened = absolutePath;
     public void OpenUrlExternally(string url) { }
     public Task<IReadOnlyList<string>> PickImagesAsync() => PickFilesAsync("");
     public Task ShowImageAsync(string title, string absolutePath) => Task.CompletedTask;
