@@ -45,6 +45,7 @@ public sealed class TestDialogs : IFileDialogService
     public string? PickedFile { get; set; }
     public string? SavedZip { get; set; }
     public CollectionEntry? PickedCollection { get; set; }
+    public int? PickedTemplate { get; set; }
 
     public Task<string?> PickPdfAsync() => Task.FromResult(PickedFile);
     public Task<string?> PickDocumentAsync() => Task.FromResult(PickedFile);
@@ -64,7 +65,7 @@ public sealed class TestDialogs : IFileDialogService
     public Task<string?> PickZipAsync(string title) => Task.FromResult(SavedZip);
     public void RevealFolder(string folderPath) { }
     public Task ManageFormTemplatesAsync(Scrapbook.Domain.IScrapbookRepository repo, string libraryRoot) => Task.CompletedTask;
-    public Task<int?> PickFormTemplateAsync(Scrapbook.Domain.IScrapbookRepository repo, string libraryRoot) => Task.FromResult<int?>(null);
+    public Task<int?> PickFormTemplateAsync(Scrapbook.Domain.IScrapbookRepository repo, string libraryRoot) => Task.FromResult(PickedTemplate);
     public Task ManageTagsAsync(Scrapbook.Domain.IScrapbookRepository repo, Action<int, string> browse) => Task.CompletedTask;
     public Task ShowSettingsAsync(object settingsViewModel) => Task.CompletedTask;
     public Task<CollectionDialogResult?> CreateCollectionAsync() => Task.FromResult<CollectionDialogResult?>(null);

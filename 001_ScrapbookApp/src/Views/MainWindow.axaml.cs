@@ -59,10 +59,10 @@ public partial class MainWindow : Window
         // Drag nodes onto notebooks / between containers to reorder.
         DragDrop.AddDragOverHandler(LibraryTree, OnTreeDragOver);
         DragDrop.AddDropHandler(LibraryTree, OnTreeDrop);
-        // Tunnel routing lets the window see file drags before child controls, so files can be
-        // dropped anywhere.
-        AddHandler(DragDrop.DragOverEvent, OnWindowDragOver, RoutingStrategies.Tunnel);
-        AddHandler(DragDrop.DropEvent, OnWindowDrop, RoutingStrategies.Tunnel);
+        // Drag events only bubble; taking handled ones too lets the window see file drags over any
+        // child control, so files can be dropped anywhere.
+        AddHandler(DragDrop.DragOverEvent, OnWindowDragOver, RoutingStrategies.Bubble, true);
+        AddHandler(DragDrop.DropEvent, OnWindowDrop, RoutingStrategies.Bubble, true);
         Closing += OnClosing;
         DataContextChanged += OnDataContextChanged;
 
