@@ -48,6 +48,7 @@ public sealed class TestDialogs : IFileDialogService
     /// <summary>The files and URLs the program asked to open, in order.</summary>
     public List<string> Opened { get; } = [];
     public ClipboardContent? Clipboard { get; set; }
+    public int? PickedTemplate { get; set; }
 
     public Task<string?> PickPdfAsync() => Task.FromResult(PickedFile);
     public Task<string?> PickDocumentAsync() => Task.FromResult(PickedFile);
@@ -67,7 +68,7 @@ public sealed class TestDialogs : IFileDialogService
     public Task<string?> PickZipAsync(string title) => Task.FromResult(SavedZip);
     public void RevealFolder(string folderPath) { }
     public Task ManageFormTemplatesAsync(Scrapbook.Domain.IScrapbookRepository repo, string libraryRoot) => Task.CompletedTask;
-    public Task<int?> PickFormTemplateAsync(Scrapbook.Domain.IScrapbookRepository repo, string libraryRoot) => Task.FromResult<int?>(null);
+    public Task<int?> PickFormTemplateAsync(Scrapbook.Domain.IScrapbookRepository repo, string libraryRoot) => Task.FromResult(PickedTemplate);
     public Task ManageTagsAsync(Scrapbook.Domain.IScrapbookRepository repo, Action<int, string> browse) => Task.CompletedTask;
     public Task ShowSettingsAsync(object settingsViewModel) => Task.CompletedTask;
     public Task<CollectionDialogResult?> CreateCollectionAsync() => Task.FromResult<CollectionDialogResult?>(null);
