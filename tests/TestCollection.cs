@@ -49,6 +49,7 @@ public sealed class TestDialogs : IFileDialogService
     public List<string> Opened { get; } = [];
     public ClipboardContent? Clipboard { get; set; }
     public int? PickedTemplate { get; set; }
+    public bool Confirms { get; set; } = true;
 
     public Task<string?> PickPdfAsync() => Task.FromResult(PickedFile);
     public Task<string?> PickDocumentAsync() => Task.FromResult(PickedFile);
@@ -61,7 +62,7 @@ public sealed class TestDialogs : IFileDialogService
     public void OpenUrlExternally(string url) => Opened.Add(url);
     public Task<IReadOnlyList<string>> PickImagesAsync() => PickFilesAsync("");
     public Task ShowImageAsync(string title, string absolutePath) { Opened.Add(absolutePath); return Task.CompletedTask; }
-    public Task<bool> ConfirmAsync(string title, string message, string confirmText = "Continue") => Task.FromResult(true);
+    public Task<bool> ConfirmAsync(string title, string message, string confirmText = "Continue") => Task.FromResult(Confirms);
     public Task<string?> PickFolderAsync(string title) => Task.FromResult(PickedFile);
     public Task<string?> SaveZipAsync(string title, string suggestedFileName) => Task.FromResult(SavedZip);
     public Task<string?> SaveHtmlAsync(string title, string suggestedFileName) => Task.FromResult(PickedFile);
@@ -72,7 +73,9 @@ public sealed class TestDialogs : IFileDialogService
     public Task ManageTagsAsync(Scrapbook.Domain.IScrapbookRepository repo, Action<int, string> browse) => Task.CompletedTask;
     public Task ShowSettingsAsync(object settingsViewModel) => Task.CompletedTask;
     public Task<CollectionDialogResult?> CreateCollectionAsync() => Task.FromResult<CollectionDialogResult?>(null);
-    public Task<CollectionDialogResult?> AddCollectionAsync(IReadOnlyList<AvailableCollection> available) => Task.FromResult<CollectionDialogResult?>(null);
+    /// <summary>Adds the first collection offered, under its own name.</summary>
+    public Task<CollectionDialogResult?> AddCollectionAsync(IReadOnlyList<AvailableCollection> available) =>
+        Task.FromResult(available.Select(a => new CollectionDialogResult { Name = a.Name, Folder = a.Folder }).FirstOrDefault());
     public Task<CollectionEntry?> PickCollectionAsync(IReadOnlyList<CollectionEntry> collections, string? preselectId, string title, string prompt, string confirmText) =>
         Task.FromResult(PickedCollection);
 }
