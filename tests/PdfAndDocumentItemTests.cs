@@ -69,7 +69,9 @@ public sealed class PdfAndDocumentItemTests : IDisposable
         Drag(window, page, Mid(0), Mid(2));
         var hl = Assert.Single(_c.Repo.GetAnnotations(item.Id));
         Assert.Equal((AnnotationKind.Highlight, 0, 2, "#42A5F5"), (hl.Kind, hl.StartWord, hl.EndWord, hl.Color));
-        Assert.Single(pv.Highlights);
+        // Drawn over the words: the mark's container sits at the highlight's place on the page.
+        var mark = page.GetVisualDescendants().OfType<Avalonia.Controls.Shapes.Rectangle>().Single(r => r.DataContext == pv.Highlights.Single());
+        Assert.Equal(pv.Highlights.Single().PixelX, Canvas.GetLeft((Control)mark.GetVisualParent()!));
 
         // A sticky note with text, and a pen stroke.
         Click(window, Button(window, "Add note"));
