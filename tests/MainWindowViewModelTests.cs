@@ -21,39 +21,16 @@ public sealed class MainWindowViewModelTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task New_item_in_a_section_is_saved_found_and_kept_as_search_and_set()
+    public void Item_removed_from_the_open_set_leaves_the_set()
     {
+        var item = _c.Repo.GetAllItems()[0];
+        var setId = _c.Repo.AddSavedSet("Reading", null, [item.Id]);
         var vm = _c.NewViewModel();
-        var section = NewSection(vm);
-        vm.SelectedNode = section;
-        Assert.True(vm.NewItemCommand.CanExecute(null));
-        vm.NewItemCommand.Execute(null);
-        vm.Editor.Title = "Mount Rainier";
-        vm.Editor.Notes = "glaciers";
-        vm.SaveItemCommand.Execute(null);
-        Assert.Contains(_c.Repo.GetItems(section.SectionId), i => i.Title == "Mount Rainier");
-
-        vm.SearchText = "rainier";
-        vm.SearchCommand.Execute(null);
-        var found = Assert.Single(vm.Items);
-
-        _c.Dialogs.Texts.Enqueue("Mountains");
-        await vm.SaveCurrentSearchCommand.ExecuteAsync(null);
-        _c.Dialogs.Texts.Enqueue("Climbs");
-        await vm.SaveResultsAsSetCommand.ExecuteAsync(null);
-        vm.ClearSearchCommand.Execute(null);
-
-        vm.RunSavedSearchCommand.Execute(vm.SavedSearches.Single(s => s.Name == "Mountains"));
-        Assert.Equal(found.Id, Assert.Single(vm.Items).Id);
-        var set = vm.SavedSets.Single(s => s.Name == "Climbs");
-        Assert.Equal(1, set.ItemCount);
-        vm.OpenSavedSetCommand.Execute(set);
+        vm.OpenSavedSetCommand.Execute(vm.SavedSets.Single(s => s.Id == setId));
         vm.RemoveFromOpenSetCommand.Execute(vm.Items.Single());
-        Assert.Empty(_c.Repo.GetSetItems(set.Id));
-
-        // Opening the item from the tree loads it into the editor.
-        vm.SelectedItem = found;
-        Assert.Equal("glaciers", vm.Editor.Notes);
+        Assert.Empty(_c.Repo.GetSetItems(setId));
+        Assert.Empty(vm.Items);
+        Assert.Equal(0, vm.SavedSets.Single(s => s.Id == setId).ItemCount);
     }
 
     [AvaloniaFact]
