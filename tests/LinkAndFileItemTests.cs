@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Headless.XUnit;
@@ -25,39 +22,6 @@ public sealed class LinkAndFileItemTests : IDisposable
     private readonly TestCollection _c = new();
     public void Dispose() => _c.Dispose();
 
-    /// <summary>+ Item in the first section, typed as <paramref name="type"/> in the editor's picker.</summary>
-    private static void NewItem(Window w, MainWindowViewModel vm, ItemType type)
-    {
-        var section = vm.Libraries.Single(l => l.IsActive).Notebooks[0].Sections[0];
-        vm.SelectedNode = section;
-        Dispatcher.UIThread.RunJobs();
-        Click(w, Button(w, "+ Item to " + section.Name));
-        w.GetVisualDescendants().OfType<ComboBox>().First(c => c.ItemsSource == vm.Editor.Types).SelectedItem = type;
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    /// <summary>Serves <paramref name="pages"/> on 127.0.0.1, one per request; returns the page's URL.</summary>
-    private static string Serve(params string[] pages)
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            foreach (var page in pages)
-            {
-                using var client = await listener.AcceptTcpClientAsync();
-                var stream = client.GetStream();
-                await stream.ReadAsync(new byte[4096]);
-                var body = Encoding.UTF8.GetBytes(page);
-                await stream.WriteAsync(Encoding.ASCII.GetBytes(
-                    $"HTTP/1.1 200 OK\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
-                await stream.WriteAsync(body);
-            }
-            listener.Stop();
-        });
-        return $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/rainier";
-    }
-
     private static string Page(string body) =>
         "<html><head><title>Rainier</title><meta property=\"og:site_name\" content=\"Peak Notes\"><meta name=\"author\" content=\"Ann Lee\"></head>"
         + $"<body><nav>Menu</nav><article><h1>Peaks</h1><p>{body}</p></article></body></html>";
@@ -65,7 +29,7 @@ public sealed class LinkAndFileItemTests : IDisposable
     [AvaloniaFact]
     public async Task Link_is_captured_over_http_then_highlighted_noted_refreshed_and_opened()
     {
-        var url = Serve(Page("Mount Rainier is a stratovolcano."), Page("Mount Rainier is glaciated."));
+        var url = LinkCaptureTests.Serve(Page("Mount Rainier is a stratovolcano."), Page("Mount Rainier is glaciated."));
         var vm = _c.NewViewModel();
         var window = ShowWindow(vm);
         NewItem(window, vm, ItemType.Link);

@@ -26,21 +26,29 @@ public class LinkCaptureTests
     [Fact]
     public async Task FetchAsync_returns_the_page()
     {
+        var url = Serve(Page);
+        Assert.Equal(Page, await LinkCapture.FetchAsync(url));
+    }
+
+    /// <summary>Serves <paramref name="pages"/> on 127.0.0.1, one per request; returns the page's URL.</summary>
+    internal static string Serve(params string[] pages)
+    {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        var serve = Task.Run(async () =>
+        _ = Task.Run(async () =>
         {
-            using var client = await listener.AcceptTcpClientAsync();
-            var stream = client.GetStream();
-            await stream.ReadAsync(new byte[4096]);
-            var body = Encoding.UTF8.GetBytes(Page);
-            await stream.WriteAsync(Encoding.ASCII.GetBytes(
-                $"HTTP/1.1 200 OK\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
-            await stream.WriteAsync(body);
+            foreach (var page in pages)
+            {
+                using var client = await listener.AcceptTcpClientAsync();
+                var stream = client.GetStream();
+                await stream.ReadAsync(new byte[4096]);
+                var body = Encoding.UTF8.GetBytes(page);
+                await stream.WriteAsync(Encoding.ASCII.GetBytes(
+                    $"HTTP/1.1 200 OK\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
+                await stream.WriteAsync(body);
+            }
+            listener.Stop();
         });
-        var url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
-        Assert.Equal(Page, await LinkCapture.FetchAsync(url));
-        await serve;
-        listener.Stop();
+        return $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/rainier";
     }
 }

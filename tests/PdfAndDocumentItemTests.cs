@@ -26,11 +26,7 @@ public sealed class PdfAndDocumentItemTests : IDisposable
     {
         var vm = _c.NewViewModel();
         var window = ShowWindow(vm);
-        var section = vm.Libraries[0].Notebooks[0].Sections[0];
-        Click(window, window.GetVisualDescendants().OfType<Control>().First(c => c.DataContext == section && c.ContextMenu is not null));
-        Click(window, Button(window, "+ Item to " + section.Name));
-        vm.Editor.Type = type;
-        Dispatcher.UIThread.RunJobs();
+        UiKit.NewItem(window, vm, type);
         return (vm, window);
     }
 

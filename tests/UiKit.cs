@@ -7,6 +7,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Scrapbook.App.ViewModels;
 using Scrapbook.App.Views;
+using Scrapbook.Domain;
 
 namespace Scrapbook.Tests;
 
@@ -62,4 +63,14 @@ internal static class UiKit
         Dispatcher.UIThread.RunJobs();
     }
 
+    /// <summary>+ Item in the first section, typed as <paramref name="type"/> in the editor's picker.</summary>
+    public static void NewItem(Window w, MainWindowViewModel vm, ItemType type)
+    {
+        var section = vm.Libraries.Single(l => l.IsActive).Notebooks[0].Sections[0];
+        vm.SelectedNode = section;
+        Dispatcher.UIThread.RunJobs();
+        Click(w, Button(w, "+ Item to " + section.Name));
+        w.GetVisualDescendants().OfType<ComboBox>().First(c => c.ItemsSource == vm.Editor.Types).SelectedItem = type;
+        Dispatcher.UIThread.RunJobs();
+    }
 }
