@@ -623,52 +623,37 @@ public partial class MainWindowViewModel : ViewModelBase
         return item;
     }
 
-    private async Task<Item> ImportPdfFileAsync(string source, int sectionId)
+    private Task<Item> ImportPdfFileAsync(string source, int sectionId) =>
+        // Only PDF paths routed here when _pdf was non-null reach this call.
+        ImportFileCopyAsync(source, sectionId, "pdf", ItemType.Pdf, absPath => _pdf.Extract(absPath).FullText);
+
+    /// <summary>A dropped document is stored and converted as AttachDocument does, then saved at once.</summary>
+    private Task<Item> ImportDocumentFileAsync(string source, int sectionId) =>
+        ImportFileCopyAsync(source, sectionId, "article", ItemType.Article,
+            absPath => HtmlRenderer.ToPlainText(DocumentConverter.ToHtml(absPath)));
+
+    private async Task<Item> ImportFileCopyAsync(string source, int sectionId, string store, ItemType type, Func<string, string?> readText)
     {
-        // Each copy gets its own GUID folder, so two PDFs with the same file name never overwrite
+        // Each copy gets its own GUID folder, so two files with the same file name never overwrite
         // each other.
-        var relDir = Path.Combine("files", "pdf", Guid.NewGuid().ToString("N"));
+        var relDir = Path.Combine("files", store, Guid.NewGuid().ToString("N"));
         var relPath = Path.Combine(relDir, Path.GetFileName(source));
         var absPath = Path.Combine(_libraryRoot!, relPath);
-        // The copy and the text extraction run off the UI thread. Only PDF paths routed here when
-        // _pdf was non-null reach this call.
+        // The copy and the text extraction run off the UI thread.
         var text = await Task.Run(() =>
         {
             Directory.CreateDirectory(Path.Combine(_libraryRoot!, relDir));
             File.Copy(source, absPath, overwrite: true);
-            return _pdf.Extract(absPath);
+            return readText(absPath);
         });
         return AddImportedItem(new Item
         {
             SectionId = sectionId,
-            Type = ItemType.Pdf,
+            Type = type,
             Title = Path.GetFileNameWithoutExtension(source),
             FilePath = relPath.Replace('\\', '/'),
             OriginalPath = source,
-            ContentText = text.FullText
-        });
-    }
-
-    private async Task<Item> ImportDocumentFileAsync(string source, int sectionId)
-    {
-        // Stored and converted as AttachDocument does, then saved at once like a dropped PDF.
-        var relDir = Path.Combine("files", "article", Guid.NewGuid().ToString("N"));
-        var relPath = Path.Combine(relDir, Path.GetFileName(source));
-        var absPath = Path.Combine(_libraryRoot!, relPath);
-        var html = await Task.Run(() =>
-        {
-            Directory.CreateDirectory(Path.Combine(_libraryRoot!, relDir));
-            File.Copy(source, absPath, overwrite: true);
-            return DocumentConverter.ToHtml(absPath);
-        });
-        return AddImportedItem(new Item
-        {
-            SectionId = sectionId,
-            Type = ItemType.Article,
-            Title = Path.GetFileNameWithoutExtension(source),
-            FilePath = relPath.Replace('\\', '/'),
-            OriginalPath = source,
-            ContentText = HtmlRenderer.ToPlainText(html)
+            ContentText = text
         });
     }
 
