@@ -80,24 +80,4 @@ public sealed class MainWindowViewModelTests : IDisposable
         Assert.Single(Directory.GetFiles(Path.Combine(_c.Entry.StorageFolder, images.FilePath!)));
         Assert.Equal("list", items.Single(i => i.Type == ItemType.Attachments).Title);
     }
-
-    [AvaloniaFact]
-    public async Task Settings_back_up_a_collection_and_restore_it_as_a_new_one()
-    {
-        var vm = _c.NewViewModel();
-        var zip = Path.Combine(_c.Folder, "backup.zip");
-        _c.Dialogs.SavedZip = zip;
-        _c.Dialogs.PickedCollection = _c.Entry;
-        CollectionEntry? restored = null;
-        var settings = new SettingsViewModel(_c.Dialogs, new BackupService(_c.Repo), _c.Settings, () => { },
-            e => restored = e, _c.Repo, () => Task.CompletedTask);
-
-        await settings.BackUpCollectionCommand.ExecuteAsync(null);
-        Assert.True(BackupService.LooksLikeBackup(zip));
-        await settings.RestoreBackupCommand.ExecuteAsync(null);
-
-        Assert.NotNull(restored);
-        var copy = new Scrapbook.Data.SqliteScrapbookRepository(AppSettingsService.CollectionDbPath(restored!));
-        Assert.Equal(_c.Repo.GetAllItems().Count, copy.GetAllItems().Count);
-    }
 }

@@ -156,7 +156,7 @@ public sealed class SavedAndSettingsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task Settings_export_the_collection_check_for_updates_and_move_the_collections_folder()
+    public async Task Settings_export_check_for_updates_back_up_restore_and_move_the_collections_folder()
     {
         SettingsViewModel? settings = null;
         var restarted = false;
@@ -178,9 +178,22 @@ public sealed class SavedAndSettingsTests : IDisposable
         var count = _c.Repo.GetAllItems().Count;
         var files = Directory.CreateDirectory(AppSettingsService.CollectionFilesRoot(_c.Entry)).FullName;
         File.WriteAllText(Path.Combine(files, "kept.txt"), "kept");
+        // A backup restored as a new collection is opened; what follows in the same window acts on it.
+        _c.Dialogs.SavedZip = Path.Combine(_c.Folder, "backup.zip");
+        _c.Dialogs.PickedCollection = _c.Entry;
+        await settings.BackUpCollectionCommand.ExecuteAsync(null);
+        await settings.RestoreBackupCommand.ExecuteAsync(null);
+        var restored = AppSettingsService.ActiveCollection(_c.Settings);
+        Assert.NotEqual(_c.Entry.Id, restored.Id);
+        settings.PrintCss[0].Css = "h1 { color: teal }";
+        settings.SavePrintCssCommand.Execute(null);
         _c.Dialogs.PickedFile = Directory.CreateDirectory(Path.Combine(_c.Folder, "moved")).FullName;
         await settings.ChangeFolderCommand.ExecuteAsync(null);
         Assert.True(restarted);
+        var restoredRepo = new Scrapbook.Data.SqliteScrapbookRepository(AppSettingsService.CollectionDbPath(restored));
+        Assert.StartsWith(_c.Dialogs.PickedFile, restored.DatabaseFolder);
+        Assert.Equal(count, restoredRepo.GetAllItems().Count);
+        Assert.Equal("h1 { color: teal }", restoredRepo.GetSetting(PrintCss.Key(settings.PrintCss[0].Type)));
         Assert.StartsWith(_c.Dialogs.PickedFile, _c.Entry.DatabaseFolder);
         Assert.Equal(count, new Scrapbook.Data.SqliteScrapbookRepository(AppSettingsService.CollectionDbPath(_c.Entry)).GetAllItems().Count);
         Assert.Equal("kept", File.ReadAllText(Path.Combine(AppSettingsService.CollectionFilesRoot(_c.Entry), "kept.txt")));

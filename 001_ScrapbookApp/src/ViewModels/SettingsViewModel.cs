@@ -23,6 +23,8 @@ public sealed partial class SettingsViewModel : ViewModelBase
     private readonly Action<CollectionEntry> _registerAndSwitch;
     private readonly IScrapbookRepository _repo;
     private readonly Func<Task> _exportCollection;
+    /// <summary>The collection <see cref="_repo"/> and <see cref="_backup"/> work on: the one open when the window opened.</summary>
+    private readonly string? _repoCollectionId;
 
     /// <param name="backup">Works on <paramref name="repo"/>, the open collection's store.</param>
     /// <param name="registerAndSwitch">Adds a collection to the list and opens it.</param>
@@ -37,6 +39,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         _registerAndSwitch = registerAndSwitch;
         _repo = repo;
         _exportCollection = exportCollection;
+        _repoCollectionId = settings.ActiveCollectionId;
         // A type with no saved CSS starts with an empty box.
         PrintCss = Services.PrintCss.StyledTypes
             .Select(t => new PrintCssEntryViewModel(t, repo.GetSetting(Services.PrintCss.Key(t)) ?? string.Empty))
@@ -172,15 +175,18 @@ public sealed partial class SettingsViewModel : ViewModelBase
     [RelayCommand]
     private void SavePrintCss()
     {
+        var repo = RepoFor(AppSettingsService.ActiveCollection(_settings));
         foreach (var entry in PrintCss)
-            _repo.SetSetting(Services.PrintCss.Key(entry.Type), entry.Css);
+            repo.SetSetting(Services.PrintCss.Key(entry.Type), entry.Css);
     }
 
-    /// <summary>The open collection's service, or one over another collection's database.</summary>
+    /// <summary>The store this window was given, or one over another collection's database.</summary>
+    private IScrapbookRepository RepoFor(CollectionEntry entry) =>
+        entry.Id == _repoCollectionId ? _repo : new SqliteScrapbookRepository(AppSettingsService.CollectionDbPath(entry));
+
+    /// <summary>The service this window was given, or one over another collection's database.</summary>
     private BackupService BackupFor(CollectionEntry entry) =>
-        entry.Id == _settings.ActiveCollectionId
-            ? _backup
-            : new BackupService(new SqliteScrapbookRepository(AppSettingsService.CollectionDbPath(entry)));
+        entry.Id == _repoCollectionId ? _backup : new BackupService(RepoFor(entry));
 
     /// <summary>Tells the user an outcome; the dialog only informs, so its answer is ignored.</summary>
     private Task Inform(string title, string message) => _fileDialog.ConfirmAsync(title, message, "OK");
