@@ -24,14 +24,13 @@ public sealed class LibraryTreeTests : IDisposable
     /// <summary>Opens the row's submenu <paramref name="header"/> and presses the entry of <paramref name="choice"/>.</summary>
     private static void Choose(Window w, object node, string header, object choice)
     {
-        var row = Row(w, node);
-        row.ContextMenu!.Open(row);
-        var sub = row.ContextMenu.Items.OfType<MenuItem>().First(m => m.Header as string == header);
+        var menu = OpenMenu(w, node);
+        var sub = menu.Items.OfType<MenuItem>().First(m => m.Header as string == header);
         sub.IsSubMenuOpen = true;
         Dispatcher.UIThread.RunJobs();
         var button = ((MenuItem)sub.ContainerFromItem(choice)!).GetVisualDescendants().OfType<Button>().First();
         button.Command!.Execute(button.CommandParameter);
-        row.ContextMenu.Close();
+        menu.Close();
         Dispatcher.UIThread.RunJobs();
     }
 

@@ -79,6 +79,11 @@ public sealed class MainWindowTests : IDisposable
         Click(window, Button(window, "Save as set"));
         Click(window, Button(window, "Clear"));
         Assert.Empty(vm.Items);
+        // The search left the section; one click on its row makes it the target of + Item again.
+        Assert.False(Button(window, "+ Item").IsEffectivelyEnabled);
+        Click(window, window.GetVisualDescendants().OfType<Control>().First(c => c.DataContext == section && c.ContextMenu is not null));
+        Click(window, Button(window, "+ Item to Cascades"));
+        Assert.True(vm.Editor.IsNew);
         var saved = window.FindControl<ItemsControl>("SavedSearchList")!;
         Click(window, saved.GetVisualDescendants().OfType<Button>().Last(b => Texts(b).Contains("Peaks")));
         Assert.Contains("Mount Rainier", Texts(results));

@@ -41,16 +41,23 @@ public sealed class SavedAndSettingsTests : IDisposable
         });
         var vm = NewViewModel(dialogs, () => { });
         var window = ShowWindow(vm);
-        vm.SelectedItem = _c.Repo.GetAllItems().Single(i => i.Title == "The shape of early creeds");
-        Dispatcher.UIThread.RunJobs();
+        var articles = vm.Libraries.Single(l => l.IsActive).Notebooks[0].Sections[0];
+        var creeds = articles.Nodes.OfType<ItemNodeViewModel>().Single(n => n.Item.Title == "The shape of early creeds");
+        Control TreeRow(object node) => window.GetVisualDescendants().OfType<TreeViewItem>().First(t => t.DataContext == node);
+        Click(window, TreeRow(creeds));
 
         // The draft shares the "creeds" tag; its row opens it.
         var related = window.FindControl<ItemsControl>("RelatedList")!;
         Click(window, related.GetVisualDescendants().OfType<Button>().Single(b => Texts(b).Contains("Notes towards a creeds essay")));
         Assert.Equal("Notes towards a creeds essay", vm.Editor!.Title);
 
-        vm.SelectedNode = vm.Libraries.Single(l => l.IsActive).Notebooks[0].Sections[0];
-        Dispatcher.UIThread.RunJobs();
+        // Cancelled, no item is open and nothing is listed as related; the item's row opens it again.
+        Click(window, Button(window, "Cancel"));
+        Assert.Empty(related.GetVisualDescendants().OfType<Button>());
+        Click(window, TreeRow(creeds));
+        Assert.Equal("The shape of early creeds", vm.Editor?.Title);
+
+        Click(window, window.GetVisualDescendants().OfType<Control>().First(c => c.DataContext == articles && c.ContextMenu is not null));
         Click(window, Button(window, "+ Item to Articles"));
         vm.Editor.Type = ItemType.Link;
         vm.Editor.SourceUrl = "https://patristics.example/creeds/";

@@ -43,15 +43,25 @@ internal static class UiKit
     public static IEnumerable<string> Texts(Visual v) => v.GetVisualDescendants().OfType<TextBlock>()
         .Select(t => t.Text ?? string.Concat(t.Inlines?.OfType<Run>().Select(r => r.Text) ?? []));
 
+    /// <summary>Right-presses the tree row of <paramref name="node"/>; returns its menu, open.</summary>
+    public static ContextMenu OpenMenu(Window w, object node)
+    {
+        var row = w.GetVisualDescendants().OfType<Control>().First(c => c.DataContext == node && c.ContextMenu is not null);
+        var p = row.TranslatePoint(new Point(row.Bounds.Width / 2, row.Bounds.Height / 2), w)!.Value;
+        w.MouseDown(p, MouseButton.Right);
+        w.MouseUp(p, MouseButton.Right);
+        Dispatcher.UIThread.RunJobs();
+        Xunit.Assert.True(row.ContextMenu!.IsOpen);
+        return row.ContextMenu;
+    }
+
     /// <summary>The tree row of <paramref name="node"/>: runs the command of its menu entry.</summary>
     public static void Menu(Window w, object node, string header)
     {
-        var row = w.GetVisualDescendants().OfType<Control>().First(c => c.DataContext == node && c.ContextMenu is not null);
-        row.ContextMenu!.Open(row);
-        Dispatcher.UIThread.RunJobs();
-        var item = row.ContextMenu.Items.OfType<MenuItem>().First(m => m.Header as string == header);
+        var menu = OpenMenu(w, node);
+        var item = menu.Items.OfType<MenuItem>().First(m => m.Header as string == header);
         item.Command!.Execute(item.CommandParameter);
-        row.ContextMenu.Close();
+        menu.Close();
         Dispatcher.UIThread.RunJobs();
     }
 

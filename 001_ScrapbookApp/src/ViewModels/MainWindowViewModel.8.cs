@@ -30,6 +30,12 @@ public partial class MainWindowViewModel : ViewModelBase
         IsSectionSelected = value is SectionNodeViewModel;
     }
 
+    /// <summary>A search, tag or set that leaves the section also leaves its row, so one click makes it the target again.</summary>
+    partial void OnSelectedSectionIdChanged(int? value)
+    {
+        if (value is null && SelectedNode is SectionNodeViewModel) SelectedNode = null;
+    }
+
     /// <summary>A row picked in the results list opens its item, scrolled to the search hit.</summary>
     partial void OnSelectedListItemChanged(Item value)
     {
@@ -45,6 +51,12 @@ public partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     partial void OnSelectedItemChanged(Item value)
     {
+        if (value is null)
+        {
+            // With no item open nothing is related, and the closed item's row is left so one click reopens it.
+            RelatedItems.Clear();
+            if (SelectedNode is ItemNodeViewModel) SelectedNode = null;
+        }
         if (value is null || _repo is null) return;
         PdfViewer = null;
         var editor = BuildEditor(value);

@@ -24,6 +24,9 @@ public partial class MainWindow : Window
         // events too.
         LibraryTree.AddHandler(PointerPressedEvent, OnTreePointerPressed, RoutingStrategies.Bubble, true);
         LibraryTree.AddHandler(PointerMovedEvent, OnTreePointerMoved, RoutingStrategies.Bubble, true);
+        // A right press on another collection's row only opens its menu: selecting the row would switch to it.
+        LibraryTree.AddHandler(PointerPressedEvent, (_, e) => e.Handled |= e.GetCurrentPoint(null).Properties.IsRightButtonPressed
+            && e.Source is Control { DataContext: LibraryNodeViewModel { IsActive: false } }, RoutingStrategies.Tunnel);
 
         ResultsList.ItemTemplate = new FuncDataTemplate<Item>((_, _) => BuildSavedResultItem());
         SavedSearchList.ItemTemplate = new FuncDataTemplate<SavedSearch>((_, _) => BuildSavedSearchItem());
