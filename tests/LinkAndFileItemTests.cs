@@ -48,6 +48,7 @@ public sealed class LinkAndFileItemTests : IDisposable
         vm.SelectedItem = item;
         await Until(() => vm.Editor.LinkView is not null);
         var block = window.FindControl<ContentControl>("LinkViewHost")!.GetVisualDescendants().OfType<SelectableTextBlock>().ElementAt(1);
+        block.Focus();
         block.SelectionStart = 0;
         block.SelectionEnd = 13;
         Click(window, Button(window, "Highlight"));

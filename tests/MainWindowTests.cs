@@ -58,6 +58,7 @@ public sealed class MainWindowTests : IDisposable
         Dispatcher.UIThread.RunJobs();
         var notes = window.FindControl<TextBox>("NotesSource")!;
         notes.Text = "Glaciers of Rainier";
+        notes.Focus();
         notes.SelectionStart = 0;
         notes.SelectionEnd = 8;
         Click(window, Button(window, "B"));

@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Input.Raw;
+using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -79,6 +80,10 @@ public sealed class PageFormAndDropTests : IDisposable
         Assert.Contains(Texts(View(text)), t => t.Contains("Basalt"));
         Click(window, CardButton(2, "✕"));
         Assert.Equal(2, _c.Repo.GetCards(item.Id).Count);
+
+        // The last page swatch is in reach at the default size and colours the page.
+        Click(window, window.FindControl<ItemsControl>("PageSwatches")!.GetVisualDescendants().OfType<Button>().Last());
+        Assert.Equal(Color.Parse("#BCAAA4"), ((ISolidColorBrush)((Panel)page.Content!).Background!).Color);
     }
 
     [AvaloniaFact]
