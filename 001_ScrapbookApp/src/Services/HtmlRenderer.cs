@@ -31,10 +31,6 @@ public static class HtmlRenderer
     /// </summary>
     public sealed record LinkHighlight(int Block, int CharStart, int Length, string Color);
 
-    private static readonly FontFamily Mono = new("Cascadia Code, Consolas, Courier New, monospace");
-    private static readonly IBrush CodeBg = new SolidColorBrush(Color.Parse("#16000000"));
-    private static readonly IBrush LinkBrush = new SolidColorBrush(Color.Parse("#2563EB"));
-
     private static readonly Regex Spaces = new(@"\s+", RegexOptions.Compiled);
 
     /// <summary>
@@ -108,8 +104,8 @@ public static class HtmlRenderer
         Control result = text;
         if (block.Pre)
         {
-            text.FontFamily = Mono;
-            result = new Border { Background = CodeBg, Padding = new Thickness(8), Child = text };
+            text.FontFamily = MarkdownRenderer.Mono;
+            result = new Border { Background = MarkdownRenderer.CodeBg, Padding = new Thickness(8), Child = text };
         }
         if (block.Marker is not null || block.Indent > 0)
         {
@@ -148,12 +144,12 @@ public static class HtmlRenderer
         if (segment.Italic) run.FontStyle = FontStyle.Italic;
         if (segment.Code)
         {
-            run.FontFamily = Mono;
-            run.Background = CodeBg;
+            run.FontFamily = MarkdownRenderer.Mono;
+            run.Background = MarkdownRenderer.CodeBg;
         }
         if (segment.Href is not null)
         {
-            run.Foreground = LinkBrush;
+            run.Foreground = MarkdownRenderer.LinkBrush;
             run.TextDecorations = TextDecorations.Underline;
         }
         return run;

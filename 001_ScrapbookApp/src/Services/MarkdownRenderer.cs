@@ -23,9 +23,9 @@ namespace Scrapbook.App.Services
     /// </summary>
     public static class MarkdownRenderer
     {
-        private static readonly FontFamily Mono = new("Cascadia Code, Consolas, Courier New, monospace");
-        private static readonly IBrush CodeBg = new SolidColorBrush(Color.Parse("#16000000"));
-        private static readonly IBrush LinkBrush = new SolidColorBrush(Color.Parse("#2563EB"));
+        internal static readonly FontFamily Mono = new("Cascadia Code, Consolas, Courier New, monospace");
+        internal static readonly IBrush CodeBg = new SolidColorBrush(Color.Parse("#16000000"));
+        internal static readonly IBrush LinkBrush = new SolidColorBrush(Color.Parse("#2563EB"));
         private static readonly IBrush GridLine = new SolidColorBrush(Color.Parse("#33000000"));
         private static readonly IBrush HeaderBg = new SolidColorBrush(Color.Parse("#11000000"));
 
