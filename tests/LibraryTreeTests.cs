@@ -18,9 +18,6 @@ public sealed class LibraryTreeTests : IDisposable
     private readonly TestCollection _c = new();
     public void Dispose() => _c.Dispose();
 
-    private static Control Row(Window w, object node) =>
-        w.GetVisualDescendants().OfType<Control>().First(c => c.DataContext == node && c.ContextMenu is not null);
-
     /// <summary>Opens the row's submenu <paramref name="header"/> and presses the entry of <paramref name="choice"/>.</summary>
     private static void Choose(Window w, object node, string header, object choice)
     {

@@ -51,7 +51,7 @@ public sealed class MainWindowTests : IDisposable
         Assert.Equal("Cascades", _c.Repo.GetSections(book.Id).Single().Name);
 
         // + Item in the picked section, as a note with markdown notes.
-        Click(window, window.GetVisualDescendants().OfType<Control>().First(c => c.DataContext == section && c.ContextMenu is not null));
+        Click(window, Row(window, section));
         Click(window, Button(window, "+ Item to Cascades"));
         window.FindControl<TextBox>("TitleBox")!.Text = "Mount Rainier";
         window.GetVisualDescendants().OfType<ComboBox>().First(c => c.ItemsSource == vm.Editor.Types).SelectedItem = ItemType.Note;
@@ -82,7 +82,7 @@ public sealed class MainWindowTests : IDisposable
         Assert.Empty(vm.Items);
         // The search left the section; one click on its row makes it the target of + Item again.
         Assert.False(Button(window, "+ Item").IsEffectivelyEnabled);
-        Click(window, window.GetVisualDescendants().OfType<Control>().First(c => c.DataContext == section && c.ContextMenu is not null));
+        Click(window, Row(window, section));
         Click(window, Button(window, "+ Item to Cascades"));
         Assert.True(vm.Editor.IsNew);
         var saved = window.FindControl<ItemsControl>("SavedSearchList")!;

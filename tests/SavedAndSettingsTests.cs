@@ -57,7 +57,7 @@ public sealed class SavedAndSettingsTests : IDisposable
         Click(window, TreeRow(creeds));
         Assert.Equal("The shape of early creeds", vm.Editor?.Title);
 
-        Click(window, window.GetVisualDescendants().OfType<Control>().First(c => c.DataContext == articles && c.ContextMenu is not null));
+        Click(window, UiKit.Row(window, articles));
         Click(window, Button(window, "+ Item to Articles"));
         vm.Editor.Type = ItemType.Link;
         vm.Editor.SourceUrl = "https://patristics.example/creeds/";

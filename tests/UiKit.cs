@@ -29,13 +29,17 @@ internal static class UiKit
         for (var i = 0; i < 100 && !done(); i++) { await Task.Delay(20); Dispatcher.UIThread.RunJobs(); }
     }
 
-    public static void Click(Window w, Control c)
+    public static void Click(Window w, Control c, MouseButton button = MouseButton.Left)
     {
         var p = c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), w)!.Value;
-        w.MouseDown(p, MouseButton.Left);
-        w.MouseUp(p, MouseButton.Left);
+        w.MouseDown(p, button);
+        w.MouseUp(p, button);
         Dispatcher.UIThread.RunJobs();
     }
+
+    /// <summary>The tree row of <paramref name="node"/>: the control that carries its menu.</summary>
+    public static Control Row(Window w, object node) =>
+        w.GetVisualDescendants().OfType<Control>().First(c => c.DataContext == node && c.ContextMenu is not null);
 
     public static Button Button(Window w, string text) =>
         w.GetVisualDescendants().OfType<Button>().First(b => b.IsEffectivelyVisible && b.Content as string == text);
@@ -46,11 +50,8 @@ internal static class UiKit
     /// <summary>Right-presses the tree row of <paramref name="node"/>; returns its menu, open.</summary>
     public static ContextMenu OpenMenu(Window w, object node)
     {
-        var row = w.GetVisualDescendants().OfType<Control>().First(c => c.DataContext == node && c.ContextMenu is not null);
-        var p = row.TranslatePoint(new Point(row.Bounds.Width / 2, row.Bounds.Height / 2), w)!.Value;
-        w.MouseDown(p, MouseButton.Right);
-        w.MouseUp(p, MouseButton.Right);
-        Dispatcher.UIThread.RunJobs();
+        var row = Row(w, node);
+        Click(w, row, MouseButton.Right);
         Xunit.Assert.True(row.ContextMenu!.IsOpen);
         return row.ContextMenu;
     }
