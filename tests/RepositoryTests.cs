@@ -64,6 +64,11 @@ INSERT INTO tag(name) VALUES ('old');";
         }
         var repo = new SqliteScrapbookRepository(path);
         repo.EnsureCreated();
+        using var db = new SqliteConnection("Data Source=" + path);
+        db.Open();
+        using var q = db.CreateCommand();
+        q.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE name IN ('ix_section_parent', 'ix_form_value_item');";
+        Assert.Equal(2L, q.ExecuteScalar());
         repo.EnsureCreated();
 
         var item = Assert.Single(repo.Search("rainier"));

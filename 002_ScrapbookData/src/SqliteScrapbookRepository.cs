@@ -212,7 +212,6 @@ CREATE INDEX IF NOT EXISTS ix_saved_set_item_set ON saved_set_item(set_id);
 
 CREATE INDEX IF NOT EXISTS ix_notebook_library ON notebook(library_id);
 CREATE INDEX IF NOT EXISTS ix_section_notebook ON section(notebook_id);
-CREATE INDEX IF NOT EXISTS ix_section_parent   ON section(parent_section_id);
 CREATE INDEX IF NOT EXISTS ix_item_section     ON item(section_id);
 CREATE INDEX IF NOT EXISTS ix_annotation_item  ON pdf_annotation(item_id);
 CREATE INDEX IF NOT EXISTS ix_card_item        ON scrapbook_card(item_id);
@@ -225,8 +224,8 @@ CREATE INDEX IF NOT EXISTS ix_form_value_item      ON form_value(item_id);
 -- shape depends on a column that older databases gain only by migration.";
 
     /// <summary>
-    /// Order matters. Base tables come first, then the columns older databases lack, then the index
-    /// on tag.parent_tag_id (which needs that column to exist), and last the search schema, whose
+    /// Order matters. Base tables come first, then the columns older databases lack, then the indexes
+    /// on section.parent_section_id and tag.parent_tag_id (which need those columns to exist), and last the search schema, whose
     /// shape depends on item.aux_text.
     /// </summary>
     public void EnsureCreated()
@@ -254,7 +253,8 @@ CREATE INDEX IF NOT EXISTS ix_form_value_item      ON form_value(item_id);
         EnsureColumn(conn, "item", "aux_text", "TEXT");
         using (var cmd = conn.CreateCommand())
         {
-            cmd.CommandText = "CREATE INDEX IF NOT EXISTS ix_tag_parent ON tag(parent_tag_id);";
+            cmd.CommandText = "CREATE INDEX IF NOT EXISTS ix_section_parent ON section(parent_section_id);" +
+                              "CREATE INDEX IF NOT EXISTS ix_tag_parent ON tag(parent_tag_id);";
             cmd.ExecuteNonQuery();
         }
         EnsureSearchSchema(conn);
