@@ -131,6 +131,8 @@ public sealed class DialogTests : IDisposable
         vm.TagTree[0].ColourOptions[1].ApplyCommand.Execute(null);
         var nested = vm.TagTree[1].Name;
         vm.DemoteTagCommand.Execute(vm.TagTree[1]);
+        // The new parent is offered no merge into its own child.
+        Assert.DoesNotContain(vm.TagTree[0].MergeOptions, o => o.Name == nested);
         var merged = vm.TagTree[1].Name;
         vm.TagTree[1].MergeOptions.Single(o => o.Name == "aa").ApplyCommand.Execute(null);
 

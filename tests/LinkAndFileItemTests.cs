@@ -73,6 +73,24 @@ public sealed class LinkAndFileItemTests : IDisposable
         Assert.Contains("glaciated", File.ReadAllText(Path.Combine(_c.Entry.StorageFolder, item.FilePath!)));
         Click(window, Button(window, "Open"));
         Assert.Equal(url, _c.Dialogs.Opened.Single());
+
+        // A refresh and a capture whose pages come back after another item is opened leave that item as it was.
+        var reply = new TaskCompletionSource();
+        var late = LinkCaptureTests.Serve(reply.Task, Page("Mount Rainier erupted."), Page("Mount Rainier erupted."));
+        vm.Editor.SourceUrl = late;
+        Click(window, Button(window, "Refresh"));
+        NewItem(window, vm, ItemType.Link);
+        vm.Editor.SourceUrl = late;
+        Click(window, Button(window, "Capture"));
+        var creeds = vm.Libraries.Single(l => l.IsActive).Notebooks[0].Sections[0].Nodes.OfType<ItemNodeViewModel>()
+            .Single(n => n.Item.Title == "The shape of early creeds");
+        Click(window, window.GetVisualDescendants().OfType<TreeViewItem>().First(t => t.DataContext == creeds));
+        reply.SetResult();
+        var pages = Path.Combine(_c.Entry.StorageFolder, "files", "link");
+        await Until(() => Directory.GetFiles(pages, "page.html", SearchOption.AllDirectories).Count(f => File.ReadAllText(f).Contains("erupted")) == 2);
+        await Until(() => vm.Editor.Type != ItemType.Article || vm.Editor.ContentText != creeds.Item.ContentText);
+        Assert.Equal((ItemType.Article, creeds.Item.ContentText), (vm.Editor.Type, vm.Editor.ContentText));
+        Assert.Equal(creeds.Item.ContentText, _c.Repo.GetAllItems().Single(i => i.Id == creeds.Item.Id).ContentText);
     }
 
     [AvaloniaFact]

@@ -30,8 +30,10 @@ public class LinkCaptureTests
         Assert.Equal(Page, await LinkCapture.FetchAsync(url));
     }
 
-    /// <summary>Serves <paramref name="pages"/> on 127.0.0.1, one per request; returns the page's URL.</summary>
-    internal static string Serve(params string[] pages)
+    internal static string Serve(params string[] pages) => Serve(Task.CompletedTask, pages);
+
+    /// <summary>Serves <paramref name="pages"/> on 127.0.0.1, one per request once <paramref name="reply"/> is done; returns the page's URL.</summary>
+    internal static string Serve(Task reply, params string[] pages)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -42,6 +44,7 @@ public class LinkCaptureTests
                 using var client = await listener.AcceptTcpClientAsync();
                 var stream = client.GetStream();
                 await stream.ReadAsync(new byte[4096]);
+                await reply;
                 var body = Encoding.UTF8.GetBytes(page);
                 await stream.WriteAsync(Encoding.ASCII.GetBytes(
                     $"HTTP/1.1 200 OK\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));

@@ -206,5 +206,11 @@ public sealed class SavedAndSettingsTests : IDisposable
         Assert.Equal("kept", File.ReadAllText(Path.Combine(AppSettingsService.CollectionFilesRoot(_c.Entry), "kept.txt")));
         Assert.False(Directory.Exists(files));
         Assert.Equal(_c.Entry.StorageFolder, AppSettingsService.Load().Collections.Single(e => e.Id == _c.Entry.Id).StorageFolder);
+
+        // A settings file cut short is kept beside the fresh one that the next start saves.
+        var saved = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Scrapbook", "app-settings.json");
+        File.WriteAllText(saved, File.ReadAllText(saved)[..^2]);
+        AppSettingsService.ActiveCollection(AppSettingsService.Load());
+        Assert.Contains(_c.Entry.Id, File.ReadAllText(saved + ".bad"));
     }
 }

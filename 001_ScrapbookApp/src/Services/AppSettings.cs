@@ -80,13 +80,15 @@ public static class AppSettingsService
         try
         {
             // A missing file, a JSON literal null, or unreadable/corrupt JSON all yield fresh
-            // defaults, so a bad settings file is silently replaced on the next Save.
+            // defaults; an unreadable file is first kept beside them as app-settings.json.bad, so
+            // the next Save never takes its collection list with it.
             return File.Exists(SettingsPath)
                 ? JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(SettingsPath)) ?? new AppSettings()
                 : new AppSettings();
         }
         catch
         {
+            try { File.Copy(SettingsPath, SettingsPath + ".bad", overwrite: true); } catch { }
             return new AppSettings();
         }
     }

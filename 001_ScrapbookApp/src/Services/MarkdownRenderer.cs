@@ -73,7 +73,7 @@ namespace Scrapbook.App.Services
 
                 case ListBlock list:
                     {
-                        int number = 1;
+                        int number = int.TryParse(list.OrderedStart, out var start) ? start : 1;
                         foreach (var item in list)
                         {
                             if (item is not ListItemBlock itemBlock)

@@ -362,8 +362,9 @@ public sealed class StorageProviderFileDialogService(TopLevel topLevel) : IFileD
             Content = new ScrollViewer { HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto, VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto, Content = image },
         };
 
-        // Click the image or press Escape to dismiss the window.
+        // Click the image or press Escape to dismiss the window; closing it frees the decoded pixels.
         image.PointerPressed += (_, _) => window.Close();
+        window.Closed += (_, _) => bitmap.Dispose();
         // Escape closes the viewer. The window has no buttons, so this and clicking the image are
         // the only in-window ways out.
         window.KeyDown += (_, e) =>

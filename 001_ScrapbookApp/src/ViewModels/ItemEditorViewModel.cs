@@ -79,6 +79,7 @@ public partial class ItemEditorViewModel : ObservableObject
     [ObservableProperty] private string? _contentText;
     /// <summary>Filesystem path of the item's main body (PDF/media/HTML), for opening the file.</summary>
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsPdf))]
     [NotifyPropertyChangedFor(nameof(HasArticleDoc))]
     [NotifyPropertyChangedFor(nameof(HasLinkSnapshot))]
     [NotifyPropertyChangedFor(nameof(OriginalFileName))]
@@ -213,6 +214,7 @@ public partial class ItemEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(ShowUrl));
         OnPropertyChanged(nameof(ShowSite));
         OnPropertyChanged(nameof(ShowPlainContent));
+        OnPropertyChanged(nameof(MergesNotesIntoContent));
     }
 
     /// <summary>Only fields with metadata worth showing are displayed; others stay hidden.</summary>

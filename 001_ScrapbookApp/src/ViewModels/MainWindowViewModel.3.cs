@@ -121,7 +121,8 @@ public partial class MainWindowViewModel
             var absPath = Path.Combine(_libraryRoot, relPath);
 
             // Fetching, writing and extracting run off the UI thread; the results are applied to
-            // the editor only after the await returns.
+            // the editor only after the await returns, and only if it is still the one open.
+            var editor = Editor;
             var captured = await Task.Run(async () =>
             {
                 var html = await LinkCapture.FetchAsync(url!);
@@ -129,6 +130,7 @@ public partial class MainWindowViewModel
                 await File.WriteAllTextAsync(absPath, html);
                 return LinkCapture.Extract(html, url!);
             });
+            if (!ReferenceEquals(Editor, editor)) return;
 
             Editor.Type = ItemType.Link;
             // Stored paths always use forward slashes and are converted back to the platform
@@ -185,6 +187,7 @@ public partial class MainWindowViewModel
             var relPath = Editor.FilePath;
             var absPath = Path.Combine(_libraryRoot, relPath.Replace('/', Path.DirectorySeparatorChar));
 
+            var editor = Editor;
             var captured = await Task.Run(async () =>
             {
                 var html = await LinkCapture.FetchAsync(url!);
@@ -194,6 +197,8 @@ public partial class MainWindowViewModel
                 await File.WriteAllTextAsync(absPath, html);
                 return LinkCapture.Extract(html, url!);
             });
+            // Another item opened meanwhile keeps its own text; only the page file was refreshed.
+            if (!ReferenceEquals(Editor, editor)) return;
 
             Editor.ContentText = HtmlRenderer.ToPlainText(captured.ReaderHtml);
             Editor.FileSizeText = DescribeFileSize(Editor.FilePath);
@@ -500,7 +505,7 @@ public partial class MainWindowViewModel
                     Path.Combine(outDir, fileName),
                     PrintHtml.Document(itemTitle, body, stylesheet),
                     System.Text.Encoding.UTF8);
-                index.Append("<li><a href=\"").Append(PrintHtml.Escape(fileName)).Append("\">")
+                index.Append("<li><a href=\"").Append(PrintHtml.Escape(Uri.EscapeDataString(fileName))).Append("\">")
                      .Append(PrintHtml.Escape(itemTitle)).Append("</a> <span class=\"meta\">")
                      .Append(PrintHtml.Escape(item.Type.ToString())).Append("</span></li>");
                 // This counts files written; an exception partway stops the loop and leaves the

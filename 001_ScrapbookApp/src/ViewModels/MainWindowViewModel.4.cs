@@ -412,7 +412,9 @@ public partial class MainWindowViewModel : ViewModelBase
         // The list is reloaded even when the delete failed, so the chips show what is really on
         // disk.
         LoadAttachmentsInto(Editor);
-        Status = "Attachment removed — Save to keep this item.";
+        Status = File.Exists(attachment.AbsolutePath)
+            ? "Couldn't remove that attachment."
+            : "Attachment removed — Save to keep this item.";
     }
 
     /// <summary>Fills an attachment item's chip list from its storage folder.</summary>

@@ -552,9 +552,9 @@ public partial class MainWindowViewModel : ViewModelBase
         try
         {
             foreach (var pdf in articles)
-                last = await ImportArchive(() => ImportPdfFileAsync(pdf, sectionId), "DropPdf");
+                last = await ImportArchive(() => ImportPdfFileAsync(pdf, sectionId), "DropPdf") ?? last;
             foreach (var doc in documents)
-                last = await ImportArchive(() => ImportDocumentFileAsync(doc, sectionId), "DropDocument");
+                last = await ImportArchive(() => ImportDocumentFileAsync(doc, sectionId), "DropDocument") ?? last;
             if (images.Count > 0)
                 last = await ImportArchive(() => AddImageCopyAsync(images, sectionId), "DropImages") ?? last;
             if (others.Count > 0)

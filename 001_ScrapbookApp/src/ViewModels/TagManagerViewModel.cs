@@ -125,6 +125,18 @@ public sealed partial class TagManagerViewModel : ViewModelBase
         }
     }
 
+    /// Rebuilds every tag's merge targets once a move has changed which tags sit under which.
+    private void RefreshMergeOptions()
+    {
+        var all = new List<TagNodeViewModel>();
+        void Add(IEnumerable<TagNodeViewModel> nodes)
+        {
+            foreach (var n in nodes) { all.Add(n); Add(n.Children); }
+        }
+        Add(TagTree);
+        foreach (var node in all) PopulateMergeOptions(node, all);
+    }
+
     private void Merge(TagNodeViewModel source, TagNodeViewModel target)
     {
         _repo.MergeTags(source.TagId, target.TagId);
@@ -203,6 +215,7 @@ public sealed partial class TagManagerViewModel : ViewModelBase
         _repo.UpdateTagParent(node.TagId, newParent.TagId);
         // The new parent's full child order is saved so the tag's position there matches the view.
         _repo.ReorderTags(newParent.Children.Select(t => t.TagId).ToList());
+        RefreshMergeOptions();
         Status = $"Grouped “{node.Name}” under “{newParent.Name}”.";
     }
 
@@ -225,6 +238,7 @@ public sealed partial class TagManagerViewModel : ViewModelBase
         grandSiblings.Insert(grandSiblings.IndexOf(parent) + 1, node);
         _repo.UpdateTagParent(node.TagId, node.ParentTagId);
         _repo.ReorderTags(grandSiblings.Select(t => t.TagId).ToList());
+        RefreshMergeOptions();
         Status = $"Ungrouped “{node.Name}”.";
     }
 

@@ -156,7 +156,7 @@ public sealed class SectionNodeViewModel : TreeNodeViewModel
     /// <summary>The parent section's id, or <c>null</c> for a top-level section.</summary>
     public int? ParentSectionId { get; set; }
 
-    /// <summary>The number of ancestor sections plus one (a top-level section has depth 1).</summary>
+    /// <summary>The tree level under collection (1) and notebook (2): a top-level section has depth 3, a sub-section 4.</summary>
     public int Depth { get; set; }
 
     /// <summary>True when another level of sub-sections is allowed under this one.</summary>
