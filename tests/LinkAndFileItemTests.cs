@@ -84,7 +84,7 @@ public sealed class LinkAndFileItemTests : IDisposable
         Click(window, Button(window, "Capture"));
         var creeds = vm.Libraries.Single(l => l.IsActive).Notebooks[0].Sections[0].Nodes.OfType<ItemNodeViewModel>()
             .Single(n => n.Item.Title == "The shape of early creeds");
-        Click(window, window.GetVisualDescendants().OfType<TreeViewItem>().First(t => t.DataContext == creeds));
+        Click(window, Row(window, creeds));
         reply.SetResult();
         var pages = Path.Combine(_c.Entry.StorageFolder, "files", "link");
         await Until(() => Directory.GetFiles(pages, "page.html", SearchOption.AllDirectories).Count(f => File.ReadAllText(f).Contains("erupted")) == 2);
