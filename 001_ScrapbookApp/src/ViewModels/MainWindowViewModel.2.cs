@@ -250,11 +250,14 @@ public partial class MainWindowViewModel : ViewModelBase
         Status = "Saved results deleted.";
     }
 
+    [RelayCommand]
     private void MoveSavedSetUp(SavedSet? s) => MoveSaved(SavedSets, s, -1, x => x.Id, ids => _repo!.ReorderSavedSets(ids));
 
+    [RelayCommand]
     private void MoveSavedSetDown(SavedSet? s) => MoveSaved(SavedSets, s, +1, x => x.Id, ids => _repo!.ReorderSavedSets(ids));
 
     /// <summary>Add the highlighted result-list item to a saved set (the set list's ＋ buttons and context menu).</summary>
+    [RelayCommand]
     private void AddItemToSet(SavedSet? set)
     {
         if (set is null || _repo is null) return;
@@ -269,6 +272,7 @@ public partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>Take the highlighted item out of the set currently being viewed (and refresh that view).</summary>
+    [RelayCommand]
     private void RemoveFromOpenSet(Item? item)
     {
         if (item is null || _repo is null || _openSetId is null) return;
@@ -296,6 +300,7 @@ public partial class MainWindowViewModel : ViewModelBase
         persist(list.Select(idOf).ToList());
     }
 
+    [RelayCommand(CanExecute = nameof(CanAddNew))]
     private void NewItem()
     {
         // The pattern also binds secId, which is non-null here because CanAddNew requires
@@ -316,6 +321,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     private bool CanAddNew() => IsSectionSelected && SelectedSectionId.HasValue;
 
+    [RelayCommand]
     private async Task OpenTemplateGallery()
     {
         if (_fileDialog is null || _repo is null || _libraryRoot is null) return;
@@ -327,6 +333,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// "empty pane"). The item's changes are persisted before we return to the corpus list so the
     /// reopen shows what was just saved.
     /// </summary>
+    [RelayCommand(CanExecute = nameof(CanSave))]
     private void SaveItem()
     {
         if (_repo is null || Editor is null) return;
@@ -385,6 +392,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// item behaves exactly like one linked to an existing file (in-place open, etc.). Stores a path
     /// that is <em>relative</em> to the library root.
     /// </summary>
+    [RelayCommand(CanExecute = nameof(CanAttachPdf))]
     private async Task AttachPdf()
     {
         if (_repo is null || _pdf is null || _fileDialog is null || _libraryRoot is null || Editor is null) return;
@@ -457,6 +465,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// coordinates may no longer line up with what they mark, so this asks first and mentions any count.
     /// Only the PDF is touched — notes, tags and the item itself are kept.
     /// </summary>
+    [RelayCommand(CanExecute = nameof(CanRefreshPdf))]
     private async Task RefreshPdf()
     {
         if (_repo is null || _pdf is null || _fileDialog is null || _libraryRoot is null
@@ -534,6 +543,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// version, and keeps the original file for open-in-place. The body is stored as plain text for
     /// search; the rendered controls live only in the editor.
     /// </summary>
+    [RelayCommand(CanExecute = nameof(CanAttachDocument))]
     private async Task AttachDocument()
     {
         if (_repo is null || _fileDialog is null || _libraryRoot is null || Editor is null) return;
@@ -577,6 +587,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
     private bool CanAttachDocument() => Editor is not null && _fileDialog is not null && _libraryRoot is not null;
 
+    [RelayCommand]
     private void OpenArticleExternally()
     {
         if (_fileDialog is null || _libraryRoot is null || Editor is null ||
@@ -622,6 +633,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// converted up front beyond what that path already does, so the original survives byte-for-byte;
     /// the file sits alongside the title/notes and gets saved like every other attachment type.
     /// </summary>
+    [RelayCommand(CanExecute = nameof(CanPasteClipping))]
     private async Task PasteClipping()
     {
         if (_repo is null || _fileDialog is null || _libraryRoot is null || Editor is null) return;

@@ -83,6 +83,7 @@ public partial class MainWindowViewModel
     /// <see cref="LinkCapture"/>. Doesn't save the editor, so the result can be
     /// reviewed or undone before committing.
     /// </summary>
+    [RelayCommand(CanExecute = nameof(CanCaptureLink))]
     private async Task CaptureLink()
     {
         if (_repo == null || _libraryRoot == null || Editor == null) return;
@@ -167,6 +168,7 @@ public partial class MainWindowViewModel
     /// in place. Unlike <see cref="CaptureLink"/>, this only works on an existing
     /// item and persists immediately rather than waiting for a Save.
     /// </summary>
+    [RelayCommand(CanExecute = nameof(CanRefreshLink))]
     private async Task RefreshLink()
     {
         if (_repo == null || _libraryRoot == null || Editor == null) return;
@@ -225,6 +227,7 @@ public partial class MainWindowViewModel
     /// Opens this link's remote URL in the system default browser, via
     /// <see cref="IFileDialogService.OpenUrlExternally"/>.
     /// </summary>
+    [RelayCommand]
     private void OpenLinkExternally()
     {
         if (_fileDialog == null || Editor == null || string.IsNullOrWhiteSpace(Editor.SourceUrl)) return;
@@ -352,6 +355,7 @@ public partial class MainWindowViewModel
     /// it looks in the app. The copy is rebuilt from the stored content and written to a temp
     /// file, so no location or filename is ever asked for.
     /// </summary>
+    [RelayCommand]
     private async Task Print()
     {
         if (Editor == null) return;
@@ -406,6 +410,7 @@ public partial class MainWindowViewModel
     /// using the same body builder as print (<see cref="BuildItemBodyAsync"/>). The save
     /// dialog suggests a name built from the item title.
     /// </summary>
+    [RelayCommand]
     private async Task ExportItem()
     {
         if (Editor == null || _fileDialog == null) return;

@@ -203,6 +203,7 @@ public partial class MainWindowViewModel : ViewModelBase
         Status = "Note deleted.";
     }
 
+    [RelayCommand(CanExecute = nameof(CanAddImages))]
     private async Task AddImages()
     {
         if (_repo is null || _fileDialog is null || _libraryRoot is null || Editor is null) return;
@@ -296,6 +297,7 @@ public partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>Opens one image in the in-app viewer.</summary>
+    [RelayCommand]
     private async Task OpenImage(string absolutePath)
     {
         if (_fileDialog is null || string.IsNullOrWhiteSpace(absolutePath)) return;
@@ -325,6 +327,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
     /// <summary>Copies any number of user-chosen files into the item's attachment folder,
     /// prompting for a name for each one.</summary>
+    [RelayCommand(CanExecute = nameof(CanAddAttachments))]
     private async Task AddAttachments()
     {
         if (_fileDialog is null || _libraryRoot is null || Editor is null) return;
@@ -384,12 +387,14 @@ public partial class MainWindowViewModel : ViewModelBase
     private bool CanAddAttachments() =>
         Editor is not null && _fileDialog is not null && _libraryRoot is not null;
 
+    [RelayCommand]
     private void OpenAttachment(string absolutePath)
     {
         if (_fileDialog is null || string.IsNullOrWhiteSpace(absolutePath)) return;
         _fileDialog.OpenExternally(absolutePath);
     }
 
+    [RelayCommand]
     private void RemoveAttachment(AttachmentFileViewModel? attachment)
     {
         if (Editor is null || attachment is null) return;
@@ -596,6 +601,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     private int NextZOrder() => Editor.Cards.Count == 0 ? 0 : Editor.Cards.Max(c => c.ZIndex) + 1;
 
+    [RelayCommand(CanExecute = nameof(CanEditPage))]
     private void AddTextCard()
     {
         ScrapbookCardViewModel vm = AddCard(CardKind.Text, text: "New note", url: null, relImagePath: null);
@@ -603,6 +609,7 @@ public partial class MainWindowViewModel : ViewModelBase
         Status = "Text card added — type Markdown, then click ✓ to render.";
     }
 
+    [RelayCommand(CanExecute = nameof(CanEditPage))]
     private async Task AddImageCard()
     {
         if (_fileDialog is null || _libraryRoot is null || Editor is null) return;
@@ -652,6 +659,7 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
+    [RelayCommand(CanExecute = nameof(CanEditPage))]
     private void AddLinkCard()
     {
         ScrapbookCardViewModel vm = AddCard(CardKind.Link, text: "New link", url: "https://", relImagePath: null);
@@ -735,6 +743,7 @@ public partial class MainWindowViewModel : ViewModelBase
         _repo.UpdateItemNotesHeight(Editor.ItemId, Editor.NotesHeight);
     }
 
+    [RelayCommand(CanExecute = nameof(CanAddNew))]
     private async Task NewFormFromTemplate()
     {
         if (_fileDialog is null || _repo is null || _libraryRoot is null) return;

@@ -336,6 +336,7 @@ public partial class MainWindowViewModel : ViewModelBase
         return i == 0 ? $"{bytes} bytes" : $"{size:0.#} {units[i]}";
     }
 
+    [RelayCommand(CanExecute = nameof(CanDelete))]
     private void DeleteItem()
     {
         if (_repo is null || Editor is null || Editor.IsNew) return;
@@ -364,6 +365,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// open editor's, asks first, and closes the editor/viewer only if it happens
     /// to be the item being shown.
     /// </summary>
+    [RelayCommand]
     private async Task DeleteItemNode(ItemNodeViewModel? node)
     {
         if (_repo is null || _fileDialog is null || node is null) return;
@@ -396,6 +398,7 @@ public partial class MainWindowViewModel : ViewModelBase
         Status = "Item deleted.";
     }
 
+    [RelayCommand]
     private void CancelEdit()
     {
         Editor = null;
@@ -515,6 +518,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     public LibraryNodeViewModel? ActiveCollection => Libraries.FirstOrDefault(l => l.IsActive);
 
+    [RelayCommand]
     private void AddNotebook(LibraryNodeViewModel? library)
     {
         library ??= ActiveCollection;
@@ -531,6 +535,7 @@ public partial class MainWindowViewModel : ViewModelBase
         Status = "Book added — type a name and press Enter.";
     }
 
+    [RelayCommand]
     private void AddSection(NotebookNodeViewModel? notebook)
     {
         if (_repo is null || notebook is null) return;
@@ -545,6 +550,7 @@ public partial class MainWindowViewModel : ViewModelBase
         Status = "Section added — type a name and press Enter.";
     }
 
+    [RelayCommand]
     private void AddSubSection(SectionNodeViewModel? section)
     {
         // CanHaveSubSection decides how deep nesting may go; this command only follows it.
@@ -563,6 +569,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// Starts a brand-new item directly inside <paramref name="section"/> — opens a
     /// blank item editor pre-seeded with that section.
     /// </summary>
+    [RelayCommand]
     private void AddItemToSection(SectionNodeViewModel? section)
     {
         if (section is null) return;
@@ -575,12 +582,14 @@ public partial class MainWindowViewModel : ViewModelBase
         Status = "New item — fill in the details and Save.";
     }
 
+    [RelayCommand]
     private void BeginRename(TreeNodeViewModel? node)
     {
         if (node is null or LibraryNodeViewModel) return;   // the Libraries pseudo-node isn't renamable
         node.IsEditing = true;
     }
 
+    [RelayCommand]
     private void CommitRename(TreeNodeViewModel? node)
     {
         if (node is null || !node.IsEditing) return;
@@ -604,11 +613,13 @@ public partial class MainWindowViewModel : ViewModelBase
         Status = "Renamed.";
     }
 
+    [RelayCommand]
     private void CancelRename(TreeNodeViewModel? node)
     {
         if (node is not null) node.IsEditing = false;
     }
 
+    [RelayCommand]
     private async Task DeleteNode(TreeNodeViewModel? node)
     {
         if (node is null) return;
@@ -668,10 +679,13 @@ public partial class MainWindowViewModel : ViewModelBase
         Status = "Deleted.";
     }
 
+    [RelayCommand]
     private void MoveUp(TreeNodeViewModel? node) => MoveNode(node, -1);
 
+    [RelayCommand]
     private void MoveDown(TreeNodeViewModel? node) => MoveNode(node, +1);
 
+    [RelayCommand]
     private void PromoteSection(SectionNodeViewModel? section)
     {
         if (_repo is null || section is null || !section.CanPromote) return;
@@ -694,6 +708,7 @@ public partial class MainWindowViewModel : ViewModelBase
         Status = $"“{section.Name}” promoted to a section.";
     }
 
+    [RelayCommand]
     private void DemoteSection(SectionNodeViewModel? section)
     {
         if (_repo is null || section is null || !section.CanDemote) return;

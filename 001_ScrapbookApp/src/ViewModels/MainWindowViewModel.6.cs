@@ -256,6 +256,7 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
+    [RelayCommand]
     private async Task CreateCollection()
     {
         if (_fileDialog is null || _appSettings is null)
@@ -299,6 +300,7 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
+    [RelayCommand]
     private async Task AddExistingCollection()
     {
         if (_fileDialog is null || _appSettings is null)
@@ -368,12 +370,14 @@ public partial class MainWindowViewModel : ViewModelBase
         SwitchCollection(entry.Id);
     }
 
+    [RelayCommand]
     private void BeginRenameCollection(LibraryNodeViewModel node)
     {
         if (node is not null)
             node.IsEditing = true;
     }
 
+    [RelayCommand]
     private void CommitRenameCollection(LibraryNodeViewModel node)
     {
         // The IsEditing check makes a second commit, or one after a cancel, do nothing.
@@ -394,6 +398,7 @@ public partial class MainWindowViewModel : ViewModelBase
         Status = "Collection renamed.";
     }
 
+    [RelayCommand]
     private void CancelRenameCollection(LibraryNodeViewModel node)
     {
         if (node is not null)
@@ -413,6 +418,7 @@ public partial class MainWindowViewModel : ViewModelBase
         node.Color = color;
     }
 
+    [RelayCommand]
     private async Task RemoveCollection(LibraryNodeViewModel node)
     {
         if (_fileDialog is null || _appSettings is null || node is null)
