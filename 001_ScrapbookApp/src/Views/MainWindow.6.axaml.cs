@@ -15,9 +15,9 @@ namespace Scrapbook.App.Views;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_5
+    private partial class TreeEntries
     {
-        public static object Build_6(System.IServiceProvider serviceProvider)
+        public static Control BuildNotebookEntry()
         {
             var border = new Border();
             border.Bind(Border.BackgroundProperty, new Binding("Background"));
@@ -31,8 +31,8 @@ public partial class MainWindow : Window
             {
                 var menuItem = new MenuItem { Header = header };
                 menuItem.Bind(MenuItem.CommandProperty, new Binding(commandPath));
-                // An empty binding passes the section itself, so the owner's command knows which
-                // section to act on.
+                // An empty binding passes the notebook itself, so the owner's command knows which
+                // notebook to act on.
                 menuItem.Bind(MenuItem.CommandParameterProperty, new Binding());
                 return menuItem;
             }
@@ -44,8 +44,8 @@ public partial class MainWindow : Window
 
             var colourItem = new MenuItem { Header = "Colour" };
             colourItem.Bind(ItemsControl.ItemsSourceProperty, new Binding("ColourOptions"));
-            // Each colour choice gets its own entry built by Build_9.
-            colourItem.ItemTemplate = new FuncDataTemplate<ColourChoiceViewModel>((_, _) => (Control)Build_9(serviceProvider));
+            // Each colour choice gets its own entry built by BuildColourChoice.
+            colourItem.ItemTemplate = new FuncDataTemplate<ColourChoiceViewModel>((_, _) => BuildColourChoice());
             contextMenu.Items.Add(colourItem);
 
             contextMenu.Items.Add(new Separator());
@@ -77,7 +77,7 @@ public partial class MainWindow : Window
             {
                 var keyBinding = new KeyBinding { Gesture = KeyGesture.Parse(gesture) };
                 // KeyBinding has no DataContext of its own, so both the command and its parameter
-                // are read through the text box's DataContext, which is the section.
+                // are read through the text box's DataContext, which is the notebook.
                 keyBinding.Bind(KeyBinding.CommandProperty, new Binding("DataContext." + commandPath) { Source = nameBox });
                 keyBinding.Bind(KeyBinding.CommandParameterProperty, new Binding("DataContext") { Source = nameBox });
                 return keyBinding;

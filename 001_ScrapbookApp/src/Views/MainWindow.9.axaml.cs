@@ -1,89 +1,90 @@
-using System;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Media.Immutable;
 
 namespace Scrapbook.App.Views;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_5 {
+    private partial class TreeEntries {
         /// <summary>
         /// Each call builds a fresh control tree, so every item gets its own controls.
         /// </summary>
-        public static object Build_9(IServiceProvider? param) {
+        public static Control BuildColourChoice() {
             Button button = new Button();
-            button.Background = (IBrush)new Avalonia.Media.Immutable.ImmutableSolidColorBrush(16777215U);
-            button.BorderThickness = new Avalonia.Thickness(0, 0, 0, 0);
-            button.Padding = new Avalonia.Thickness(2, 2, 2, 2);
+            button.Background = new ImmutableSolidColorBrush(0x00FFFFFFu);
+            button.BorderThickness = new Thickness(0, 0, 0, 0);
+            button.Padding = new Thickness(2, 2, 2, 2);
             // The button stretches across the full width while its content stays left-aligned, so
             // the whole row is clickable.
-            button.HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Stretch;
-            button.HorizontalContentAlignment = global::Avalonia.Layout.HorizontalAlignment.Left;
-            button.Bind(global::Avalonia.Controls.Button.CommandProperty, new Binding("ApplyCommand"));
+            button.HorizontalAlignment = HorizontalAlignment.Stretch;
+            button.HorizontalContentAlignment = HorizontalAlignment.Left;
+            button.Bind(Button.CommandProperty, new Binding("ApplyCommand"));
             StackPanel stackPanel = new StackPanel();
-            stackPanel.Orientation = global::Avalonia.Layout.Orientation.Horizontal;
+            stackPanel.Orientation = Orientation.Horizontal;
             stackPanel.Spacing = 6;
-            ((global::Avalonia.Controls.ContentControl)button).Content = (object)stackPanel;
-            stackPanel.Children.Add((global::Avalonia.Controls.Control)new Border()
+            button.Content = stackPanel;
+            stackPanel.Children.Add(new Border()
             {
                 Width = 14.0,
                 Height = 14.0,
-                CornerRadius = new global::Avalonia.CornerRadius(3.0, 3.0, 3.0, 3.0),
+                CornerRadius = new CornerRadius(3.0, 3.0, 3.0, 3.0),
                 [!Border.BackgroundProperty] = new Binding("Brush"),
-                BorderBrush = (IBrush)new Avalonia.Media.Immutable.ImmutableSolidColorBrush(1426063360U),
-                BorderThickness = new global::Avalonia.Thickness(1.0, 1.0, 1.0, 1.0)
+                BorderBrush = new ImmutableSolidColorBrush(0x55000000u),
+                BorderThickness = new Thickness(1.0, 1.0, 1.0, 1.0)
             });
-            stackPanel.Children.Add((global::Avalonia.Controls.Control)new TextBlock()
+            stackPanel.Children.Add(new TextBlock()
             {
                 Text = "None",
-                [!global::Avalonia.Visual.IsVisibleProperty] = new Binding("IsClear"),
-                VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center
+                [!Visual.IsVisibleProperty] = new Binding("IsClear"),
+                VerticalAlignment = VerticalAlignment.Center
             });
-            stackPanel.Children.Add((global::Avalonia.Controls.Control)new TextBlock()
+            stackPanel.Children.Add(new TextBlock()
             {
                 [!TextBlock.TextProperty] = new Binding("Color"),
-                [!global::Avalonia.Visual.IsVisibleProperty] = new Binding("!IsClear"),
-                VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center
+                [!Visual.IsVisibleProperty] = new Binding("!IsClear"),
+                VerticalAlignment = VerticalAlignment.Center
             });
-            return (object)button;
+            return button;
         }
-        public static object Build_10(IServiceProvider? param) {
+        public static Control BuildItemEntry() {
             Grid grid = new Grid();
             ColumnDefinitions columnDefinitions = new ColumnDefinitions();
             columnDefinitions.Capacity = 2;
-            columnDefinitions.Add(new ColumnDefinition(0.0, global::Avalonia.Controls.GridUnitType.Auto));
+            columnDefinitions.Add(new ColumnDefinition(0.0, GridUnitType.Auto));
             // The icon column sizes to its content and the star column takes the remaining width,
             // which gives the wrapping body text a bounded width.
-            columnDefinitions.Add(new ColumnDefinition(1.0, global::Avalonia.Controls.GridUnitType.Star));
+            columnDefinitions.Add(new ColumnDefinition(1.0, GridUnitType.Star));
             grid.ColumnDefinitions = columnDefinitions;
             ContextMenu contextMenu = new ContextMenu();
-            contextMenu.Items.Add((object)new MenuItem()
+            contextMenu.Items.Add(new MenuItem()
             {
-                Header = (object)"Delete",
+                Header = "Delete",
                 [!MenuItem.CommandProperty] = new Binding("Owner.DeleteItemNodeCommand"),
                 [!MenuItem.CommandParameterProperty] = new Binding()
             });
-            ((global::Avalonia.Controls.Control)grid).ContextMenu = contextMenu;
+            grid.ContextMenu = contextMenu;
             TextBlock iconText = new TextBlock()
             {
                 [!TextBlock.TextProperty] = new Binding("Glyph"),
                 FontSize = 13.0,
-                VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Top,
-                Margin = new global::Avalonia.Thickness(0.0, 0.0, 5.0, 0.0),
+                VerticalAlignment = VerticalAlignment.Top,
+                Margin = new Thickness(0.0, 0.0, 5.0, 0.0),
                 FontFamily = new FontFamily("Segoe UI Emoji"),
             };
             Grid.SetColumn(iconText, 0);
-            grid.Children.Add((global::Avalonia.Controls.Control)iconText);
+            grid.Children.Add(iconText);
             TextBlock bodyText = new TextBlock()
             {
                 [!TextBlock.TextProperty] = new Binding("Name"),
-                TextWrapping = global::Avalonia.Media.TextWrapping.Wrap
+                TextWrapping = TextWrapping.Wrap
             };
             Grid.SetColumn(bodyText, 1);
-            grid.Children.Add((global::Avalonia.Controls.Control)bodyText);
-            return (object)grid;
+            grid.Children.Add(bodyText);
+            return grid;
         }
     }
 }

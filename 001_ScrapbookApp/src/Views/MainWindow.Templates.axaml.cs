@@ -17,9 +17,9 @@ public partial class MainWindow : Window
     private void AttachTemplates()
     {
         LibraryTree.DataTemplates.Add(new FuncTreeDataTemplate<LibraryNodeViewModel>((_, _) => BuildCollectionEntry(), n => n.Notebooks));
-        LibraryTree.DataTemplates.Add(new FuncTreeDataTemplate<NotebookNodeViewModel>((_, _) => (Control)XamlClosure_5.Build_6(null!), n => n.Sections));
+        LibraryTree.DataTemplates.Add(new FuncTreeDataTemplate<NotebookNodeViewModel>((_, _) => TreeEntries.BuildNotebookEntry(), n => n.Sections));
         LibraryTree.DataTemplates.Add(new FuncTreeDataTemplate<SectionNodeViewModel>((_, _) => BuildSectionHeader(), n => n.Nodes));
-        LibraryTree.DataTemplates.Add(new FuncDataTemplate<ItemNodeViewModel>((_, _) => (Control)XamlClosure_5.Build_10(null)));
+        LibraryTree.DataTemplates.Add(new FuncDataTemplate<ItemNodeViewModel>((_, _) => TreeEntries.BuildItemEntry()));
         // A tree item marks the press handled when it selects, so the drag handlers ask for handled
         // events too.
         LibraryTree.AddHandler(PointerPressedEvent, OnTreePointerPressed, RoutingStrategies.Bubble, true);
