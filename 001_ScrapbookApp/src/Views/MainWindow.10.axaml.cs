@@ -62,23 +62,23 @@ public partial class MainWindow : Window
         stackPanel.Children.Add(resultTitle);
         resultTitle.Bind(TextBlock.TextProperty, new Binding("Title"));
 
-        var lensRow = new StackPanel
+        var metaRow = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             Spacing = 6,
             Opacity = 0.7
         };
-        stackPanel.Children.Add(lensRow);
+        stackPanel.Children.Add(metaRow);
 
-        var resultMeta = new TextBlock();
-        lensRow.Children.Add(resultMeta);
-        resultMeta.Bind(TextBlock.TextProperty, new Binding("Type"));
+        var typeText = new TextBlock();
+        metaRow.Children.Add(typeText);
+        typeText.Bind(TextBlock.TextProperty, new Binding("Type"));
 
-        lensRow.Children.Add(new TextBlock { Text = "•" });
+        metaRow.Children.Add(new TextBlock { Text = "•" });
 
-        var lensInfo = new TextBlock();
-        lensRow.Children.Add(lensInfo);
-        lensInfo.Bind(TextBlock.TextProperty, new Binding("Site"));
+        var siteText = new TextBlock();
+        metaRow.Children.Add(siteText);
+        siteText.Bind(TextBlock.TextProperty, new Binding("Site"));
 
         return root;
     }
