@@ -85,10 +85,10 @@ public static class SampleData
 
         // Both sections of this notebook are top-level, so PDFs at Position 1 sorts after Ideas at
         // 0.
-        int library2 = repo.AddSection(new Section { NotebookId = ideas, Name = "PDFs", Position = 1 });
+        int pdfs = repo.AddSection(new Section { NotebookId = ideas, Name = "PDFs", Position = 1 });
         Add(repo, new Item
         {
-            SectionId = library2,
+            SectionId = pdfs,
             Type = ItemType.Pdf,
             Status = ItemStatus.Useful,
             Title = "SQLite FTS5 reference (saved)",
