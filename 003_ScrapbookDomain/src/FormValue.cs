@@ -1,7 +1,7 @@
 namespace Scrapbook.Domain;
 
 /// <summary>
-/// The user-entered answer to one <see cref="FormElement"/> on a specific <see cref="Item"/>. This is
+/// The user-entered answer to one <see cref="FormTemplateElement"/> on a specific <see cref="Item"/>. This is
 /// the whole point of a form — the template is stable, and this row holds what went in it. A checkbox
 /// is the one value type that isn't text: it answers with <see cref="Bool"/>, never with a string.
 /// </summary>
