@@ -24,7 +24,7 @@ public sealed partial class CollectionDialogViewModel : ViewModelBase
 
     public CollectionDialogViewModel(
         CollectionDialogMode mode,
-        System.Collections.Generic.IReadOnlyList<AvailableCollection>? available = null)
+        IReadOnlyList<AvailableCollection>? available = null)
     {
         Mode = mode;
 
@@ -33,9 +33,7 @@ public sealed partial class CollectionDialogViewModel : ViewModelBase
         ColourOptions.Add(new ColourChoiceViewModel(null, () => Color = null));
         foreach (var hex in Palette)
         {
-            // Copy the loop variable so each swatch's lambda holds its own hex value.
-            var colour = hex;
-            ColourOptions.Add(new ColourChoiceViewModel(colour, () => Color = colour));
+            ColourOptions.Add(new ColourChoiceViewModel(hex, () => Color = hex));
         }
 
         if (available is not null)

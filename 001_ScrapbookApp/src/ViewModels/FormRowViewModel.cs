@@ -4,7 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace Scrapbook.App.ViewModels;
 
-/// <summary>One row of side-by-side fields in a <see cref="FormCardViewModel"/>.</summary>
+/// <summary>One row of side-by-side fields in a repeatable <see cref="FormFieldViewModel"/>.</summary>
 public partial class FormRowViewModel : ObservableObject
 {
     private readonly Action<FormRowViewModel> _onRemove;
@@ -23,7 +23,7 @@ public partial class FormRowViewModel : ObservableObject
 
     /// <summary>
     /// Generates RemoveCommand; the row does not detach itself, it hands itself to the owner's
-    /// callback so the card decides how removal happens.
+    /// callback so the owner decides how removal happens.
     /// </summary>
     [RelayCommand]
     private void Remove() => _onRemove(this);

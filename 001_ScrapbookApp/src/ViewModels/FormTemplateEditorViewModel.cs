@@ -10,7 +10,7 @@ namespace Scrapbook.App.ViewModels;
 /// Edits a form template's header plus its absolute-positioned elements.
 /// Document-wide actions (add element, add row field, save header) live
 /// here; per-element work lives in FormTemplateElementViewModel or in
-/// FormsViewModel, which holds this view-model in edit mode.
+/// FormTemplateEditorWindow, which hosts this view-model.
 /// </summary>
 public partial class FormTemplateEditorViewModel : ObservableObject
 {
@@ -133,8 +133,7 @@ public partial class FormTemplateEditorViewModel : ObservableObject
         PageColourOptions.Add(new ColourChoiceViewModel(null, () => SetPageColour(null)));
         foreach (var color in Palette)
         {
-            var c = color;
-            PageColourOptions.Add(new ColourChoiceViewModel(c, () => SetPageColour(c)));
+            PageColourOptions.Add(new ColourChoiceViewModel(color, () => SetPageColour(color)));
         }
     }
 
@@ -145,8 +144,7 @@ public partial class FormTemplateEditorViewModel : ObservableObject
         vm.ColourOptions.Add(new ColourChoiceViewModel(null, () => vm.ApplyColour(null)));
         foreach (var color in Palette)
         {
-            var c = color;
-            vm.ColourOptions.Add(new ColourChoiceViewModel(c, () => vm.ApplyColour(c)));
+            vm.ColourOptions.Add(new ColourChoiceViewModel(color, () => vm.ApplyColour(color)));
         }
     }
 

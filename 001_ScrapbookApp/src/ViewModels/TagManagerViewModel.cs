@@ -90,9 +90,7 @@ public sealed partial class TagManagerViewModel : ViewModelBase
         node.ColourOptions.Add(new ColourChoiceViewModel(null, () => SetColour(node, null)));
         foreach (var hex in TagPalette)
         {
-            // Copies the loop variable so each swatch's closure keeps its own colour.
-            var hx = hex;
-            node.ColourOptions.Add(new ColourChoiceViewModel(hx, () => SetColour(node, hx)));
+            node.ColourOptions.Add(new ColourChoiceViewModel(hex, () => SetColour(node, hex)));
         }
     }
 
@@ -120,8 +118,7 @@ public sealed partial class TagManagerViewModel : ViewModelBase
         foreach (var target in all.Where(t => !excluded.Contains(t.TagId))
                      .OrderBy(t => t.Name, StringComparer.OrdinalIgnoreCase))
         {
-            var t = target;
-            node.MergeOptions.Add(new TagMergeOptionViewModel(t.Name, () => Merge(node, t)));
+            node.MergeOptions.Add(new TagMergeOptionViewModel(target.Name, () => Merge(node, target)));
         }
     }
 
