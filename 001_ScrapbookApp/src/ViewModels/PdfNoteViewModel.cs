@@ -14,8 +14,8 @@ namespace Scrapbook.App.ViewModels;
 /// </summary>
 public partial class PdfNoteViewModel : ObservableObject
 {
-    private readonly System.Action<PdfNoteViewModel> _onChanged;
-    private readonly System.Action _onDelete;
+    private readonly Action<PdfNoteViewModel> _onChanged;
+    private readonly Action _onDelete;
     private readonly Avalonia.Threading.DispatcherTimer _debounce;
 
     [ObservableProperty] private double _pixelX;
@@ -29,7 +29,7 @@ public partial class PdfNoteViewModel : ObservableObject
     public string Color => _color;
 
     public PdfNoteViewModel(PdfAnnotation a, double pageWidthPx, double pageHeightPx,
-        System.Action<PdfNoteViewModel> onChanged, System.Action onDelete)
+        Action<PdfNoteViewModel> onChanged, Action onDelete)
     {
         AnnotationId = a.Id;
         PageIndex = a.PageIndex;

@@ -35,7 +35,7 @@ public partial class ScrapbookCardViewModel : ObservableObject
     /// </summary>
     private static readonly TimeSpan HitDuration = TimeSpan.FromSeconds(3.5);
 
-    private Avalonia.Threading.DispatcherTimer? _hitTimer;
+    private DispatcherTimer? _hitTimer;
     private readonly Action<ScrapbookCardViewModel> _onChanged;
     private readonly Action<ScrapbookCardViewModel> _onDelete;
     private readonly Action<string> _onOpenUrl;

@@ -70,7 +70,7 @@ public partial class FormTemplateGalleryWindow : Window
         else OnEdit(sender, new RoutedEventArgs());
     }
 
-    private async System.Threading.Tasks.Task OpenEditor(FormTemplate template)
+    private async Task OpenEditor(FormTemplate template)
     {
         var editor = new FormTemplateEditorWindow();
         editor.DataContext = new FormTemplateEditorViewModel(_repo!, _fileDialog, _libraryRoot, template);

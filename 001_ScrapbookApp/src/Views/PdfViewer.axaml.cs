@@ -268,7 +268,7 @@ public partial class PdfViewer : UserControl
                     block.Inlines!.Add(new LineBreak());
                 }
                 lastY = y;
-                var run = new Avalonia.Controls.Documents.Run(w.Text + " ");
+                var run = new Run(w.Text + " ");
                 if (shading.TryGetValue(i, out var brush))
                 {
                     run.Background = brush;
