@@ -88,7 +88,7 @@ public partial class MainWindow : Window
         return new PdfViewer();
     }
 
-    private static Control BuildNotesCanvas()
+    private static Panel BuildNotesCanvas()
     {
         return new Canvas();
     }
@@ -163,7 +163,7 @@ public partial class MainWindow : Window
         return root;
     }
 
-    private static Control BuildTwoColumnPanel()
+    private static Panel BuildTwoColumnPanel()
     {
         var grid = new UniformGrid();
         // Template priority lets a local value replace the two columns, while plain styles cannot.

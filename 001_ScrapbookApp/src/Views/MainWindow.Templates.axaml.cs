@@ -32,9 +32,9 @@ public partial class MainWindow : Window
         SavedSearchList.ItemTemplate = new FuncDataTemplate<SavedSearch>((_, _) => BuildSavedSearchItem());
         PdfViewerHost.ContentTemplate = new FuncDataTemplate<PdfViewerViewModel>((_, _) => BuildPdfViewer());
 
-        ImagesList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildTwoColumnPanel());
+        ImagesList.ItemsPanel = new FuncTemplate<Panel?>(BuildTwoColumnPanel);
         ImagesList.ItemTemplate = ImageThumbnailTemplate;
-        LinkNotesList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildNotesCanvas());
+        LinkNotesList.ItemsPanel = new FuncTemplate<Panel?>(BuildNotesCanvas);
         LinkNotesList.ItemTemplate = new FuncDataTemplate<LinkNoteViewModel>((_, _) => BuildLinkNote());
         CardsList.ItemsPanel = CanvasItemsPanel;
         CardsList.ItemTemplate = new FuncDataTemplate<ScrapbookCardViewModel>((_, _) => BuildCardView());
