@@ -127,7 +127,7 @@ public static class AppSettingsService
 
     /// <summary>The parent folder new collections are created under — falls back to the default Commonplace folder.</summary>
     public static string CommonplaceFolder(AppSettings settings) =>
-        string.IsNullOrWhiteSpace(settings.CommonplaceFolder) ? DefaultCommonplaceFolder : settings.CommonplaceFolder!;
+        string.IsNullOrWhiteSpace(settings.CommonplaceFolder) ? DefaultCommonplaceFolder : settings.CommonplaceFolder;
 
     /// <summary>
     /// Guarantees there is at least one <see cref="CollectionEntry"/> and a valid active id. A
@@ -235,8 +235,8 @@ public static class AppSettingsService
                 }
             }
 
-            string srcFiles = Path.Combine(legacyStorageFolder, "files");
-            string dstFiles = Path.Combine(target, "files");
+            string srcFiles = Path.Combine(legacyStorageFolder, FilesSubFolder);
+            string dstFiles = Path.Combine(target, FilesSubFolder);
             // An existing files folder at the target is never overwritten; the legacy one is then
             // left where it was.
             if (Directory.Exists(srcFiles) && !Directory.Exists(dstFiles))

@@ -330,7 +330,7 @@ namespace Scrapbook.App.Services
             string alt = GetInlineText(image);
             string url = image.Url ?? string.Empty;
 
-            var bitmap = new Image
+            var imageControl = new Image
             {
                 Stretch = Stretch.Uniform,
                 StretchDirection = StretchDirection.DownOnly,
@@ -349,8 +349,8 @@ namespace Scrapbook.App.Services
             {
                 if (File.Exists(path))
                 {
-                    bitmap.Source = new Bitmap(path);
-                    return bitmap;
+                    imageControl.Source = new Bitmap(path);
+                    return imageControl;
                 }
             }
             catch (Exception ex)
@@ -362,8 +362,8 @@ namespace Scrapbook.App.Services
             // quieter than an error per broken link.
             if (Uri.TryCreate(url, UriKind.Absolute, out Uri? uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
             {
-                _ = LoadRemoteAsync(bitmap, uri);
-                return bitmap;
+                _ = LoadRemoteAsync(imageControl, uri);
+                return imageControl;
             }
 
             // Neither a local file nor a fetchable URL: say so in place of the image.

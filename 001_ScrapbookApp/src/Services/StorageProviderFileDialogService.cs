@@ -505,10 +505,10 @@ public sealed class StorageProviderFileDialogService(TopLevel topLevel) : IFileD
                 Spacing = 16,
                 Children =
                 {
-                    new Avalonia.Controls.TextBlock { Text = message, TextWrapping = Avalonia.Media.TextWrapping.Wrap },
+                    new TextBlock { Text = message, TextWrapping = Avalonia.Media.TextWrapping.Wrap },
                     new StackPanel
                     {
-                        Orientation = Avalonia.Layout.Orientation.Horizontal,
+                        Orientation = Orientation.Horizontal,
                         HorizontalAlignment = HorizontalAlignment.Right,
                         Spacing = 8,
                         Children = { cancelButton, confirmButton },
@@ -565,11 +565,11 @@ public sealed class StorageProviderFileDialogService(TopLevel topLevel) : IFileD
                 Spacing = 12,
                 Children =
                 {
-                    new Avalonia.Controls.TextBlock { Text = prompt, TextWrapping = Avalonia.Media.TextWrapping.Wrap },
+                    new TextBlock { Text = prompt, TextWrapping = Avalonia.Media.TextWrapping.Wrap },
                     box,
                     new StackPanel
                     {
-                        Orientation = Avalonia.Layout.Orientation.Horizontal,
+                        Orientation = Orientation.Horizontal,
                         HorizontalAlignment = HorizontalAlignment.Right,
                         Spacing = 8,
                         Children = { cancelButton, okButton },
