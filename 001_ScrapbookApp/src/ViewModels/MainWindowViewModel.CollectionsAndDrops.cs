@@ -543,28 +543,28 @@ public partial class MainWindowViewModel : ViewModelBase
         Editor = null;
         PdfViewer = null;
 
-        var articles = _pdf is null
+        var pdfs = _pdf is null
             ? new List<string>()
             : files.Where(f => string.Equals(Path.GetExtension(f), ".pdf", StringComparison.OrdinalIgnoreCase)).ToList();
         var documents = files.Where(f => DropArticleExtensions.Contains(Path.GetExtension(f))).ToList();
         var images = files.Where(f => DropImageExtensions.Contains(Path.GetExtension(f))).ToList();
         // Each file falls into the first group that claims it. Whatever no group takes is imported
         // together as one attachment item.
-        var others = files.Except(articles).Except(documents).Except(images).ToList();
+        var others = files.Except(pdfs).Except(documents).Except(images).ToList();
         var created = 0;
         var failed = 0;
         Item? last = null;
         Status = $"Importing {files.Count} file(s)…";
         try
         {
-            foreach (var pdf in articles)
-                last = await ImportArchive(() => ImportPdfFileAsync(pdf, sectionId), "DropPdf") ?? last;
+            foreach (var pdf in pdfs)
+                last = await TryImport(() => ImportPdfFileAsync(pdf, sectionId), "DropPdf") ?? last;
             foreach (var doc in documents)
-                last = await ImportArchive(() => ImportDocumentFileAsync(doc, sectionId), "DropDocument") ?? last;
+                last = await TryImport(() => ImportDocumentFileAsync(doc, sectionId), "DropDocument") ?? last;
             if (images.Count > 0)
-                last = await ImportArchive(() => AddImageCopyAsync(images, sectionId), "DropImages") ?? last;
+                last = await TryImport(() => AddImageCopyAsync(images, sectionId), "DropImages") ?? last;
             if (others.Count > 0)
-                last = await ImportArchive(() => AddAttachmentCopyAsync(others, sectionId, attachmentImageView: false), "DropAttachments") ?? last;
+                last = await TryImport(() => AddAttachmentCopyAsync(others, sectionId, attachmentImageView: false), "DropAttachments") ?? last;
         }
         finally
         {
@@ -580,11 +580,11 @@ public partial class MainWindowViewModel : ViewModelBase
 
         // The created and failed counts are captured and updated here. A failure is logged and
         // counted so the other files still import.
-        async Task<Item?> ImportArchive(Func<Task<Item>> archive, string kind)
+        async Task<Item?> TryImport(Func<Task<Item>> import, string kind)
         {
             try
             {
-                var item = await archive();
+                var item = await import();
                 created++;
                 return item;
             }

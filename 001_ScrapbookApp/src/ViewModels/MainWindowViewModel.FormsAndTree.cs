@@ -144,7 +144,7 @@ public partial class MainWindowViewModel : ViewModelBase
             using var stream = File.OpenRead(path);
             // Decoding to width 1000 caps memory for large photos. A missing or undecodable file
             // yields null instead of an exception.
-            return Bitmap.DecodeToWidth(stream, 1000, Avalonia.Media.Imaging.BitmapInterpolationMode.HighQuality);
+            return Bitmap.DecodeToWidth(stream, 1000, BitmapInterpolationMode.HighQuality);
         }
         catch
         {
@@ -168,8 +168,8 @@ public partial class MainWindowViewModel : ViewModelBase
         var nextIndex = repeatable.Rows.Count == 0 ? 0 : repeatable.Rows.Max(r => r.RowIndex) + 1;
         // The new row is built from an empty lookup, so its fields start blank. Nothing is stored
         // until a field is persisted.
-        var children = new Dictionary<(int ElementId, int RowIndex), FormValue>();
-        repeatable.Rows.Add(BuildRow(repeatable, repeatable.ChildElements, nextIndex, children));
+        var noValues = new Dictionary<(int ElementId, int RowIndex), FormValue>();
+        repeatable.Rows.Add(BuildRow(repeatable, repeatable.ChildElements, nextIndex, noValues));
         Status = "Row added.";
     }
 

@@ -117,7 +117,7 @@ public partial class MainWindowViewModel
             Status = "Fetching page…";
             // Each capture gets a fresh GUID folder, so capturing the same URL twice never
             // overwrites an earlier item's page.
-            var relDir = Path.Combine("files", "link", System.Guid.NewGuid().ToString("N"));
+            var relDir = Path.Combine("files", "link", Guid.NewGuid().ToString("N"));
             var relPath = Path.Combine(relDir, "page.html");
             var absPath = Path.Combine(_libraryRoot, relPath);
 
@@ -277,22 +277,22 @@ public partial class MainWindowViewModel
     /// — only rows anchored to the block-numbered link view (<c>PageIndex = 0</c>,
     /// <c>StartWord</c> = block index, <c>EndWord</c> = char offset within it).
     /// </summary>
-    private System.Collections.Generic.IReadOnlyList<HtmlRenderer.LinkHighlight> LoadLinkHighlights(int itemId)
+    private IReadOnlyList<HtmlRenderer.LinkHighlight> LoadLinkHighlights(int itemId)
     {
         // Item id 0 means the item isn't saved yet, so there can be no annotations for it.
-        if (_repo == null || itemId == 0) return System.Array.Empty<HtmlRenderer.LinkHighlight>();
+        if (_repo == null || itemId == 0) return Array.Empty<HtmlRenderer.LinkHighlight>();
 
-        var highlights = new System.Collections.Generic.List<HtmlRenderer.LinkHighlight>();
+        var highlights = new List<HtmlRenderer.LinkHighlight>();
         foreach (var ann in _repo.GetAnnotations(itemId))
         {
             if (ann.Kind != AnnotationKind.Highlight || ann.PageIndex != 0) continue;
             // StartWord holds the block index and EndWord the character offset within that block,
             // not word positions; rows missing either are skipped rather than guessed.
-            if (ann.StartWord is not int rowStart || ann.EndWord is not int charStart) continue;
+            if (ann.StartWord is not int blockIndex || ann.EndWord is not int charStart) continue;
             if (string.IsNullOrEmpty(ann.Text)) continue;
             // The highlight length comes from the stored snippet, so a row with empty text would
             // mark nothing and is dropped.
-            highlights.Add(new HtmlRenderer.LinkHighlight(rowStart, charStart, ann.Text.Length, ann.Color));
+            highlights.Add(new HtmlRenderer.LinkHighlight(blockIndex, charStart, ann.Text.Length, ann.Color));
         }
 
         return highlights;
@@ -318,10 +318,10 @@ public partial class MainWindowViewModel
             .Where(a => a.Kind == AnnotationKind.Highlight
                         && a.PageIndex == 0
                         && a.StartWord == block
-                        && a.EndWord is int rowEnd
+                        && a.EndWord is int storedStart
                         && !string.IsNullOrEmpty(a.Text)
-                        && rowEnd < end
-                        && rowEnd + a.Text!.Length > start)
+                        && storedStart < end
+                        && storedStart + a.Text!.Length > start)
             .ToList();
 
         if (overlapping.Count > 0)
@@ -636,7 +636,7 @@ public partial class MainWindowViewModel
         if (!File.Exists(abs))
             return $"<p>The clipping is no longer available at {PrintHtml.Escape(editor.FilePath)}.</p>";
 
-        switch (System.IO.Path.GetExtension(abs).ToLowerInvariant())
+        switch (Path.GetExtension(abs).ToLowerInvariant())
         {
             case ".rtf":
                 return await Task.Run(() => DocumentConverter.ToHtml(abs));

@@ -485,9 +485,7 @@ public partial class MainWindowViewModel : ViewModelBase
         PageColourOptions.Add(new ColourChoiceViewModel(null, () => SetPageColour(null)));
         foreach (string color in NodePalette)
         {
-            // Each lambda captures its own copy of the loop value.
-            string captured = color;
-            PageColourOptions.Add(new ColourChoiceViewModel(captured, () => SetPageColour(captured)));
+            PageColourOptions.Add(new ColourChoiceViewModel(color, () => SetPageColour(color)));
         }
     }
 
@@ -538,8 +536,7 @@ public partial class MainWindowViewModel : ViewModelBase
         vm.ColourOptions.Add(new ColourChoiceViewModel(null, () => vm.ApplyColour(null)));
         foreach (string color in NodePalette)
         {
-            string captured = color;
-            vm.ColourOptions.Add(new ColourChoiceViewModel(captured, () => vm.ApplyColour(captured)));
+            vm.ColourOptions.Add(new ColourChoiceViewModel(color, () => vm.ApplyColour(color)));
         }
     }
 

@@ -202,14 +202,14 @@ public partial class MainWindowViewModel : ViewModelBase
         // The set captures the ids of the items listed right now, in list order, not the query, so
         // later library changes don't alter it.
         var ids = Items.Select(i => i.Id).ToList();
-        var defaultName = await _fileDialog.PromptForTextAsync("Save search results", $"Name these results ({ids.Count} item(s)):", null);
-        if (defaultName is null) return;   // cancelled
+        var name = await _fileDialog.PromptForTextAsync("Save search results", $"Name these results ({ids.Count} item(s)):", null);
+        if (name is null) return;   // cancelled
         var note = SearchText?.Trim();
         // The current search text, if any, is stored with the set as a note; whitespace-only text
         // becomes null rather than an empty note.
-        _repo.AddSavedSet(defaultName, string.IsNullOrEmpty(note) ? null : note, ids);
+        _repo.AddSavedSet(name, string.IsNullOrEmpty(note) ? null : note, ids);
         RefreshSaved();
-        Status = $"Saved “{defaultName}” ({ids.Count} items).";
+        Status = $"Saved “{name}” ({ids.Count} items).";
     }
 
     [RelayCommand]
@@ -295,8 +295,7 @@ public partial class MainWindowViewModel : ViewModelBase
         // puts j out of range; each of these is a silent no-op.
         if (i < 0 || j < 0 || j >= list.Count) return;
         list.Move(i, j);
-        // The ids are sent in the list's new order, e.g. [4, 7, 2] after moving 7 up from [7, 4,
-        // 2]... rather, moving 4 up from [7, 4, 2] gives [4, 7, 2].
+        // The ids are sent in the list's new order, e.g. moving 4 up from [7, 4, 2] sends [4, 7, 2].
         persist(list.Select(idOf).ToList());
     }
 
@@ -562,18 +561,18 @@ public partial class MainWindowViewModel : ViewModelBase
             {
                 Directory.CreateDirectory(Path.Combine(libraryRoot, relDir));
                 File.Copy(source, absPath, overwrite: true);
-                return Scrapbook.App.Services.DocumentConverter.ToHtml(absPath);
+                return DocumentConverter.ToHtml(absPath);
             });
             Editor.Type = ItemType.Article;
             Editor.FilePath = relPath.Replace('\\', '/');
             Editor.OriginalPath = source;
             // Plain text of the converted HTML is what gets searched; the rendered view is kept
             // only in the editor.
-            Editor.ContentText = Scrapbook.App.Services.HtmlRenderer.ToPlainText(html);
+            Editor.ContentText = HtmlRenderer.ToPlainText(html);
             Editor.FileSizeText = DescribeFileSize(Editor.FilePath);
             if (string.IsNullOrWhiteSpace(Editor.Title))
                 Editor.Title = Path.GetFileNameWithoutExtension(source);
-            Editor.ArticleView = Scrapbook.App.Services.HtmlRenderer.Render(html);
+            Editor.ArticleView = HtmlRenderer.Render(html);
             // Nothing is persisted here; the copied file stays in its folder even if the item is
             // never saved.
             Status = "Document imported — Save to keep this item.";
@@ -619,12 +618,12 @@ public partial class MainWindowViewModel : ViewModelBase
         var abs = Path.Combine(_libraryRoot, editor.FilePath.Replace('/', Path.DirectorySeparatorChar));
         // A missing stored file shows a message in the pane instead of throwing.
         if (!File.Exists(abs)) return ArticleMessage($"The document is no longer available at {editor.FilePath}.");
-        var html = await Task.Run(() => Scrapbook.App.Services.DocumentConverter.ToHtml(abs));
-        return Scrapbook.App.Services.HtmlRenderer.Render(html);
+        var html = await Task.Run(() => DocumentConverter.ToHtml(abs));
+        return HtmlRenderer.Render(html);
     }
 
     private static TextBlock ArticleMessage(string text) =>
-        new TextBlock { Text = text, Opacity = 0.7, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+        new TextBlock { Text = text, Opacity = 0.7, TextWrapping = TextWrapping.Wrap };
 
     /// <summary>
     /// Reads the system clipboard and stores what's on it as an attached file: text is saved as a
