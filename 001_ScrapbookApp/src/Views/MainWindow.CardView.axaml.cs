@@ -232,8 +232,6 @@ public partial class MainWindow : Window
                 VerticalAlignment = VerticalAlignment.Center,
             },
         };
-        // The grip's background colour is also the test OnCardPointerPressed uses to ignore
-        // presses on it. Change both together.
         Grid.SetRow(grip, 2);
         grip.PointerPressed += OnCardResizePressed;
         grip.PointerMoved += OnCardResizeMoved;

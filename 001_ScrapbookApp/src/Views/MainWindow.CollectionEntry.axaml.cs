@@ -32,7 +32,7 @@ namespace Scrapbook.App.Views
 
             // Example: a work area 1920 wide, a window 800 wide and a fraction of 0.5 give X =
             // area.X + 560.
-            Position = new Avalonia.PixelPoint(
+            Position = new PixelPoint(
                 area.X + (int)((area.Width - Width) * horizontalFraction),
                 area.Y + (int)((area.Height - Height) * verticalFraction));
         }

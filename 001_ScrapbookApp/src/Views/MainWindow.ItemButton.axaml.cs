@@ -56,12 +56,12 @@ public partial class MainWindow : Window
         noneText.VerticalAlignment = VerticalAlignment.Center;
         panel.Children.Add(noneText);
 
-        var titleText = new TextBlock();
-        titleText.Bind(TextBlock.TextProperty, new Binding("Color"));
+        var colourText = new TextBlock();
+        colourText.Bind(TextBlock.TextProperty, new Binding("Color"));
         // The "!" negates IsClear, so exactly one of "None" and the colour shows.
-        titleText.Bind(Visual.IsVisibleProperty, new Binding("!IsClear"));
-        titleText.VerticalAlignment = VerticalAlignment.Center;
-        panel.Children.Add(titleText);
+        colourText.Bind(Visual.IsVisibleProperty, new Binding("!IsClear"));
+        colourText.VerticalAlignment = VerticalAlignment.Center;
+        panel.Children.Add(colourText);
 
         return button;
     }

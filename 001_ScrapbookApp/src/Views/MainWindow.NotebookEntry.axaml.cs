@@ -21,11 +21,11 @@ public partial class MainWindow : Window
         {
             var border = new Border();
             border.Bind(Border.BackgroundProperty, new Binding("Background"));
-            border.CornerRadius = new CornerRadius(3.0, 3.0, 3.0, 3.0);
-            border.Padding = new Thickness(2.0, 1.0, 2.0, 1.0);
+            border.CornerRadius = new CornerRadius(3);
+            border.Padding = new Thickness(2, 1, 2, 1);
             // The negative margin cancels the 2-pixel side padding, so the chip takes the same
             // width in layout as its bare name would.
-            border.Margin = new Thickness(-2.0, 0.0, -2.0, 0.0);
+            border.Margin = new Thickness(-2, 0, -2, 0);
 
             MenuItem CreateCommandItem(string header, string commandPath)
             {
@@ -70,8 +70,8 @@ public partial class MainWindow : Window
             nameBox.Bind(FocusOnEdit.FocusedProperty, new Binding("IsEditing"));
             // Zero padding and margin keep the text box close to the name's size, so the chip
             // changes size little when renaming starts.
-            nameBox.Padding = new Thickness(0.0, 0.0, 0.0, 0.0);
-            nameBox.Margin = new Thickness(0.0, 0.0, 0.0, 0.0);
+            nameBox.Padding = new Thickness(0);
+            nameBox.Margin = new Thickness(0);
 
             KeyBinding CreateKeyBinding(string gesture, string commandPath)
             {

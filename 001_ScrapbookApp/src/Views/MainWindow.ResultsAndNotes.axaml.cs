@@ -108,8 +108,8 @@ public partial class MainWindow : Window
         root.CornerRadius = new CornerRadius(2);
         root.BoxShadow = BoxShadows.Parse("2 2 6 0 #55000000");
 
-        var titleRow = new DockPanel();
-        root.Child = titleRow;
+        var noteLayout = new DockPanel();
+        root.Child = noteLayout;
 
         var titleControls = new Grid
         {
@@ -119,7 +119,7 @@ public partial class MainWindow : Window
         };
         // The top strip is added before the text box so that the box, added last, fills the rest
         // of the note.
-        titleRow.Children.Add(titleControls);
+        noteLayout.Children.Add(titleControls);
         DockPanel.SetDock(titleControls, Dock.Top);
         // Dragging is wired only to the title strip; presses in the text box below don't reach it,
         // so typing never moves the note.
@@ -150,7 +150,7 @@ public partial class MainWindow : Window
         deleteButton.Bind(Button.CommandProperty, new Binding("DeleteCommand"));
 
         var noteBox = new TextBox();
-        titleRow.Children.Add(noteBox);
+        noteLayout.Children.Add(noteBox);
         noteBox.Bind(TextBox.TextProperty, new Binding("Text") { Mode = BindingMode.TwoWay });
         noteBox.AcceptsReturn = true;
         noteBox.TextWrapping = TextWrapping.Wrap;

@@ -16,8 +16,8 @@ public partial class MainWindow : Window
         public static Control BuildColourChoice() {
             Button button = new Button();
             button.Background = new ImmutableSolidColorBrush(0x00FFFFFFu);
-            button.BorderThickness = new Thickness(0, 0, 0, 0);
-            button.Padding = new Thickness(2, 2, 2, 2);
+            button.BorderThickness = new Thickness(0);
+            button.Padding = new Thickness(2);
             // The button stretches across the full width while its content stays left-aligned, so
             // the whole row is clickable.
             button.HorizontalAlignment = HorizontalAlignment.Stretch;
@@ -29,12 +29,12 @@ public partial class MainWindow : Window
             button.Content = stackPanel;
             stackPanel.Children.Add(new Border()
             {
-                Width = 14.0,
-                Height = 14.0,
-                CornerRadius = new CornerRadius(3.0, 3.0, 3.0, 3.0),
+                Width = 14,
+                Height = 14,
+                CornerRadius = new CornerRadius(3),
                 [!Border.BackgroundProperty] = new Binding("Brush"),
                 BorderBrush = new ImmutableSolidColorBrush(0x55000000u),
-                BorderThickness = new Thickness(1.0, 1.0, 1.0, 1.0)
+                BorderThickness = new Thickness(1)
             });
             stackPanel.Children.Add(new TextBlock()
             {
@@ -53,11 +53,10 @@ public partial class MainWindow : Window
         public static Control BuildItemEntry() {
             Grid grid = new Grid();
             ColumnDefinitions columnDefinitions = new ColumnDefinitions();
-            columnDefinitions.Capacity = 2;
-            columnDefinitions.Add(new ColumnDefinition(0.0, GridUnitType.Auto));
+            columnDefinitions.Add(new ColumnDefinition(0, GridUnitType.Auto));
             // The icon column sizes to its content and the star column takes the remaining width,
             // which gives the wrapping body text a bounded width.
-            columnDefinitions.Add(new ColumnDefinition(1.0, GridUnitType.Star));
+            columnDefinitions.Add(new ColumnDefinition(1, GridUnitType.Star));
             grid.ColumnDefinitions = columnDefinitions;
             ContextMenu contextMenu = new ContextMenu();
             contextMenu.Items.Add(new MenuItem()
@@ -70,20 +69,20 @@ public partial class MainWindow : Window
             TextBlock iconText = new TextBlock()
             {
                 [!TextBlock.TextProperty] = new Binding("Glyph"),
-                FontSize = 13.0,
+                FontSize = 13,
                 VerticalAlignment = VerticalAlignment.Top,
-                Margin = new Thickness(0.0, 0.0, 5.0, 0.0),
+                Margin = new Thickness(0, 0, 5, 0),
                 FontFamily = new FontFamily("Segoe UI Emoji"),
             };
             Grid.SetColumn(iconText, 0);
             grid.Children.Add(iconText);
-            TextBlock bodyText = new TextBlock()
+            TextBlock nameText = new TextBlock()
             {
                 [!TextBlock.TextProperty] = new Binding("Name"),
                 TextWrapping = TextWrapping.Wrap
             };
-            Grid.SetColumn(bodyText, 1);
-            grid.Children.Add(bodyText);
+            Grid.SetColumn(nameText, 1);
+            grid.Children.Add(nameText);
             return grid;
         }
     }

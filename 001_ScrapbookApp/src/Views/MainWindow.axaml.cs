@@ -468,7 +468,7 @@ public partial class MainWindow : Window
         var selected = start == end ? "text" : text[start..end];
 
         box.Text = text.Remove(start, end - start).Insert(start,
-            $"[{selected}]({ "url" })");
+            $"[{selected}](url)");
         // The cursor lands just after "[" + selected + "](" so that "url" ends up selected. For
         // example, with start 5 and "text" selected, urlStart = 5 + 1 + 4 + 2 = 12.
         var urlStart = start + 1 + selected.Length + 2;
