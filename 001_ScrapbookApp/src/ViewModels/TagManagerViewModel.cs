@@ -70,8 +70,7 @@ public sealed partial class TagManagerViewModel : ViewModelBase
 
         // Merge options are built last because excluding a tag's descendants needs the finished
         // tree.
-        foreach (var node in nodes.Values)
-            PopulateMergeOptions(node, nodes.Values);
+        RefreshMergeOptions();
     }
 
     /// <summary>Close the manager and browse the items carrying the tag.</summary>
@@ -122,7 +121,8 @@ public sealed partial class TagManagerViewModel : ViewModelBase
         }
     }
 
-    /// Rebuilds every tag's merge targets once a move has changed which tags sit under which.
+    /// Rebuilds every tag's merge targets from the tree as it stands: after loading, and once a move
+    /// has changed which tags sit under which.
     private void RefreshMergeOptions()
     {
         var all = new List<TagNodeViewModel>();
