@@ -44,8 +44,8 @@ public partial class MainWindow : Window
 
             var colourItem = new MenuItem { Header = "Colour" };
             colourItem.Bind(ItemsControl.ItemsSourceProperty, new Binding("ColourOptions"));
-            // Each colour choice gets its own entry built by BuildColourChoice.
-            colourItem.ItemTemplate = new FuncDataTemplate<ColourChoiceViewModel>((_, _) => BuildColourChoice());
+            // Each colour choice gets the same entry as in the collection and section menus.
+            colourItem.ItemTemplate = ItemButtonTemplate;
             contextMenu.Items.Add(colourItem);
 
             contextMenu.Items.Add(new Separator());
