@@ -54,33 +54,4 @@ public partial class MainWindow : Window
 
         return button;
     });
-
-    private static readonly FuncTemplate<Panel?> WrapItemsPanel = new(() => new WrapPanel());
-
-    private static readonly FuncDataTemplate<object> ColorSwatchTemplate = new((_, _) =>
-    {
-        var button = new Button
-        {
-            Width = 26,
-            Height = 26,
-            Margin = new Thickness(2),
-            Padding = new Thickness(0),
-            BorderBrush = new SolidColorBrush(Color.FromUInt32(0x55000000)),
-            BorderThickness = new Thickness(1),
-        };
-        button.Bind(Button.CommandProperty, new Binding("ApplyCommand"));
-        button.Bind(Button.BackgroundProperty, new Binding("Brush"));
-
-        var mark = new TextBlock
-        {
-            Text = "✕",
-            FontSize = 11,
-            HorizontalAlignment = HorizontalAlignment.Center,
-            VerticalAlignment = VerticalAlignment.Center,
-        };
-        mark.Bind(Visual.IsVisibleProperty, new Binding("IsClear"));
-        button.Content = mark;
-
-        return button;
-    });
 }
