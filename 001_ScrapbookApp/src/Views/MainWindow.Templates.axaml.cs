@@ -42,7 +42,5 @@ public partial class MainWindow : Window
         FormFieldsList.ItemTemplate = new FuncDataTemplate<FormFieldViewModel>((_, _) => BuildFieldTemplate());
         PageSwatches.ItemsPanel = ColorSwatchItemsPanel;
         PageSwatches.ItemTemplate = ColorSwatchItemTemplate;
-        FormPageColours.ItemsPanel = ColorSwatchItemsPanel;
-        FormPageColours.ItemTemplate = ColorSwatchItemTemplate;
     }
 }
